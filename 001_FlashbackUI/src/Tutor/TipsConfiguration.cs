@@ -1,0 +1,24 @@
+using AutoMapper;
+using Flashback.Common;
+
+namespace Flashback.UI.Tutor
+{
+	public class TipsConfiguration : ISettingsBase
+	{
+		/// <summary>
+		/// The self-map is registered once, before first use of the type, so Clone needs no other
+		/// setup.
+		/// </summary>
+		static TipsConfiguration()
+		{
+			Mapper.CreateMap<TipsConfiguration, TipsConfiguration>();
+		}
+
+		public bool ShowedAppClosingTip { get; set; }
+
+		public virtual ISettingsBase Clone()
+		{
+			return Mapper.Map<TipsConfiguration, TipsConfiguration>(this);
+		}
+	}
+}

@@ -1,0 +1,71 @@
+using System.Linq;
+using System.IO;
+using System.Reactive;
+using Flashback.Application.Spaces;
+using Flashback.Entities.DataContext;
+using NLog;
+using Lucene.Net.Index;
+using Lucene.Net.Store;
+using Lucene.Net.Documents;
+using Lucene.Net.Search;
+using Snapshot=Flashback.Entities.DataContext.Snapshot;
+using Flashback.Contexts;
+using Flashback.Common;
+
+namespace Flashback.Application
+{
+    /// <summary>
+    /// A history space whose data store combines its own file store with the stores of all
+    /// non-history spaces.
+    /// </summary>
+    public class HistorySpace:Space
+    {
+        readonly ISpaceManager spaceManager;
+        private SpaceDataContext dataContext;
+
+        FileDataStore primaryHistoryDataStore;
+
+    
+        public HistorySpace(string localPath, string indexPath, IConfigurationManager configurationManager, ISpaceManager spaceManager)
+            : base(localPath, indexPath, configurationManager)
+        {
+            this.spaceManager = spaceManager;
+        }
+
+        public override void Initialize()
+        {
+            // Subscribes before base initialization so a space opened meanwhile still rebuilds the
+            // combined store.
+            spaceManager.SpaceOpened += SpaceManager_SpaceOpened;
+            base.Initialize();
+            dataContext = GetReadOnlyDataContext();
+            // Runs one query at startup so the read-only context is usable before its first real
+            // use.
+            dataContext.Snapshots.Any();
+        }
+
+
+        private void SpaceManager_SpaceOpened(object sender, ValueEventArgs<ISpace> e)
+        {
+            // Rebuilds the combined store on every opened space so the new space's files are
+            // included.
+            CreateMultiSourceDataStore();
+        }
+
+        protected override void CreateAndInitializeDataStore()
+        {
+            primaryHistoryDataStore = new FileDataStore(Path.Combine(LocalPath, "Data"));
+            primaryHistoryDataStore.Initialize();
+            CreateMultiSourceDataStore();
+        }
+
+        void CreateMultiSourceDataStore()
+        {
+            // History spaces are left out so the store never includes itself or another history
+            // store.
+            DataStore = new MultiSourceFileDataStore(
+                primaryHistoryDataStore,
+                spaceManager.Spaces.Where(s => s.SpaceType != SpaceType.History).Select(s=>s.DataStore).ToArray());
+        }
+    }
+}

@@ -1,0 +1,5 @@
+namespace Flashback.ThriftServer {
+	public interface IRpcCommandHandler {
+		void CaptuerSnapshotSilently();
+	}
+}

@@ -1,0 +1,6 @@
+namespace Flashback.ThriftServer {
+	public enum MeasurementUnit {
+		Pixel,
+		Percent
+	}
+}

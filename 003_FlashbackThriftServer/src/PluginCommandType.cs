@@ -1,0 +1,8 @@
+namespace Flashback.ThriftServer {
+	public enum PluginCommandType {
+		Noop,
+		RequestExtendedItemInfo,
+		RestoreItem,
+		ScrollWindow
+	}
+}
