@@ -46,6 +46,11 @@ namespace Flashback.Common
         {
             return new string(fileName.Select(c => InvalidFileNameChars.Contains(c) ? replacement : c).ToArray());
         }
+
+        public static string GetExtensionWithoutDot(string path)
+        {
+            return Path.GetExtension(path).TrimStart('.');
+        }
     }
 
     public static class FileUtils

@@ -7,8 +7,8 @@ using Flashback.Common;
 using Flashback.Entities.DataContext;
 using JetBrains.Annotations;
 using NLog;
-using QuickGraph;
-using QuickGraph.Algorithms;
+using QuikGraph;
+using QuikGraph.Algorithms;
 
 namespace Flashback.Application
 {

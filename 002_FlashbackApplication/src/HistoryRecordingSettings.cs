@@ -5,9 +5,11 @@ using Flashback.Common;
 namespace Flashback.Application {
 	public class HistoryRecordingSettings : ISettingsBase {
 
+		private static readonly IMapper Mapper;
+
 		static HistoryRecordingSettings() {
 			// A self-to-self map lets Clone copy every property into a new instance.
-			Mapper.CreateMap<HistoryRecordingSettings, HistoryRecordingSettings>();
+			Mapper = new MapperConfiguration(c => c.CreateMap<HistoryRecordingSettings, HistoryRecordingSettings>()).CreateMapper();
 		}
 
 		public HistoryRecordingSettings() {

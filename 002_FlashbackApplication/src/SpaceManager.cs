@@ -169,6 +169,15 @@ namespace Flashback.Application
 			this.spaces.Remove(space.Id);
 		}
 
+		/// <summary>
+		/// Version 3 spaces keep snapshots, not the documents of the version 2 model: snapshots are
+		/// copied with CopySnapshot.
+		/// </summary>
+		public void MoveDocument(Flashback.Entities.Old.Document document, ISpace fromSpace, ISpace toSpace)
+		{
+			throw new NotSupportedException("Version 2 documents are not kept in version 3 spaces");
+		}
+
 		public void CopySnapshot(Snapshot snapshot, ISpace fromSpace, ISpace toSpace, bool includeRelatedAutoRecording)
 		{
 			Log.Debug("Copying snapshot '{0}' from space '{1}' to '{2}'", Obfuscator.Encode(snapshot.ToString(), 8), Obfuscator.Encode(fromSpace.ToString(), 8), Obfuscator.Encode(toSpace.ToString(), 8));
@@ -205,7 +214,7 @@ namespace Flashback.Application
 
 					target.Links.AddRange(links.Except(target.Links));
 
-					var dataHashes = snapshots.SelectMany(s => s.GetDataHashes());
+					var dataHashes = relatedSnapshots.SelectMany(s => s.GetDataHashes());
 
 					// Stored files are copied only when the source has a data store; files already
 					// present by hash are skipped.

@@ -12,10 +12,12 @@ namespace Flashback.Application
 	/// </summary>
 	public class SpaceSettings : ISettingsBase
 	{
+		private static readonly IMapper Mapper;
+
 		static SpaceSettings()
 		{
 			// Self-map set up once per type so Clone gets a member-wise copy.
-			Mapper.CreateMap<SpaceSettings, SpaceSettings>();
+			Mapper = new MapperConfiguration(c => c.CreateMap<SpaceSettings, SpaceSettings>()).CreateMapper();
 		}
 
 		public SpaceSettings()

@@ -26,7 +26,7 @@ namespace Flashback.Common
         public ConfigurationManager(string rootFolder)
         {
             this.DataFolder = Path.Combine(rootFolder, "Data");
-            this.RuntimeTempFolder = Path.Combine(Path.GetTempPath(), Path.GetFileName(rootFolder.TrimEnd('\\', '/')), "Runtime");
+            this.RuntimeTempFolder = Path.Combine(rootFolder, "Temp");
             Directory.CreateDirectory(this.DataFolder);
             Directory.CreateDirectory(this.RuntimeTempFolder);
             this.settingsFile = Path.Combine(this.DataFolder, "app.settings");

@@ -16,14 +16,15 @@ using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.Snowball;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
-using Lucene.Net.Search.Vectorhighlight;
+using Lucene.Net.Search.VectorHighlight;
 using Lucene.Net.Store;
 using NLog;
 using Directory = System.IO.Directory;
 using FileInfo = System.IO.FileInfo;
-using Version = Lucene.Net.Util.Version;
+using Lucene.Net.Analysis.Core;
+using Version = Lucene.Net.Util.LuceneVersion;
 
 namespace Flashback.Application.Search
 {
@@ -68,9 +69,9 @@ namespace Flashback.Application.Search
 					// sends the folder to be wiped and rebuilt.
 					using(OpenWriter())
 					{}
-					using(IndexSearcher searcher = new IndexSearcher(luceneIndexDirectory))
+					using(DirectoryReader reader = DirectoryReader.Open(luceneIndexDirectory))
 					{
-						metadata = GetIndexMetadata(searcher);
+						metadata = GetIndexMetadata(new IndexSearcher(reader));
 					}
 					break;
 				}
@@ -146,13 +147,13 @@ namespace Flashback.Application.Search
 				Query query = GetQuery(searchTerm);
 
 				/* since searcher is returned it will be disposed by caller */
-				IndexSearcher searcher = new IndexSearcher(luceneIndexDirectory);
+				IndexSearcher searcher = new IndexSearcher(DirectoryReader.Open(luceneIndexDirectory));
 				TopDocs results = searcher.Search(query, null, maxCount);
 				stopwatch.TrackActionCompleted("IndexSearch");
 				cancellationToken.ThrowIfCancellationRequested();
 
 				/* Load stored fields needed for matching the document to our data context */
-				var fieldSelector = new SetBasedFieldSelector(new HashSet<string> {"Type", "Snapshot.Id", "Content.Hash"}, new HashSet<string>());
+				var fieldSelector = new HashSet<string> {"Type", "Snapshot.Id", "Content.Hash"};
 				var resultArray = results.ScoreDocs.Select(d =>
 				{
 					Document doc = searcher.Doc(d.Doc, fieldSelector);
@@ -205,8 +206,9 @@ namespace Flashback.Application.Search
 		public bool HasSearchResults(string searchTerm)
 		{
 			Query query = GetQuery(searchTerm);
-			using(IndexSearcher searcher = new IndexSearcher(luceneIndexDirectory))
+			using(var reader = DirectoryReader.Open(luceneIndexDirectory))
 			{
+				var searcher = new IndexSearcher(reader);
 				TopDocs results = searcher.Search(query, 1);
 				return results.TotalHits > 0;
 			}
@@ -214,9 +216,10 @@ namespace Flashback.Application.Search
 
 		public void RemoveSnapshot(Snapshot[] snapshots)
 		{
-			using(var searcher = new IndexSearcher(luceneIndexDirectory))
+			using(var reader = DirectoryReader.Open(luceneIndexDirectory))
 			using(var writer = OpenWriter())
 			{
+				var searcher = new IndexSearcher(reader);
 				writer.DeleteDocuments(snapshots.Select(s => new Term("Snapshot.Id", s.Id.ToString("N"))).ToArray());
 				var hashes = snapshots.Select(s => s.DocumentContentHash).Where(h => h != null).ToArray();
 				// A content document is shared by all snapshots with the same hash, so it is
@@ -247,9 +250,10 @@ namespace Flashback.Application.Search
 
 		public void StoreSnapshots(IEnumerable<Snapshot> snapshots)
 		{
-			using(var searcher = new IndexSearcher(luceneIndexDirectory))
+			using(var reader = DirectoryReader.Open(luceneIndexDirectory))
 			using(var writer = OpenWriter())
 			{
+				var searcher = new IndexSearcher(reader);
 				long highestRevision = 0;
 				foreach(Snapshot snapshot in snapshots)
 				{
@@ -260,8 +264,8 @@ namespace Flashback.Application.Search
 					doc.Add(new Field("Snapshot.Id", docId, Field.Store.YES, Field.Index.NOT_ANALYZED));
 					doc.Add(new Field("Snapshot.Title", snapshot.Title ?? "", Field.Store.YES, Field.Index.ANALYZED,
 									  Field.TermVector.WITH_POSITIONS_OFFSETS) { Boost = 3 });
-					doc.Add(new NumericField("Snapshot.Created").SetLongValue(snapshot.CreationInfo.Date.Ticks));
-					doc.Add(new NumericField("Snapshot.Changed").SetLongValue(snapshot.LastChangeInfo.Date.Ticks));
+					doc.Add(new Int64Field("Snapshot.Created", snapshot.CreationInfo.Date.Ticks, Field.Store.NO));
+					doc.Add(new Int64Field("Snapshot.Changed", snapshot.LastChangeInfo.Date.Ticks, Field.Store.NO));
 					string locatorsValue = String.Join(Environment.NewLine, snapshot.Locators.Select(l => l.UriText));
 					doc.Add(new Field("Snapshot.Locators", locatorsValue, Field.Store.YES, Field.Index.ANALYZED));
 					if(!String.IsNullOrEmpty(snapshot.SelectionText))
@@ -305,7 +309,7 @@ namespace Flashback.Application.Search
 			{
 				using(var writer = OpenWriter())
 				{
-					writer.Optimize();
+					writer.ForceMerge(1);
 				}
 				Log.Debug("Optimized index {2} in {0:N0} ms. Changes: {1}", timeMeasurement.Elapsed.TotalMilliseconds, changesSinceLastOptimize,
 							  space.Name);
@@ -329,7 +333,7 @@ namespace Flashback.Application.Search
 			// fifteen times a match in file text.
 			var queryParser = new MultiFieldQueryParser(Version.LUCENE_30, boostMap.Keys.ToArray(), analyzer, boostMap);
 			// With AND, every term must match, though each term may match in a different field.
-			queryParser.DefaultOperator = QueryParser.Operator.AND;
+			queryParser.DefaultOperator = Operator.AND;
 			string text = searchString.Trim();
 			Query query = queryParser.Parse(text);
 			return query;
@@ -469,7 +473,7 @@ namespace Flashback.Application.Search
 		{
 			// UNLIMITED keeps every term of long file text; a limited length would drop terms past
 			// its cap.
-			return new IndexWriter(luceneIndexDirectory, analyzer, IndexWriter.MaxFieldLength.UNLIMITED);
+			return new IndexWriter(luceneIndexDirectory, new IndexWriterConfig(Version.LUCENE_48, analyzer));
 		}
 
 		#region Nested type: IndexMetadata
@@ -508,7 +512,7 @@ namespace Flashback.Application.Search
 			public void Dispose()
 			{
 				/* Must be called since this owns the searcher */
-				searcher.Dispose();
+				searcher.IndexReader.Dispose();
 			}
 
 			public Task<SearchResult[]> GetResults(int offset, int count)
@@ -525,7 +529,7 @@ namespace Flashback.Application.Search
 			private string GetHiglightedText(Query query, IndexSearcher searcher, int docIndex, LuceneDocumentType docType, FastVectorHighlighter highlighter, CancellationToken cancellationToken)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
-				var fieldQuery = new FieldQuery(query, true, false);
+				var fieldQuery = highlighter.GetFieldQuery(query, searcher.IndexReader);
 				string highlightText;
 				if(docType == LuceneDocumentType.Snapshot)
 				{

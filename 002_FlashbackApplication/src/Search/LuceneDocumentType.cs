@@ -7,6 +7,6 @@ namespace Flashback.Application.Search
 	{
 		Snapshot,
 		Content,
-		IndexMetadata,
+		MetaData,
 	}
 }

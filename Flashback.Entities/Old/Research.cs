@@ -1,0 +1,9 @@
+namespace Flashback.Entities.Old
+{
+    /// <summary>
+    /// A research of the old (V2) model; only passed around in signatures.
+    /// </summary>
+    public class Research
+    {
+    }
+}
