@@ -2,28 +2,31 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Net;
+using System.Threading.Tasks;
 using System.Windows.Threading;
 using Flashback.Common;
 using Flashback.Contexts.Plugins;
 using NHttp;
 using NLog;
+using Thrift;
 using Thrift.Protocol;
 using Thrift.Transport;
+using Thrift.Transport.Client;
 using LogManager = NLog.LogManager;
 
 namespace Flashback.ThriftServer {
 	public class ThriftService : IThriftService, IService {
 		private static readonly Logger Log = LogManager.GetCurrentClassLogger();
 		private readonly IPluginManager pluginManager;
-		private readonly AppService.Processor processor;
-		private readonly TJSONProtocol.Factory protocolFactory = new TJSONProtocol.Factory();
+		private readonly AppService.AsyncProcessor processor;
+		private readonly TJsonProtocol.Factory protocolFactory = new TJsonProtocol.Factory();
 		private HttpServer httpServer;
 
 		private readonly DispatcherTimer watchDogTimer = new DispatcherTimer();
 
 		public ThriftService(IPluginManager pluginManager, IRpcCommandHandler rpcCommandHandler) {
 			this.pluginManager = pluginManager;
-			processor = new AppService.Processor(new ThriftServiceHandler(pluginManager, rpcCommandHandler));
+			processor = new AppService.AsyncProcessor(new ThriftServiceHandler(pluginManager, rpcCommandHandler));
 		}
 
 		public void Start() {
@@ -47,7 +50,7 @@ namespace Flashback.ThriftServer {
 			NameValueCollection headers = args.Response.Headers;
 			headers["Access-Control-Allow-Origin"] = "*";
 			if (args.Context.Request.HttpMethod == "POST") {
-				ProcessPostRequest(args.Context.Request.InputStream, args.Context.Response.OutputStream);
+				ProcessPostRequestAsync(args.Context.Request.InputStream, args.Context.Response.OutputStream).GetAwaiter().GetResult();
 			}
 			else if (args.Context.Request.HttpMethod == "OPTIONS") {
 				headers["Access-Control-Allow-Methods"] = "POST";
@@ -74,15 +77,15 @@ namespace Flashback.ThriftServer {
 			}
 		}
 
-		private void ProcessPostRequest(Stream input, Stream output) {
-			var transport = new TStreamTransport(input, output);
+		private async Task ProcessPostRequestAsync(Stream input, Stream output) {
+			var transport = new TStreamTransport(input, output, new TConfiguration());
 
 			try {
 				TProtocol inputProtocol = protocolFactory.GetProtocol(transport);
 				TProtocol outputProtocol = protocolFactory.GetProtocol(transport);
 
 
-				while (processor.Process(inputProtocol, outputProtocol)) {
+				while (await processor.ProcessAsync(inputProtocol, outputProtocol)) {
 				}
 			}
 			catch (TTransportException) {

@@ -1,0 +1,6 @@
+using Flashback.Common;
+
+namespace Flashback.ThriftServer {
+	public interface IThriftService : IService {
+	}
+}

@@ -1,0 +1,330 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Threading;
+using Flashback.Contexts.Plugins;
+using Flashback.ThriftServer;
+using NHttp;
+using NLog;
+using NLog.Config;
+using NLog.Targets;
+using Thrift;
+using Thrift.Protocol;
+using Thrift.Transport.Client;
+using Xunit;
+
+namespace Flashback.Tests.ThriftServer
+{
+    /// <summary>
+    /// The plug-in jobs through ThriftService on 127.0.0.1:29235, as the program starts it: on a thread that runs a
+    /// Dispatcher (its watchdog is a DispatcherTimer). The fixed port makes these tests one collection.
+    /// </summary>
+    [Collection("ThriftService port 29235")]
+    public class ThriftServiceTests
+    {
+        private static readonly Uri Endpoint = new Uri("http://127.0.0.1:29235/");
+
+        [Fact]
+        public async Task CaptureRpcReachesTheHandler()
+        {
+            using (var host = new ServiceHost())
+            using (var client = CreateClient())
+            {
+                await client.captureSnapshotSilently();
+                await client.captureSnapshotSilently();
+
+                Assert.Equal(2, host.RpcCommandHandler.Captures);
+            }
+        }
+
+        [Fact]
+        public async Task QueuedCommandsReachThePollingPluginAndTheirResultsComeBack()
+        {
+            using (var host = new ServiceHost())
+            using (var client = CreateClient())
+            {
+                IPluginManager plugins = host.PluginManager;
+                Assert.False(plugins.IsPluginConnected());
+                Assert.Equal(PluginCommandType.Noop, (await client.getCommand("chrome")).Type);
+                Assert.True(plugins.IsPluginConnected("Chrome"));
+                Assert.False(plugins.IsPluginConnected("firefox"));
+
+                ICommand infoCommand = plugins.RequestExtendedItemInfo("chrome");
+                ICommand restoreCommand = plugins.RestoreItem("https://example.org/b");
+                ICommand scrollCommand = plugins.ScrollWindow(0, 42.5, MeasurementUnit.Percent, "chrome");
+
+                // The item info request is for chrome's plug-in only; the restore is for any.
+                PluginCommand received = await client.getCommand("firefox");
+                Assert.Equal(PluginCommandType.RestoreItem, received.Type);
+                Assert.Equal(restoreCommand.Id, received.Id);
+                Assert.Equal("https://example.org/b", received.Url);
+                Assert.Equal(PluginCommandType.Noop, (await client.getCommand("firefox")).Type);
+
+                received = await client.getCommand("chrome");
+                Assert.Equal(PluginCommandType.RequestExtendedItemInfo, received.Type);
+                Assert.Equal(infoCommand.Id, received.Id);
+                Assert.False(infoCommand.CompletionHandle.WaitOne(0));
+                await client.reportExtendedItemInfo(received.Id, new ExtendedItemInfo
+                {
+                    Url = "https://example.org/a",
+                    Title = "Example A",
+                    SelectionText = "selected words",
+                    Text = "page text",
+                    Links = new List<PageLink> { new PageLink { Url = "https://example.org/c", Text = "C" } },
+                    Scroll = new ScrollPosition { X = 0, Y = 1200, Unit = MeasurementUnit.Pixel }
+                });
+                Assert.True(infoCommand.CompletionHandle.WaitOne(TimeSpan.FromSeconds(5)));
+                ExtendedItemInfo info = plugins.GetItemInfo(infoCommand);
+                Assert.Equal("https://example.org/a", info.Url);
+                Assert.Equal("Example A", info.Title);
+                Assert.Equal("selected words", info.SelectionText);
+                Assert.Equal("page text", info.Text);
+                Assert.Equal("C", info.Links.Single().Text);
+                Assert.Equal(1200, info.Scroll.Y);
+
+                received = await client.getCommand("chrome");
+                Assert.Equal(PluginCommandType.ScrollWindow, received.Type);
+                Assert.Equal(42.5, received.Scroll.Y);
+                Assert.Equal(MeasurementUnit.Percent, received.Scroll.Unit);
+
+                await client.commandCompleted(restoreCommand.Id);
+                await client.commandCompleted(scrollCommand.Id);
+                Assert.True(restoreCommand.CompletionHandle.WaitOne(TimeSpan.FromSeconds(5)));
+                Assert.True(scrollCommand.CompletionHandle.WaitOne(TimeSpan.FromSeconds(5)));
+                Assert.Null(plugins.GetItemInfo(restoreCommand));
+                Assert.Equal(PluginCommandType.Noop, (await client.getCommand("chrome")).Type);
+
+                // A command withdrawn before the plug-in polls never reaches it; late reports are ignored.
+                ICommand cancelled = plugins.RequestExtendedItemInfo();
+                plugins.CancelCommand(cancelled);
+                Assert.Equal(PluginCommandType.Noop, (await client.getCommand("chrome")).Type);
+                await client.commandCompleted(cancelled.Id);
+                Assert.False(cancelled.CompletionHandle.WaitOne(0));
+            }
+        }
+
+        [Fact]
+        public async Task OptionsGetsTheCorsAnswer()
+        {
+            using (new ServiceHost())
+            using (var http = new HttpClient())
+            {
+                HttpResponseMessage response = await http.SendAsync(new HttpRequestMessage(HttpMethod.Options, Endpoint));
+
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal("*", Header(response, "Access-Control-Allow-Origin"));
+                Assert.Equal("POST", Header(response, "Access-Control-Allow-Methods"));
+                Assert.Equal("Content-Type", Header(response, "Access-Control-Allow-Headers"));
+                Assert.Equal("1800", Header(response, "Access-Control-Max-Age"));
+                DateTimeOffset expires = response.Content.Headers.Expires.Value;
+                Assert.InRange(expires, DateTimeOffset.UtcNow.AddDays(2).AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(2).AddMinutes(5));
+
+                response = await http.PostAsync(Endpoint, new StringContent(""));
+                Assert.Equal("*", Header(response, "Access-Control-Allow-Origin"));
+            }
+        }
+
+        [Fact]
+        public async Task BadBodiesAreAnsweredAndTheServiceGoesOn()
+        {
+            using (var log = new LogCapture())
+            using (var host = new ServiceHost())
+            using (var http = new HttpClient())
+            using (var client = CreateClient())
+            {
+                // Not Thrift JSON: the service logs it, the server answers 500.
+                HttpResponseMessage response = await http.PostAsync(Endpoint, new StringContent("not thrift"));
+                Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+                Assert.Contains(log.Messages, m => m.Contains("Thrift processing exception"));
+                Assert.Contains(log.Messages, m => m.Contains("Http server exception"));
+
+                // A message cut short ends the transport: an empty answer.
+                response = await http.PostAsync(Endpoint, new StringContent("[1,\"getCommand\",1,0,{\"1\":{\"str\":\"chr"));
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal("", await response.Content.ReadAsStringAsync());
+
+                // An unknown method gets a Thrift exception message (type 3) back.
+                response = await http.PostAsync(Endpoint, new StringContent("[1,\"noSuchMethod\",1,0,{}]"));
+                Assert.StartsWith("[1,\"noSuchMethod\",3,0,", await response.Content.ReadAsStringAsync());
+
+                await client.captureSnapshotSilently();
+                Assert.Equal(1, host.RpcCommandHandler.Captures);
+            }
+        }
+
+        [Fact]
+        public async Task WatchdogRestartsTheServerWhenItIsNotStarted()
+        {
+            using (var log = new LogCapture())
+            using (var host = new ServiceHost())
+            {
+                var server = (HttpServer)typeof(ThriftService).GetField("httpServer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(host.Service);
+                server.Stop();
+                Assert.Equal(HttpServerState.Stopped, server.State);
+                using (var http = new HttpClient())
+                {
+                    await Assert.ThrowsAsync<HttpRequestException>(() => http.PostAsync(Endpoint, new StringContent("")));
+                }
+
+                // The watchdog ticks once a minute; the test shortens its timer's interval on the dispatcher.
+                var timer = (DispatcherTimer)typeof(ThriftService).GetField("watchDogTimer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(host.Service);
+                host.Invoke(() => timer.Interval = TimeSpan.FromMilliseconds(100));
+                Assert.True(SpinWait.SpinUntil(() => server.State == HttpServerState.Started, TimeSpan.FromSeconds(10)));
+                Assert.Contains(log.Messages, m => m.Contains("Http server in the wrong state: Stopped"));
+
+                using (var client = CreateClient())
+                {
+                    await client.captureSnapshotSilently();
+                }
+                Assert.Equal(1, host.RpcCommandHandler.Captures);
+            }
+        }
+
+        private static AppService.Client CreateClient()
+        {
+            return new AppService.Client(new TJsonProtocol(new THttpTransport(Endpoint, new TConfiguration(), null, null)));
+        }
+
+        private static string Header(HttpResponseMessage response, string name)
+        {
+            return response.Headers.TryGetValues(name, out IEnumerable<string> values) ? string.Join(",", values) : null;
+        }
+
+        private sealed class CountingRpcCommandHandler : IRpcCommandHandler
+        {
+            private int captures;
+
+            public int Captures => Volatile.Read(ref this.captures);
+
+            public void CaptuerSnapshotSilently()
+            {
+                Interlocked.Increment(ref this.captures);
+            }
+        }
+
+        /// <summary>
+        /// ThriftService built and started on its own thread, which then runs a Dispatcher as the UI thread does. Mono's
+        /// Dispatcher.Invoke from another thread never returns and its InvokeShutdown does not end the loop, so this runs
+        /// a DispatcherFrame and reaches it with BeginInvoke.
+        /// </summary>
+        private sealed class ServiceHost : IDisposable
+        {
+            private readonly Thread thread;
+            private readonly DispatcherFrame frame = new DispatcherFrame();
+            private Dispatcher dispatcher;
+            private Exception startFailure;
+
+            public ServiceHost()
+            {
+                var started = new ManualResetEventSlim();
+                this.thread = new Thread(() =>
+                {
+                    try
+                    {
+                        this.dispatcher = Dispatcher.CurrentDispatcher;
+                        this.Service = new ThriftService(this.PluginManager, this.RpcCommandHandler);
+                        this.Service.Start();
+                    }
+                    catch (Exception ex)
+                    {
+                        this.startFailure = ex;
+                        return;
+                    }
+                    finally
+                    {
+                        started.Set();
+                    }
+
+                    Dispatcher.PushFrame(this.frame);
+                });
+                this.thread.IsBackground = true;
+                this.thread.Start();
+                Assert.True(started.Wait(TimeSpan.FromSeconds(10)), "ThriftService did not start");
+                if (this.startFailure != null)
+                {
+                    throw new InvalidOperationException("ThriftService did not start", this.startFailure);
+                }
+            }
+
+            public PluginManager PluginManager { get; } = new PluginManager();
+
+            public CountingRpcCommandHandler RpcCommandHandler { get; } = new CountingRpcCommandHandler();
+
+            public ThriftService Service { get; private set; }
+
+            public void Invoke(Action action)
+            {
+                Exception failure = null;
+                using (var done = new ManualResetEventSlim())
+                {
+                    this.dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+                    {
+                        try
+                        {
+                            action();
+                        }
+                        catch (Exception ex)
+                        {
+                            failure = ex;
+                        }
+                        finally
+                        {
+                            done.Set();
+                        }
+                    }));
+                    Assert.True(done.Wait(TimeSpan.FromSeconds(10)), "The dispatcher did not run the action");
+                }
+                if (failure != null)
+                {
+                    throw new InvalidOperationException("The action failed on the dispatcher", failure);
+                }
+            }
+
+            public void Dispose()
+            {
+                this.Invoke(() =>
+                {
+                    this.Service.Stop();
+                    this.frame.Continue = false;
+                });
+                this.thread.Join(TimeSpan.FromSeconds(10));
+            }
+        }
+
+        /// <summary>Adds a memory target for the ThriftServer loggers to NLog's configuration while it lives.</summary>
+        private sealed class LogCapture : IDisposable
+        {
+            private readonly MemoryTarget target = new MemoryTarget { Layout = "${level} ${message}" };
+            private readonly LoggingRule rule;
+
+            public LogCapture()
+            {
+                LoggingConfiguration config = LogManager.Configuration ?? new LoggingConfiguration();
+                this.rule = new LoggingRule("Flashback.ThriftServer.*", LogLevel.Warn, this.target);
+                config.LoggingRules.Add(this.rule);
+                LogManager.Configuration = config;
+            }
+
+            public IList<string> Messages
+            {
+                get
+                {
+                    LogManager.Flush();
+                    return this.target.Logs.ToList();
+                }
+            }
+
+            public void Dispose()
+            {
+                LogManager.Configuration.LoggingRules.Remove(this.rule);
+                LogManager.ReconfigExistingLoggers();
+            }
+        }
+    }
+}
