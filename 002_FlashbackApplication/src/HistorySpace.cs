@@ -11,6 +11,7 @@ using Lucene.Net.Search;
 using Snapshot=Flashback.Entities.DataContext.Snapshot;
 using Flashback.Contexts;
 using Flashback.Common;
+using Flashback.Application.SpaceDataContextTransforms;
 
 namespace Flashback.Application
 {
@@ -30,6 +31,9 @@ namespace Flashback.Application
             : base(localPath, indexPath, configurationManager)
         {
             this.spaceManager = spaceManager;
+            // History keeps about CaptureHistoryCount snapshots: at that count the oldest fifth goes.
+            var count = configurationManager.GetOrCreateSettings<HistoryRecordingSettings>().CaptureHistoryCount;
+            dataContextTransforms = new ISpaceDataContextTransform[] { new OldSnapshotDeletionTransform(count * 4 / 5, count) }.Concat(dataContextTransforms).ToArray();
         }
 
         public override void Initialize()

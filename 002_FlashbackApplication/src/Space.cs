@@ -29,7 +29,7 @@ namespace Flashback.Application
 
     private readonly IConfigurationManager configurationManager;
 
-    private readonly ISpaceDataContextTransform[] dataContextTransforms =
+    protected ISpaceDataContextTransform[] dataContextTransforms =
       {
         new UnusedLinkDeletionTransform(),
         new RevisionSetterTransform(),

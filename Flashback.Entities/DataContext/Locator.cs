@@ -8,7 +8,7 @@ namespace Flashback.Entities.DataContext
     /// One address of a snapshot. Keyed by (SnapshotId, UriHash) in SpaceDataContext, so a
     /// snapshot holds at most one locator per hash.
     /// </summary>
-    public class Locator
+    public class Locator : Old.ILocator
     {
         private Uri uri;
 
@@ -65,6 +65,14 @@ namespace Flashback.Entities.DataContext
         public Uri Uri
         {
             get { return this.uri ?? (this.uri = UriHashing.Parse(this.UriText)); }
+        }
+
+        /// <summary>
+        /// The address as document statistics count it.
+        /// </summary>
+        string Old.ILocator.Value
+        {
+            get { return this.UriText; }
         }
 
         internal Locator Copy()

@@ -6,6 +6,7 @@ using Flashback.Common;
 using Flashback.Contexts.Applications;
 using Flashback.Contexts.Applications.EMail;
 using Flashback.Contexts.Applications.FileBrowsers;
+using Flashback.Contexts.Plugins;
 using Flashback.Entities.DataContext;
 using ManagedWinapi.Windows;
 using NLog;
@@ -25,14 +26,14 @@ namespace Flashback.Application.Restorers
         private DateTime resoreRequestTime;
         private Snapshot restoredSnapshot;
 
-        public MultiTargetSnapshotRestorer(IActiveDocumentManager documentManager)
+        public MultiTargetSnapshotRestorer(IActiveDocumentManager documentManager, IPluginManager pluginManager)
         {
             this.documentManager = documentManager;
             restorers = new ISnapshotRestorer[]
                         {
                             new FileBrowserItemRestorer(), 
                             new EmailItemRestorer(), 
-                            new UrlRestorer()
+                            new UrlRestorer(pluginManager)
                         };
             // Scroll is retried on every non-null active snapshot because the restored window may
             // open only after Restore has returned.

@@ -25,7 +25,7 @@ namespace Flashback.Tests.ThriftServer
     /// The plug-in jobs through ThriftService on 127.0.0.1:29235, as the program starts it: on a thread that runs a
     /// Dispatcher (its watchdog is a DispatcherTimer). The fixed port makes these tests one collection.
     /// </summary>
-    [Collection("ThriftService port 29235")]
+    [Collection("Desktop")]
     public class ThriftServiceTests
     {
         private static readonly Uri Endpoint = new Uri("http://127.0.0.1:29235/");

@@ -1,0 +1,8 @@
+namespace Flashback.Application
+{
+  using Flashback.Common;
+
+  public interface IResearchUpdater : IService
+  {
+  }
+}

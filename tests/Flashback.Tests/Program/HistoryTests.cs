@@ -1,0 +1,79 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Flashback.Application;
+using Flashback.Application.Statistics;
+using Flashback.Entities.DataContext;
+using Xunit;
+
+namespace Flashback.Tests.Program
+{
+    [Collection("Desktop")]
+    public class HistoryTests
+    {
+        private static Snapshot[] WaitForHistory(ProgramFixture program, int count)
+        {
+            return Application.SpaceFixture.WaitFor(() => program.SnapshotsIn(program.Spaces.HistorySpace), s => s.Length >= count);
+        }
+
+        [Fact]
+        public void RecordsWatchedPagesIntoHistoryAndJoinsLinkedOnesIntoATopic()
+        {
+            using (var program = new ProgramFixture())
+            {
+                program.ShowPage("https://example.org/a", "Page A", "--text", "alpha", "--link", "https://example.org/b=B");
+                var first = WaitForHistory(program, 1).Single();
+                program.ShowPage("https://example.org/b", "Page B", "--text", "beta");
+                var history = WaitForHistory(program, 2);
+
+                Assert.Equal(new[] { "https://example.org/a", "https://example.org/b" }, history.Select(s => s.PrimaryUriString).OrderBy(u => u));
+                Assert.All(history, s => Assert.True(s.IsAutoRecorded));
+                Assert.All(history, s => Assert.Equal(0, s.CaptureLevel));
+                Assert.All(history, s => Assert.Null(s.ScreenshotImageHash));
+                Assert.NotNull(history[0].TopicId);
+                Assert.Equal(history[0].TopicId, history[1].TopicId);
+                Assert.True(program.Spaces.HistorySpace.DataStore.FileWithHashExists(first.DocumentContentHash));
+                Assert.Empty(program.SnapshotsIn(program.Spaces.PersonalSpace));
+                Assert.Equal(0.5, program.Resolve<IDocumentStatisticsManager>().GetRelevanceScore(first.Locators.ToArray()));
+            }
+        }
+
+        [Fact]
+        public void FiltersAndSettingsKeepDocumentsOutOfHistory()
+        {
+            using (var program = new ProgramFixture(c =>
+                {
+                    var category = Path.Combine(c.DataFolder, "ContentFilter", "Categories", "blocked");
+                    Directory.CreateDirectory(category);
+                    File.WriteAllLines(Path.Combine(category, "domains"), new[] { "blocked.example" });
+                }))
+            {
+                var secret = Path.Combine(program.Root, ".secret", "plan.txt");
+                Directory.CreateDirectory(Path.GetDirectoryName(secret));
+                File.WriteAllText(secret, "hidden");
+                program.Window("editor", secret + " - Editor");
+                program.WaitForActiveDocument(new System.Uri(secret).AbsoluteUri);
+                program.ShowPage("https://www.blocked.example/page", "Blocked");
+                Thread.Sleep(ActiveDocumentManager.WatchDelay + ActiveDocumentManager.WatchDelay);
+
+                var settings = program.Configuration.GetOrCreateSettings<HistoryRecordingSettings>();
+                settings.RecordWebPages = false;
+                program.Configuration.SaveSettings(settings);
+                program.ShowPage("https://example.org/not-a-web-page-now", "Not recorded");
+                Thread.Sleep(ActiveDocumentManager.WatchDelay + ActiveDocumentManager.WatchDelay);
+
+                settings.RecordWebPages = true;
+                settings.RecordHistory = false;
+                program.Configuration.SaveSettings(settings);
+                program.ShowPage("https://example.org/history-off", "History off");
+                Thread.Sleep(ActiveDocumentManager.WatchDelay + ActiveDocumentManager.WatchDelay);
+                Assert.Empty(program.SnapshotsIn(program.Spaces.HistorySpace));
+
+                settings.RecordHistory = true;
+                program.Configuration.SaveSettings(settings);
+                program.ShowPage("https://example.org/recorded", "Recorded");
+                Assert.Equal("https://example.org/recorded", WaitForHistory(program, 1).Single().PrimaryUriString);
+            }
+        }
+    }
+}
