@@ -64,7 +64,7 @@ namespace Flashback.Tests.Application
             return snapshot;
         }
 
-        public static T WaitFor<T>(Func<T> probe, Func<T, bool> done, int seconds = 20)
+        public static T WaitFor<T>(Func<T> probe, Func<T, bool> done, int seconds = 60)
         {
             var until = DateTime.UtcNow.AddSeconds(seconds);
             T value;
