@@ -14,7 +14,8 @@ namespace Flashback.Application
 
   /// <summary>
   /// The program's core services, one instance each. The host registers the
-  /// IConfigurationManager, then starts IApplicationManager, IClipboardMonitor and IThriftService.
+  /// IConfigurationManager, then starts IApplicationManager, IClipboardMonitor, IThriftService and
+  /// IStatisticsReportingService.
   /// </summary>
   public class ApplicationModule : Module
   {
@@ -47,6 +48,8 @@ namespace Flashback.Application
       builder.RegisterType<RpcCommandHandler>().As<IRpcCommandHandler>().SingleInstance();
       builder.RegisterType<ThriftService>().As<IThriftService>().SingleInstance();
       builder.RegisterType<ApplicationManager>().As<IApplicationManager>().SingleInstance();
+      builder.RegisterType<StatisticsReportingService>().As<IStatisticsReportingService>().SingleInstance();
+      builder.RegisterType<FeedbackSender>().As<IFeedbackSender>().SingleInstance();
     }
   }
 }

@@ -23,12 +23,13 @@ namespace Flashback.Application
     {
         private static readonly Logger Log = LogManager.GetCurrentClassLogger();
         private readonly IConfigurationManager configurationManager;
-        private readonly Uri feedbackServiceUri = new Uri("https://feedback.example/srv/feedback");
+        private readonly Uri feedbackServiceUri;
 
 
         public FeedbackSender(IConfigurationManager configurationManager)
         {
             this.configurationManager = configurationManager;
+            this.feedbackServiceUri = new Uri(configurationManager.GetOrCreateSettings<AppSettings>().FeedbackServiceUri);
         }
 
 
@@ -198,9 +199,9 @@ namespace Flashback.Application
             // there.
             Directory.CreateDirectory(Path.GetDirectoryName(reportFilePath));
 
-            var logsFolder = System.Environment.ExpandEnvironmentVariables(@"%appdata%\Flamory\logs");
-            var settingsFile = System.Environment.ExpandEnvironmentVariables(@"%appdata%\Flamory\Data\app.settings");
-            var updatesIniFile = System.Environment.ExpandEnvironmentVariables(@"%appdata%\Flamory\updater.ini");
+            var logsFolder = Path.Combine(configurationManager.DataFolder, "..", "logs");
+            var settingsFile = Path.Combine(configurationManager.DataFolder, "app.settings");
+            var updatesIniFile = Path.Combine(configurationManager.DataFolder, "..", "updater.ini");
 
             // Zipping and event log reading run on a worker thread so the caller's thread is not
             // blocked.

@@ -1,0 +1,30 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
+
+namespace Flashback.Tests
+{
+    internal static class TestEnvironment
+    {
+        /// <summary>
+        /// The program keeps its folder (and NLog its log) under %APPDATA%, which this host does
+        /// not set: the tests get one of their own before anything logs.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void SetAppData()
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("APPDATA")))
+            {
+                Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Path.GetTempPath(), "fbtests", "appdata"));
+            }
+        }
+    }
+}
