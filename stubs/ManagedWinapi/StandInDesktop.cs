@@ -1,6 +1,7 @@
 // Plain stand-in for the Windows desktop that SystemWindow reports: a run opens windows of
 // processes it names and says which one is in front. The processes are real ones (a copy of
-// `sleep` under the wanted name), so that a window's Process has that name.
+// `sleep` under the wanted name), so that a window's Process has that name. It also holds the hotkeys that are
+// registered (enabled ManagedWinapi.Hotkey objects) and is where a run presses keys (PressHotkey).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -18,6 +19,8 @@ namespace ManagedWinapi.Windows
         private static readonly object SyncRoot = new object();
 
         private static readonly List<Process> Started = new List<Process>();
+
+        private static readonly List<Hotkey> Hotkeys = new List<Hotkey>();
 
         private static SystemWindow foreground;
 
@@ -95,6 +98,50 @@ namespace ManagedWinapi.Windows
             thread.Start();
             thread.Join();
             ClipboardNotifier.RaiseClipboardChanged();
+        }
+
+        /// <summary>
+        /// What the user's key press does: raises HotkeyPressed of the enabled Hotkey with that combination. False when no
+        /// hotkey has it (on Windows the keys would then go to the window in front).
+        /// </summary>
+        public static bool PressHotkey(Keys keyCode, bool ctrl = false, bool alt = false, bool shift = false, bool windowsKey = false)
+        {
+            Hotkey[] pressed;
+            lock (SyncRoot)
+            {
+                pressed = Hotkeys.FindAll(h => h.Matches(keyCode, ctrl, alt, shift, windowsKey)).ToArray();
+            }
+
+            foreach (var hotkey in pressed)
+            {
+                hotkey.RaiseHotkeyPressed();
+            }
+
+            return pressed.Length > 0;
+        }
+
+        internal static void RegisterHotkey(Hotkey hotkey)
+        {
+            lock (SyncRoot)
+            {
+                if (Hotkeys.Exists(h => h != hotkey && h.SameCombination(hotkey)))
+                {
+                    throw new HotkeyAlreadyInUseException();
+                }
+
+                if (!Hotkeys.Contains(hotkey))
+                {
+                    Hotkeys.Add(hotkey);
+                }
+            }
+        }
+
+        internal static void UnregisterHotkey(Hotkey hotkey)
+        {
+            lock (SyncRoot)
+            {
+                Hotkeys.Remove(hotkey);
+            }
         }
 
         /// <summary>Ends the processes of the windows it opened; no window is in front afterwards.</summary>

@@ -8,6 +8,7 @@ using Flashback.Entities.DataContext;
 using Flashback.UI.Framework;
 using Flashback.UI.Configuration;
 using Caliburn.Micro;
+using LogManager = NLog.LogManager;
 using Flashback.UI.Controls.DockPanel;
 using Flashback.Contexts.Applications;
 using Flashback.UI.Controls.FloatingWindow;

@@ -17,6 +17,7 @@ using Flashback.Application.Search;
 using Flashback.Common;
 using Flashback.Entities.DataContext;
 using Caliburn.Micro;
+using LogManager = NLog.LogManager;
 using NLog;
 
 namespace Flashback.UI.CommonViewModels

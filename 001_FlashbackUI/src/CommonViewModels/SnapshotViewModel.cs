@@ -13,6 +13,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Caliburn.Micro;
+using LogManager = NLog.LogManager;
 using Flashback.Application;
 using Flashback.Application.Restorers;
 using Flashback.Application.Spaces;
@@ -836,7 +837,7 @@ namespace Flashback.UI.CommonViewModels
                 // pending edits are written before the insert event is published back on the UI
                 // thread.
                 EnsureSaved().Wait();
-                eventAggregator.BeginPublishOnUIThread(new InsertSnapshotEvent(this, style));
+                eventAggregator.PublishOnUIThreadAsync(new InsertSnapshotEvent(this, style));
             });
         }
 

@@ -4,10 +4,13 @@ namespace Flashback.UI.CommonViewModels
   using System.Collections.Concurrent;
   using System.Collections.ObjectModel;
   using System.Diagnostics.Contracts;
+  using System.Linq;
   using System.Runtime.CompilerServices;
   using System.Windows.Threading;
 
   using Caliburn.Micro;
+
+  using LogManager = NLog.LogManager;
 
   using Controls.SnapshotList;
 
@@ -209,8 +212,35 @@ namespace Flashback.UI.CommonViewModels
       }
     }
 
+    /// <summary>
+    /// A snapshot dropped here from another space's list is copied here with its related
+    /// auto-recordings, and leaves its space (History keeps its own).
+    /// </summary>
     public void MoveSnapshotToThisSpace(SnapshotViewModel snapshot)
     {
+      var fromSpace = this.spaceManager.Spaces.FirstOrDefault(s => s.Id != this.space.Id && ContainsSnapshot(s, snapshot.SnapshotId));
+      if (fromSpace == null)
+      {
+        return;
+      }
+
+      this.spaceManager.CopySnapshot(snapshot.Model, fromSpace, this.space, true);
+      if (fromSpace.SpaceType != SpaceType.History)
+      {
+        using (var context = fromSpace.GetReadWriteDataContext())
+        {
+          context.Snapshots.Remove(context.Snapshots.Single(s => s.Id == snapshot.SnapshotId));
+          context.SaveChanges();
+        }
+      }
+    }
+
+    private static bool ContainsSnapshot(ISpace space, Guid snapshotId)
+    {
+      using (var context = space.GetReadOnlyDataContext())
+      {
+        return context.Snapshots.Any(s => s.Id == snapshotId);
+      }
     }
 
     public override bool Equals(object obj)

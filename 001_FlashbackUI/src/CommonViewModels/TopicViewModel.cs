@@ -4,11 +4,12 @@ using System.Data.Entity;
 using System.Diagnostics.Contracts;
 using System.Linq;
 using Caliburn.Micro;
+using LogManager = NLog.LogManager;
 using Flashback.Application;
 using Flashback.Entities.DataContext;
 using NLog;
-using QuickGraph;
-using QuickGraph.Algorithms;
+using QuikGraph;
+using QuikGraph.Algorithms;
 
 namespace Flashback.UI.CommonViewModels
 {

@@ -49,7 +49,7 @@ namespace Flashback.UI.Tutor
 		{
 		}
 
-		private void DockPanelOnHidden(object sender, DockPanel.EventArgsWithReason eventArgsWithReason)
+		private void DockPanelOnHidden(object sender, Controls.DockPanel.EventArgsWithReason eventArgsWithReason)
 		{
 			// Shown once, only when the panel is hidden with the "Cross" reason. The flag is saved
 			// right away so the tip does not return after a restart.

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using Caliburn.Micro;
+using LogManager = NLog.LogManager;
 using Flashback.Application;
 using Flashback.Common;
 using Flashback.Contexts.Applications.WebBrowsers;

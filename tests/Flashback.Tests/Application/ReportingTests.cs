@@ -21,7 +21,7 @@ namespace Flashback.Tests.Application
         /// <summary>The program's folder: the data folder and the logs folder are in it.</summary>
         private static string ProgramFolder => Path.GetDirectoryName(Path.GetDirectoryName(LogFile));
 
-        private static string ReadLog()
+        internal static string ReadLog()
         {
             using (var reader = new StreamReader(new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {

@@ -6,7 +6,7 @@ namespace Flashback.UI.Controls.DocumentSnapshotGraphViewer
 
     using GraphSharp.Controls;
 
-    using QuickGraph;
+    using QuikGraph;
 
     /// <summary>
     /// Closes the GraphSharp generic layout over snapshot types with plain edges, so XAML can use

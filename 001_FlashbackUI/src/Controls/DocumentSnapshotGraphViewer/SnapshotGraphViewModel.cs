@@ -11,7 +11,7 @@ namespace Flashback.UI.Controls.DocumentSnapshotGraphViewer
 
     using JetBrains.Annotations;
 
-    using QuickGraph;
+    using QuikGraph;
 
     using SnapshotViewModel = CommonViewModels.SnapshotViewModel;
 

@@ -5,7 +5,7 @@ using System.Reactive.Disposables;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
-using QuickGraph;
+using QuikGraph;
 using QuickGraph.Graphviz;
 using QuickGraph.Graphviz.Dot;
 using NLog;
@@ -14,6 +14,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using Caliburn.Micro;
+using LogManager = NLog.LogManager;
 using Flashback.Application;
 using Flashback.Common;
 using Flashback.Entities.DataContext;
@@ -86,7 +87,7 @@ namespace Flashback.UI.Controls.DotGraphViewer
                         });
                         // Disposing the writer closes stdin, which tells dot the input is
                         // complete.
-                        using (var writer = new StreamWriter(proc.StandardInput.BaseStream, Encoding.UTF8))
+                        using (var writer = new StreamWriter(proc.StandardInput.BaseStream, new UTF8Encoding(false)))
                         {
                             writer.Write(dot);
                         }

@@ -3,6 +3,7 @@ using System.Reactive.Disposables;
 using System.Threading.Tasks;
 using System.Windows;
 using Caliburn.Micro;
+using LogManager = NLog.LogManager;
 using NLog;
 using Flashback.Application;
 using Flashback.Common;

@@ -1,0 +1,11 @@
+using Flashback.Common;
+
+namespace Flashback.UI.Tutor
+{
+    /// <summary>
+    /// Shows the user tips as they start using the program.
+    /// </summary>
+    public interface ITutorService : IService
+    {
+    }
+}
