@@ -55,13 +55,24 @@ namespace Flashback.Entities.DataContext
             set { this.title = TextUtils.Truncate(value, 255); }
         }
 
+        /// <summary>
+        /// Unbounded, as DataContextModelUpdate creates the column (c.String()); without the
+        /// attribute the SQL Server Compact convention would cap it at 4000 characters.
+        /// </summary>
+        [MaxLength]
         public string Notes { get; set; }
 
+        /// <summary>
+        /// Unbounded, like <see cref="Notes"/>: selections can be long.
+        /// </summary>
+        [MaxLength]
         public string SelectionText { get; set; }
 
         /// <summary>
-        /// Drawings over the screenshot, as saved by the drawing canvas.
+        /// Drawings over the screenshot, as saved by the drawing canvas. Unbounded, like
+        /// <see cref="Notes"/>.
         /// </summary>
+        [MaxLength]
         public string ScreenshotMarkup { get; set; }
 
         /// <summary>
