@@ -52,26 +52,6 @@ namespace Flashback.UI.Settings
             ViewModel?.BrowseHistorySpacePath();
         }
 
-        private void OpenSpace_OnClick(object sender, RoutedEventArgs e)
-        {
-            ViewModel?.OpenSpace();
-        }
-
-        private void CreateSpace_OnClick(object sender, RoutedEventArgs e)
-        {
-            ViewModel?.CreateSpace();
-        }
-
-        private void CloseSpace_OnClick(object sender, RoutedEventArgs e)
-        {
-            ViewModel?.CloseSpace((sender as FrameworkElement)?.DataContext as OpenSpaceItem);
-        }
-
-        private void SwitchToSpace_OnClick(object sender, RoutedEventArgs e)
-        {
-            ViewModel?.SwitchToSpace((sender as FrameworkElement)?.DataContext as OpenSpaceItem);
-        }
-
         private void Window_OnPreviewKeyDown(object sender, KeyEventArgs e)
         {
             // Escape in a hotkey box belongs to the box only when it has modifiers (it takes those).

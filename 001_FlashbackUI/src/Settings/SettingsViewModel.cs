@@ -41,7 +41,6 @@ namespace Flashback.UI.Settings
         private string historySpacePath;
         private string savedPersonalSpacePath;
         private string savedHistorySpacePath;
-        private string spacesMessage;
         private string statusText;
         private bool isDirty;
 
@@ -52,8 +51,6 @@ namespace Flashback.UI.Settings
         /// </summary>
         private bool hotkeysDisabled = true;
 
-        private bool subscribedToSpaces;
-
         public SettingsViewModel(ISpaceManager spaceManager, IUiManager uiManager, IViewModelFactory viewModelFactory,
             IConfigurationManager configurationManager, IInteractionManager interactionManager)
         {
@@ -63,10 +60,7 @@ namespace Flashback.UI.Settings
             this.configurationManager = configurationManager ?? throw new ArgumentNullException(nameof(configurationManager));
             this.interactionManager = interactionManager;
             DisplayName = "Flashback Settings";
-            OpenSpaces = new BindableCollection<OpenSpaceItem>();
             Load();
-            RefreshOpenSpaces();
-            SubscribeToSpaces();
         }
 
         /// <summary>
@@ -236,21 +230,6 @@ namespace Flashback.UI.Settings
         public bool SpacePathsChanged =>
             !SamePath(PersonalSpacePath, savedPersonalSpacePath) || !SamePath(HistorySpacePath, savedHistorySpacePath);
 
-        /// <summary>The spaces open now (ISpaceManager.Spaces); follows spaces opened and closed meanwhile.</summary>
-        public BindableCollection<OpenSpaceItem> OpenSpaces { get; }
-
-        /// <summary>The outcome of the last space action (e.g. why a folder could not be opened); null when fine.</summary>
-        public string SpacesMessage
-        {
-            get => spacesMessage;
-            private set
-            {
-                if (value == spacesMessage) return;
-                spacesMessage = value;
-                NotifyOfPropertyChange(() => SpacesMessage);
-            }
-        }
-
         #endregion
 
         #region State
@@ -379,85 +358,12 @@ namespace Flashback.UI.Settings
             }
         }
 
-        /// <summary>Opens an existing space from a folder the user chooses (ISpaceManager.OpenLocalSpace).</summary>
-        public void OpenSpace()
-        {
-            var folder = PickFolder?.Invoke("Choose the folder of the space to open", null);
-            if (folder == null)
-            {
-                return;
-            }
-
-            if (IsOpen(folder))
-            {
-                SpacesMessage = "This space is open already.";
-                return;
-            }
-
-            RunSpaceAction("open", () => spaceManager.OpenLocalSpace(folder));
-        }
-
-        /// <summary>Creates a space in a folder the user chooses (ISpaceManager.CreateLocalSpace).</summary>
-        public void CreateSpace()
-        {
-            var folder = PickFolder?.Invoke("Choose a folder for the new space", null);
-            if (folder == null)
-            {
-                return;
-            }
-
-            if (IsOpen(folder))
-            {
-                SpacesMessage = "A space in this folder is open already.";
-                return;
-            }
-
-            RunSpaceAction("create", () => spaceManager.CreateLocalSpace(folder));
-        }
-
-        /// <summary>Closes a space (not the Personal nor the History space): ISpaceManager.CloseSpace.</summary>
-        public void CloseSpace(OpenSpaceItem item)
-        {
-            if (item == null || !item.CanClose)
-            {
-                return;
-            }
-
-            RunSpaceAction("close", () => spaceManager.CloseSpace(item.Space));
-        }
-
-        /// <summary>Makes a space the one the dock panel shows (and the capture target, unless it is History).</summary>
-        public void SwitchToSpace(OpenSpaceItem item)
-        {
-            if (item == null)
-            {
-                return;
-            }
-
-            RunSpaceAction("switch to", () =>
-                {
-                    var dockPanel = uiManager?.DockPanel;
-                    if (dockPanel != null && viewModelFactory != null)
-                    {
-                        // The dock panel's setter also sets ISpaceManager.ActiveSpace and the tray letter.
-                        dockPanel.ActiveSpace = viewModelFactory.GetSpaceViewModelFactory(item.Space).GetSpaceViewModel();
-                    }
-                    else
-                    {
-                        spaceManager.ActiveSpace = item.Space;
-                    }
-                });
-            RefreshOpenSpaces();
-        }
-
         /// <summary>
         /// Ends the editing when the window closes (Screen deactivation with close, or the view's
-        /// Closed): stops following the spaces and, unless the last action saved, turns the
-        /// hotkeys on again. Runs once.
+        /// Closed): unless the last action saved, turns the hotkeys on again. Runs once.
         /// </summary>
         public void EndEditing()
         {
-            UnsubscribeFromSpaces();
             if (hotkeysDisabled)
             {
                 hotkeysDisabled = false;
@@ -583,100 +489,6 @@ namespace Flashback.UI.Settings
         {
             return string.Equals(NormalizePath(a) ?? string.Empty, NormalizePath(b) ?? string.Empty, StringComparison.OrdinalIgnoreCase);
         }
-
-        private bool IsOpen(string folder)
-        {
-            return OpenSpaces.Any(s => s.Location != null && SamePath(s.Location, folder));
-        }
-
-        private void RunSpaceAction(string action, System.Action run)
-        {
-            try
-            {
-                SpacesMessage = null;
-                run();
-            }
-            catch (Exception ex)
-            {
-                Log.Error(ex, "Cannot {0} the space", action);
-                SpacesMessage = string.Format(CultureInfo.CurrentCulture, "Cannot {0} the space: {1}", action, ex.Message);
-            }
-        }
-
-        private void RefreshOpenSpaces()
-        {
-            if (spaceManager == null)
-            {
-                return;
-            }
-
-            var spaces = spaceManager.Spaces.ToArray();
-            OpenSpaces.IsNotifying = false;
-            OpenSpaces.Clear();
-            OpenSpaces.AddRange(spaces
-                .Select(s => new OpenSpaceItem(
-                    s,
-                    ReferenceEquals(s, spaceManager.PersonalSpace),
-                    ReferenceEquals(s, spaceManager.HistorySpace),
-                    ReferenceEquals(s, spaceManager.ActiveSpace)))
-                .OrderBy(s => s.Order)
-                .ThenBy(s => s.Name, StringComparer.CurrentCultureIgnoreCase));
-            OpenSpaces.IsNotifying = true;
-            OpenSpaces.Refresh();
-        }
-
-        private void SubscribeToSpaces()
-        {
-            if (spaceManager == null || subscribedToSpaces)
-            {
-                return;
-            }
-
-            spaceManager.SpaceOpened += OnSpacesChanged;
-            spaceManager.SpaceClosing += OnSpaceClosing;
-            spaceManager.PropertyChanged += OnSpaceManagerPropertyChanged;
-            subscribedToSpaces = true;
-        }
-
-        private void UnsubscribeFromSpaces()
-        {
-            if (spaceManager == null || !subscribedToSpaces)
-            {
-                return;
-            }
-
-            spaceManager.SpaceOpened -= OnSpacesChanged;
-            spaceManager.SpaceClosing -= OnSpaceClosing;
-            spaceManager.PropertyChanged -= OnSpaceManagerPropertyChanged;
-            subscribedToSpaces = false;
-        }
-
-        private void OnSpacesChanged(object sender, ValueEventArgs<ISpace> e)
-        {
-            RefreshOpenSpaces();
-        }
-
-        /// <summary>Raised before the space is closed (it is still in Spaces then), so it is taken out here.</summary>
-        private void OnSpaceClosing(object sender, ValueEventArgs<ISpace> e)
-        {
-            var item = OpenSpaces.FirstOrDefault(s => ReferenceEquals(s.Space, e.Value));
-            if (item != null)
-            {
-                OpenSpaces.Remove(item);
-            }
-        }
-
-        private void OnSpaceManagerPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
-        {
-            if (e.PropertyName == nameof(ISpaceManager.ActiveSpace))
-            {
-                foreach (var item in OpenSpaces)
-                {
-                    item.IsActive = ReferenceEquals(item.Space, spaceManager.ActiveSpace);
-                }
-            }
-        }
-
         private void DisableHotkeys()
         {
             if (interactionManager == null)
