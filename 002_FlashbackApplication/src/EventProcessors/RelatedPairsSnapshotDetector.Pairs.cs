@@ -6,7 +6,7 @@ namespace Flashback.Application.EventProcessors
 {
     /// <summary>
     /// Two documents the user goes back and forth between (A, B, A) are related: an implicit
-    /// link joins them.
+    /// link joins them, from the one watched first (A) to the other (B).
     /// </summary>
     public partial class RelatedPairsSnapshotDetector
     {
@@ -19,7 +19,7 @@ namespace Flashback.Application.EventProcessors
                 .SelectMany(snapshot =>
                 {
                     var current = snapshot.PrimaryUri;
-                    var link = current == beforePrevious ? new Link(previous.ToString(), current.ToString(), true) : null;
+                    var link = current == beforePrevious ? new Link(current.ToString(), previous.ToString(), true) : null;
                     beforePrevious = previous;
                     previous = current;
                     return link != null ? new[] { link } : new Link[0];

@@ -39,6 +39,23 @@ namespace Flashback.Tests.Program
         }
 
         [Fact]
+        public void GoingBackAndForthBetweenTwoPagesJoinsThemIntoATopic()
+        {
+            using (var program = new ProgramFixture())
+            {
+                program.ShowPage("https://example.org/one", "One");
+                WaitForHistory(program, 1);
+                program.ShowPage("https://example.org/two", "Two");
+                WaitForHistory(program, 2);
+                program.ShowPage("https://example.org/one", "One again");
+
+                var history = Application.SpaceFixture.WaitFor(() => program.SnapshotsIn(program.Spaces.HistorySpace), s => s.Length == 2 && s[0].TopicId != null);
+                Assert.NotNull(history[0].TopicId);
+                Assert.Equal(history[0].TopicId, history[1].TopicId);
+            }
+        }
+
+        [Fact]
         public void FiltersAndSettingsKeepDocumentsOutOfHistory()
         {
             using (var program = new ProgramFixture(c =>
