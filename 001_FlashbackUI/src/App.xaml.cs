@@ -81,13 +81,9 @@ namespace Flashback.UI
                     uiManager,
                     this.container.Resolve<ITutorService>()
                 };
+            uiManager.Ininitialize(viewModelFactory);
             foreach (var service in this.services)
             {
-                if (service == uiManager)
-                {
-                    uiManager.Ininitialize(viewModelFactory);
-                }
-
                 service.Start();
             }
 

@@ -16,11 +16,13 @@ namespace Flashback.Tests
     {
         /// <summary>
         /// The program keeps its folder (and NLog its log) under %APPDATA%, which this host does
-        /// not set: the tests get one of their own before anything logs.
+        /// not set: the tests get one of their own before anything logs. Every open space's indexer
+        /// holds a pool thread, and the tests open many spaces at once.
         /// </summary>
         [ModuleInitializer]
-        internal static void SetAppData()
+        internal static void Prepare()
         {
+            System.Threading.ThreadPool.SetMinThreads(64, 64);
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("APPDATA")))
             {
                 Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Path.GetTempPath(), "fbtests", "appdata"));

@@ -18,6 +18,8 @@ namespace Flashback.UI.Tutor
 
 		public bool ShowedAppClosingTip { get; set; }
 
+		public bool ShowedWelcomeTour { get; set; }
+
 		public virtual ISettingsBase Clone()
 		{
 			return Mapper.Map<TipsConfiguration, TipsConfiguration>(this);

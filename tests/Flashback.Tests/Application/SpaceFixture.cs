@@ -14,12 +14,6 @@ namespace Flashback.Tests.Application
     {
         private readonly TempFolder folder = new TempFolder();
 
-        static SpaceFixture()
-        {
-            // Every open space's indexer holds a pool thread; tests open many spaces at once.
-            ThreadPool.SetMinThreads(64, 64);
-        }
-
         public SpaceFixture()
         {
             this.Configuration = new ConfigurationManager(this.folder.Path);

@@ -30,11 +30,6 @@ namespace Flashback.Tests.Program
 
         private readonly List<Process> plugins = new List<Process>();
 
-        static ProgramFixture()
-        {
-            ThreadPool.SetMinThreads(64, 64);
-        }
-
         public ProgramFixture(Action<ConfigurationManager> configure = null)
         {
             this.Configuration = new ConfigurationManager(this.folder.Path);
