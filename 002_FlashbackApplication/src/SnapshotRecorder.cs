@@ -87,7 +87,7 @@ namespace Flashback.Application
       this.settings = this.configurationManager.GetAutoRefreshedSettings<HistoryRecordingSettings>();
       // A document watched again within the repeated-save interval is not recorded again.
       this.heap = new CondensedSnapshotHeap(this.settings.Value.AutoRecordedSnapshotRepeatedSaveInterval);
-      this.historySpaceUpdater = new HistorySpaceUpdater(this.spaceManager.HistorySpace, this.configurationManager);
+      this.historySpaceUpdater = new HistorySpaceUpdater(this.spaceManager.HistorySpace, this.configurationManager) { ContentSourceSpace = this.spaceManager.HistorySpace };
       this.spaceManager.SpaceClosing += this.OnSpaceClosing;
 
       this.subscriptions = new CompositeDisposable();
@@ -137,7 +137,7 @@ namespace Flashback.Application
           var kept = this.Attach(snapshot);
           if (!this.spaceUpdaters.TryGetValue(targetSpace.Id, out var updater))
           {
-            this.spaceUpdaters[targetSpace.Id] = updater = new SpaceUpdater(targetSpace);
+            this.spaceUpdaters[targetSpace.Id] = updater = new SpaceUpdater(targetSpace) { ContentSourceSpace = this.spaceManager.HistorySpace };
           }
 
           updater.AddForceSavedSnapshot(kept);

@@ -190,10 +190,10 @@ namespace Flashback.Application
 				{
 					var primaryUriHash = snapshot.PrimaryUriHash;
 
-					// The snapshot itself plus, if asked, auto-recorded snapshots of the same
-					// topic that have no locator with its primary URI hash.
+					// The snapshot itself plus, if asked, auto-recorded snapshots of its topic
+					// (none when it has none) that have no locator with its primary URI hash.
 					var snapshots = source.SnapshotWithLocators
-						.Where(s => s.Id == snapshot.Id || (includeRelatedAutoRecording && s.TopicId == snapshot.TopicId && s.IsAutoRecorded && !s.Locators.Any(l => l.UriHash == primaryUriHash)))
+						.Where(s => s.Id == snapshot.Id || (includeRelatedAutoRecording && snapshot.TopicId != null && s.TopicId == snapshot.TopicId && s.IsAutoRecorded && !s.Locators.Any(l => l.UriHash == primaryUriHash)))
 						.AsNoTracking();
 
 					var snapshotLocators = snapshots
@@ -207,6 +207,9 @@ namespace Flashback.Application
 						.ToArray();
 
 					var relatedSnapshots = snapshots.ToArray();
+
+					var topicIds = relatedSnapshots.Where(s => s.TopicId != null).Select(s => s.TopicId.Value).ToArray();
+					target.Topics.AddIfNotExist(source.Topics.Where(t => topicIds.Contains(t.Id)).AsNoTracking().ToArray(), t => t.Id);
 
 					// Except skips entities already in the target, so repeated copies add no
 					// duplicate rows.

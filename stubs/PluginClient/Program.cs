@@ -15,7 +15,7 @@ namespace Flashback.PluginClient {
 		private const string Usage = @"PluginClient [options]
   --endpoint URL     default http://127.0.0.1:29235/
   --browser NAME     the browser this plug-in is in, default chrome
-  --capture          first ask the program to capture the page silently
+  --capture          ask the program to capture the page silently after the first poll
   --polls N          poll N times, then exit; 0 (default) polls until stopped
   --interval MS      time between polls, default 500
  the page in front:
@@ -78,10 +78,6 @@ namespace Flashback.PluginClient {
 
 			Console.WriteLine("plug-in of {0} at {1}; page: {2}", browser, endpoint, Describe(page));
 			AppService.Client client = CreateClient(endpoint);
-			if (capture) {
-				await client.captureSnapshotSilently();
-				Console.WriteLine("asked the program to capture silently");
-			}
 			bool answering = true;
 			for (int poll = 1; polls == 0 || poll <= polls; poll++) {
 				try {
@@ -92,6 +88,11 @@ namespace Flashback.PluginClient {
 					}
 					if (command.Type != PluginCommandType.Noop) {
 						page = await AnswerAsync(client, command, page);
+					}
+					// Asked after the first poll: the program asks only plug-ins that polled lately.
+					if (capture && poll == 1) {
+						await client.captureSnapshotSilently();
+						Console.WriteLine("asked the program to capture silently");
 					}
 				}
 				catch (Exception ex) when (ex is TException || ex is System.Net.Http.HttpRequestException || ex is System.IO.IOException) {

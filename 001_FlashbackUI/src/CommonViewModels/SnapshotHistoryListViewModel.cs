@@ -339,9 +339,9 @@ namespace Flashback.UI.CommonViewModels
 			// while the save is pending.
 			foreach (var snapshotViewModel in snapshotViewModels)
 			{
-				// allExplicitSnapshots is created lazily in history mode, so this line assumes
-				// that list was read at least once.
-				allExplicitSnapshots.Remove(snapshotViewModel);
+				// allExplicitSnapshots is created lazily in history mode: a search or topic list
+				// may not have it.
+				allExplicitSnapshots?.Remove(snapshotViewModel);
 			}
 			using (var db = space.GetReadWriteDataContext())
 			{

@@ -36,22 +36,6 @@ namespace Flashback.UI.Settings
             CloseWithoutSaving();
         }
 
-        private void Apply_OnClick(object sender, RoutedEventArgs e)
-        {
-            CommitFocusedTextBox();
-            ViewModel?.Apply();
-        }
-
-        private void BrowsePersonalSpacePath_OnClick(object sender, RoutedEventArgs e)
-        {
-            ViewModel?.BrowsePersonalSpacePath();
-        }
-
-        private void BrowseHistorySpacePath_OnClick(object sender, RoutedEventArgs e)
-        {
-            ViewModel?.BrowseHistorySpacePath();
-        }
-
         private void Window_OnPreviewKeyDown(object sender, KeyEventArgs e)
         {
             // Escape in a hotkey box belongs to the box only when it has modifiers (it takes those).

@@ -50,9 +50,10 @@ namespace Flashback.Application.ContentFilter
 					{
 						if (settings.Value.RecordHiddenFolders == false)
 						{
-							// Leading slashes are removed and %VAR% tokens are expanded before the
-							// prefix match.
-							var path = Environment.ExpandEnvironmentVariables(locator.Uri.LocalPath.TrimStart('/'));
+							// The slash before a leading %VAR% token is removed and the tokens are
+							// expanded before the prefix match.
+							var localPath = locator.Uri.LocalPath;
+							var path = Environment.ExpandEnvironmentVariables(localPath.StartsWith("/%") ? localPath.Substring(1) : localPath);
 							foreach (var hiddenFolder in allowedHiddenFolders)
 							{
 								// A match ends the whole call with false. Locators later in the

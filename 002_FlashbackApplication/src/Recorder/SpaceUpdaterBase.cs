@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Caliburn.Micro;
 using Flashback.Application.Spaces;
 using Flashback.Common;
@@ -24,6 +25,12 @@ namespace Flashback.Application.Recorder
         protected virtual bool IgnoreChanges => false;
 
         public ISpace Space { get; }
+
+        /// <summary>
+        /// The space whose store the content of added snapshots is copied from into the space's
+        /// own store: History, whose store reads its own and every other open space's.
+        /// </summary>
+        public ISpace ContentSourceSpace { get; set; }
 
         public void ApplyChanges(WorkingState heapState)
         {
@@ -54,6 +61,13 @@ namespace Flashback.Application.Recorder
                     dataContext.Links.RemoveExisting(changes.Links.Deleted, l => l.Key);
 
                     dataContext.Snapshots.AddRange(changes.Snapshots.Added);
+                    foreach (var hash in changes.Snapshots.Added.SelectMany(s => s.GetDataHashes()).Where(this.ContentSourceSpace.DataStore.FileWithHashExists))
+                    {
+                        using (var stream = this.ContentSourceSpace.DataStore.OpenReadOnlyFileByHash(hash, out var extension))
+                        {
+                            this.Space.DataStore.SaveFileAsync(stream, extension, CancellationToken.None).Wait();
+                        }
+                    }
                     dataContext.Snapshots.RemoveExisting(changes.Snapshots.Deleted, s => s.Id);
 
                     // The database rows are loaded and materialised before the loop, then matched

@@ -51,7 +51,7 @@ public class LocalFileSnapshotTransform : ISnapshotTransform
         {
             if (path.StartsWith(kvp.Value, StringComparison.OrdinalIgnoreCase))
             {
-                string p = Path.Combine("%" + kvp.Key + "%", path.Substring(kvp.Value.Length).TrimStart('\\'));
+                string p = Path.Combine("%" + kvp.Key + "%", path.Substring(kvp.Value.Length).TrimStart('\\', '/'));
                 var newLocator = new Locator("file:///" + p, 100);
                 yield return newLocator;
             }

@@ -77,8 +77,14 @@ namespace Flashback.Tests.Application
                 var target = manager.CreateLocalSpace(Path.Combine(fixture.Root, "Project"));
                 var link = new Link("http://example.com/a", "http://example.com/b", false);
                 var snapshot = fixture.SaveSnapshot(manager.PersonalSpace, "http://example.com/a", "Page A", "text of page a", link);
+                var topicless = fixture.SaveSnapshot(manager.PersonalSpace, "http://example.com/c", "Page C", "text of page c");
+                using (var context = manager.PersonalSpace.GetReadWriteDataContext())
+                {
+                    context.Snapshots.Single(s => s.Id == topicless.Id).IsAutoRecorded = true;
+                    context.SaveChanges();
+                }
 
-                manager.CopySnapshot(snapshot, manager.PersonalSpace, target, false);
+                manager.CopySnapshot(snapshot, manager.PersonalSpace, target, true);
                 manager.CopySnapshot(snapshot, manager.PersonalSpace, target, false);
 
                 using (var context = target.GetReadOnlyDataContext())

@@ -56,6 +56,45 @@ namespace Flashback.Tests.Program
         }
 
         [Fact]
+        public void TopicMembersJoinACapturedSpaceWithTheirContentAndMoveOnWithTheirTopic()
+        {
+            using (var program = new ProgramFixture())
+            {
+                var files = new[] { "lake", "heron", "lake", "reeds", "lake" }.Select(name => Path.Combine(program.Root, name + ".txt")).ToArray();
+                foreach (var file in files)
+                {
+                    File.WriteAllText(file, "the " + Path.GetFileNameWithoutExtension(file) + " by the shore");
+                    program.Window("editor", file + " - Editor");
+                    program.WaitForActiveDocument(new System.Uri(file).AbsoluteUri);
+                    Thread.Sleep(ActiveDocumentManager.WatchDelay + ActiveDocumentManager.WatchDelay);
+                }
+
+                Application.SpaceFixture.WaitFor(() => program.SnapshotsIn(program.Spaces.HistorySpace), s => s.Length == 3 && s.All(h => h.TopicId != null && h.TopicId == s[0].TopicId));
+                program.Window("editor", files[1] + " - Editor");
+                program.WaitForActiveDocument(new System.Uri(files[1]).AbsoluteUri);
+                program.Resolve<ISnapshotRecorder>().CaptureFullSnapshotToCaptureTargetSpace(false).Result.ProcessingStage.Task.Wait();
+
+                var personal = program.Spaces.PersonalSpace;
+                var members = Application.SpaceFixture.WaitFor(() => program.SnapshotsIn(personal), s => s.Length == 3);
+                Assert.All(members, s => Assert.True(personal.DataStore.FileWithHashExists(s.DocumentContentHash)));
+                var project = program.Spaces.CreateLocalSpace(Path.Combine(program.Root, "Project"));
+                program.Spaces.CopySnapshot(members.Single(s => !s.IsAutoRecorded), personal, project, true);
+                Assert.Equal(3, program.SnapshotsIn(project).Count(s => s.TopicId == members[0].TopicId));
+
+                var lake = members.Single(s => s.PrimaryUriString.EndsWith("lake.txt"));
+                using (var context = personal.GetReadWriteDataContext())
+                {
+                    context.Snapshots.Remove(context.Snapshots.Single(s => s.Id == lake.Id));
+                    context.SaveChanges();
+                }
+
+                Assert.False(Application.SpaceFixture.WaitFor(() => personal.DataStore.FileWithHashExists(lake.DocumentContentHash), exists => !exists));
+                program.Spaces.CloseSpace(project);
+                Assert.True(program.Spaces.HistorySpace.DataStore.FileWithHashExists(lake.DocumentContentHash));
+            }
+        }
+
+        [Fact]
         public void FiltersAndSettingsKeepDocumentsOutOfHistory()
         {
             using (var program = new ProgramFixture(c =>
@@ -70,6 +109,7 @@ namespace Flashback.Tests.Program
                 File.WriteAllText(secret, "hidden");
                 program.Window("editor", secret + " - Editor");
                 program.WaitForActiveDocument(new System.Uri(secret).AbsoluteUri);
+                Thread.Sleep(ActiveDocumentManager.WatchDelay + ActiveDocumentManager.WatchDelay);
                 program.ShowPage("https://www.blocked.example/page", "Blocked");
                 Thread.Sleep(ActiveDocumentManager.WatchDelay + ActiveDocumentManager.WatchDelay);
 

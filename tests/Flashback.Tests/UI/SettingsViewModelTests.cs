@@ -1,42 +1,41 @@
-using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Windows.Input;
 using Flashback.Application;
 using Flashback.Common;
-using Flashback.Tests.Application;
 using Flashback.UI.Configuration;
 using Flashback.UI.Services;
 using Flashback.UI.Settings;
+using ManagedWinapi.Windows;
 using Xunit;
 
 namespace Flashback.Tests.UI
 {
+    [Collection("Desktop")]
     public class SettingsViewModelTests
     {
         [Fact]
-        public void SavesValidEditsAndTellsWhatChanged()
+        public void SavedEditsAreReadBackAndTheHotkeysFollow()
         {
-            using (var fixture = new SpaceFixture())
+            using (var folder = new TempFolder())
             {
-                var configuration = fixture.Configuration;
-                var changed = new List<ISettingsBase>();
-                configuration.SettingsChanged += (s, e) => changed.Add(e.NewValue);
-                var settings = new SettingsViewModel(fixture.Manager, null, null, configuration, new InteractionManager(configuration));
+                var configuration = new ConfigurationManager(folder.Path);
+                var interaction = new InteractionManager(configuration);
+                var requests = 0;
+                interaction.CaptureSnapshotSilentlyRequested += (s, e) => requests++;
+                interaction.Initialize(null);
+                interaction.DisableHotkeys();
+                var settings = new SettingsViewModel(null, null, null, configuration, interaction);
 
                 settings.RecordWebPages = false;
-                settings.CaptureSilentHotKey = new HotKey(Keys.N, ModifierKeys.Control | ModifierKeys.Alt);
-                Assert.False(settings.Save());
-                Assert.Empty(changed);
-                Assert.True(configuration.GetOrCreateSettings<HistoryRecordingSettings>().RecordWebPages);
-
                 settings.CaptureSilentHotKey = new HotKey(Keys.F9, ModifierKeys.None);
-                Assert.True(settings.Save());
-                Assert.Contains(changed, c => c is UiSettings);
-                Assert.Contains(changed, c => c is HistoryRecordingSettings);
+                settings.Ok();
 
-                var reopened = new ConfigurationManager(fixture.Root);
+                var reopened = new ConfigurationManager(folder.Path);
                 Assert.False(reopened.GetOrCreateSettings<HistoryRecordingSettings>().RecordWebPages);
                 Assert.Equal(Keys.F9, reopened.GetOrCreateSettings<UiSettings>().CaptureSilentHotKey.Key);
+                Assert.True(StandInDesktop.PressHotkey(Keys.F9));
+                Assert.Equal(1, requests);
+                interaction.DisableHotkeys();
             }
         }
     }

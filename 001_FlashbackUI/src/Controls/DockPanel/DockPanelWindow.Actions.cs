@@ -1,11 +1,12 @@
 namespace Flashback.UI.Controls.DockPanel
 {
     using System.Windows;
+    using System.Windows.Controls;
     using Flashback.UI.CommonViewModels;
 
     /// <summary>
-    /// The panel's buttons and its drop target: snapshots dragged from another space's list are
-    /// moved to the space shown.
+    /// The panel's buttons and its space selector, whose spaces are drop targets: snapshots dragged
+    /// from a space's list are moved to the space they are dropped on.
     /// </summary>
     public partial class DockPanelWindow
     {
@@ -29,13 +30,25 @@ namespace Flashback.UI.Controls.DockPanel
 
         private void CreateNewSpace_OnClick(object sender, RoutedEventArgs e) => this.ViewModel.CreateNewSpace();
 
-        private void SnapshotList_OnDrop(object sender, DragEventArgs e)
+        /// <summary>The closed space selector opens while snapshots are dragged over it.</summary>
+        private void Spaces_OnDragEnter(object sender, DragEventArgs e) => ((ComboBox)sender).IsDropDownOpen = true;
+
+        /// <summary>Null while the closed active space leaves the list: the space closing handler picks the next.</summary>
+        private void Spaces_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (((ComboBox)sender).SelectedItem is SpaceViewModel space)
+            {
+                this.ViewModel.ActiveSpace = space;
+            }
+        }
+
+        private void Space_OnDrop(object sender, DragEventArgs e)
         {
             if (e.Data.GetData(ClipboardDataFormats.SnapshotList) is SnapshotViewModel[] snapshots)
             {
                 foreach (var snapshot in snapshots)
                 {
-                    this.ViewModel.ActiveSpace.MoveSnapshotToThisSpace(snapshot);
+                    ((SpaceViewModel)((FrameworkElement)sender).DataContext).MoveSnapshotToThisSpace(snapshot);
                 }
             }
         }

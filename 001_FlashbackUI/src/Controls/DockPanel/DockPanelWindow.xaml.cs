@@ -42,6 +42,14 @@ namespace Flashback.UI.Controls.DockPanel
             EventLogger.Log( "UI.ClosingMainWindow" );
 
             this.ViewModel.OnDockPanelClosing();
+
+            // Outside taskbar mode a close from the title bar or Alt+F4 only hides the panel, so it
+            // can be shown again; the hiding waits until the closing is over.
+            if ( !this.ShowInTaskbar )
+            {
+                e.Cancel = true;
+                this.Dispatcher.BeginInvoke( new Action( this.ViewModel.Hide ) );
+            }
         }
 
         /// <summary>

@@ -32,9 +32,13 @@ namespace Flashback.UI.Controls.SnapshotList
                 this.ViewModel.SelectedSnapshots.Remove(removed);
             }
 
+            // The SelectedSnapshot binding may have added the item already.
             foreach (SnapshotViewModel added in e.AddedItems)
             {
-                this.ViewModel.SelectedSnapshots.Add(added);
+                if (!this.ViewModel.SelectedSnapshots.Contains(added))
+                {
+                    this.ViewModel.SelectedSnapshots.Add(added);
+                }
             }
         }
 
@@ -59,8 +63,16 @@ namespace Flashback.UI.Controls.SnapshotList
             if (System.Math.Abs(moved.X) > SystemParameters.MinimumHorizontalDragDistance || System.Math.Abs(moved.Y) > SystemParameters.MinimumVerticalDragDistance)
             {
                 this.dragStart = null;
-                var data = this.ViewModel.GetDraggableData(ReferenceDisplayStyle.Default, true, false);
-                DragDrop.DoDragDrop(this.list, new DataObject(data), DragDropEffects.Copy);
+                // Copied into a WPF data object, which hands the snapshot view models back to a drop
+                // in this process as they were put in.
+                var references = this.ViewModel.GetDraggableData(ReferenceDisplayStyle.Default, true, false);
+                var data = new DataObject();
+                foreach (var format in references.GetFormats(false))
+                {
+                    data.SetData(format, references.GetData(format, false));
+                }
+
+                DragDrop.DoDragDrop(this.list, data, DragDropEffects.Copy);
             }
         }
 
