@@ -1,8 +1,7 @@
 // Replacement of the unserved DrawToolsLib: the markup string of DrawingCanvas, in this replacement's own XML format:
 //   <DrawingMarkup version="1">
 //     <Crop x="10" y="20" width="100" height="50"/>
-//     <Rectangle x1="0" y1="0" x2="5" y2="5" color="#FFFF0000" lineWidth="3"/>   (also Ellipse, Line)
-//     <Text x="4" y="8" color="#FFFF0000" fontSize="16">typed text</Text>
+//     <Rectangle x1="0" y1="0" x2="5" y2="5" color="#FFFF0000" lineWidth="3"/>
 //   </DrawingMarkup>
 // Numbers use the invariant culture; shapes keep their order (later ones are drawn on top).
 using System;
@@ -16,23 +15,12 @@ using System.Xml.Linq;
 
 namespace DrawToolsLib
 {
-    internal enum ShapeKind
-    {
-        Rectangle,
-        Ellipse,
-        Line,
-        Text
-    }
-
     internal sealed class MarkupShape
     {
-        public ShapeKind Kind;
         public Point Start;
         public Point End;
         public Color Color;
         public double LineWidth;
-        public double FontSize;
-        public string Text;
     }
 
     internal static class MarkupFormat
@@ -50,22 +38,11 @@ namespace DrawToolsLib
             }
             foreach (var shape in shapes)
             {
-                if (shape.Kind == ShapeKind.Text)
-                {
-                    root.Add(new XElement("Text",
-                        Number("x", shape.Start.X), Number("y", shape.Start.Y),
-                        ColorAttribute(shape.Color),
-                        Number("fontSize", shape.FontSize),
-                        shape.Text ?? string.Empty));
-                }
-                else
-                {
-                    root.Add(new XElement(shape.Kind.ToString(),
-                        Number("x1", shape.Start.X), Number("y1", shape.Start.Y),
-                        Number("x2", shape.End.X), Number("y2", shape.End.Y),
-                        ColorAttribute(shape.Color),
-                        Number("lineWidth", shape.LineWidth)));
-                }
+                root.Add(new XElement("Rectangle",
+                    Number("x1", shape.Start.X), Number("y1", shape.Start.Y),
+                    Number("x2", shape.End.X), Number("y2", shape.End.Y),
+                    ColorAttribute(shape.Color),
+                    Number("lineWidth", shape.LineWidth)));
             }
             return root.HasElements ? root.ToString(SaveOptions.DisableFormatting) : string.Empty;
         }
@@ -80,7 +57,7 @@ namespace DrawToolsLib
             XElement root;
             try
             {
-                root = XElement.Parse(markup, LoadOptions.PreserveWhitespace);
+                root = XElement.Parse(markup);
             }
             catch (XmlException)
             {
@@ -100,22 +77,9 @@ namespace DrawToolsLib
                             if (rect.Width > 0 && rect.Height > 0)
                                 crop = rect;
                             break;
-                        case "Text":
-                            shapes.Add(new MarkupShape
-                            {
-                                Kind = ShapeKind.Text,
-                                Start = new Point(Read(element, "x"), Read(element, "y")),
-                                Color = ReadColor(element),
-                                FontSize = Read(element, "fontSize"),
-                                Text = element.Value
-                            });
-                            break;
                         case "Rectangle":
-                        case "Ellipse":
-                        case "Line":
                             shapes.Add(new MarkupShape
                             {
-                                Kind = (ShapeKind) Enum.Parse(typeof(ShapeKind), element.Name.LocalName),
                                 Start = new Point(Read(element, "x1"), Read(element, "y1")),
                                 End = new Point(Read(element, "x2"), Read(element, "y2")),
                                 Color = ReadColor(element),

@@ -14,7 +14,7 @@ namespace Flashback.UI.Controls.SnapshotInfo
     /// its notes and selected text to edit, its details and screenshot (DocumentSnapshotInfoControl),
     /// and the screenshot's markup drawn on DrawToolsLib's canvas. Edits go to the SnapshotViewModel,
     /// which saves them itself a few seconds later (its autosave); the markup is handed over with
-    /// SaveScreenshotOverlay when "Save marks" is pressed and when the window closes.
+    /// SaveScreenshotOverlay when the window closes or shows another snapshot.
     /// </summary>
     public partial class SnapshotInfoWindow
     {
@@ -74,7 +74,6 @@ namespace Flashback.UI.Controls.SnapshotInfo
                 canvas.VerticalAlignment = VerticalAlignment.Top;
                 markupSurface.Children.Add(canvas);
                 markupCanvas = canvas;
-                ApplySelectedTool();
             }
             catch (Exception ex)
             {
@@ -91,53 +90,6 @@ namespace Flashback.UI.Controls.SnapshotInfo
 
             markupSurface.Children.Remove(markupCanvas);
             markupCanvas = null;
-        }
-
-        private void Tool_OnChecked(object sender, RoutedEventArgs e)
-        {
-            ApplySelectedTool();
-        }
-
-        /// <summary>
-        /// The checked tool goes to the canvas. "Move" sets no tool, so a drag is left to the zoom
-        /// control, which pans.
-        /// </summary>
-        private void ApplySelectedTool()
-        {
-            if (markupCanvas == null)
-            {
-                return;
-            }
-
-            markupCanvas.Tool = SelectedTool();
-        }
-
-        private ToolType SelectedTool()
-        {
-            if (ellipseTool.IsChecked == true) return ToolType.Ellipse;
-            if (lineTool.IsChecked == true) return ToolType.Line;
-            if (textTool.IsChecked == true) return ToolType.Text;
-            if (cropTool.IsChecked == true) return ToolType.Crop;
-            if (panTool.IsChecked == true) return ToolType.None;
-            return ToolType.Rectangle;
-        }
-
-        private void ClearMarkup_OnClick(object sender, RoutedEventArgs e)
-        {
-            if (markupCanvas == null || ViewModel == null)
-            {
-                return;
-            }
-
-            // Loading no markup clears the canvas but leaves it "not dirty", so the cleared
-            // markup is given to the view model directly.
-            markupCanvas.LoadFromString(null);
-            ViewModel.ScreenshotMarkup = markupCanvas.SaveToString();
-        }
-
-        private void SaveMarkup_OnClick(object sender, RoutedEventArgs e)
-        {
-            SaveMarkup();
         }
 
         /// <summary>Hands the canvas's marks to the view model (only when they changed), which then saves them.</summary>
