@@ -20,19 +20,12 @@ namespace Flashback.UI.Controls.ZoomAndPan
             nameof(Zoom), typeof(double), typeof(ZoomControl),
             new FrameworkPropertyMetadata(1.0, OnZoomChanged, CoerceZoom));
 
-        public static readonly DependencyProperty MinZoomProperty = DependencyProperty.Register(
-            nameof(MinZoom), typeof(double), typeof(ZoomControl), new PropertyMetadata(0.05));
-
         public static readonly DependencyProperty MaxZoomProperty = DependencyProperty.Register(
             nameof(MaxZoom), typeof(double), typeof(ZoomControl), new PropertyMetadata(1.0));
 
-        public static readonly DependencyProperty FitToViewOnLoadProperty = DependencyProperty.Register(
-            nameof(FitToViewOnLoad), typeof(bool), typeof(ZoomControl), new PropertyMetadata(true));
-
-        public static readonly DependencyProperty IsPanEnabledProperty = DependencyProperty.Register(
-            nameof(IsPanEnabled), typeof(bool), typeof(ZoomControl), new PropertyMetadata(true));
-
         private const double WheelZoomFactor = 1.2;
+
+        private const double MinZoom = 0.05;
 
         private readonly ScaleTransform scale = new ScaleTransform(1, 1);
 
@@ -62,31 +55,11 @@ namespace Flashback.UI.Controls.ZoomAndPan
             set => SetValue(ZoomProperty, value);
         }
 
-        public double MinZoom
-        {
-            get => (double)GetValue(MinZoomProperty);
-            set => SetValue(MinZoomProperty, value);
-        }
-
         /// <summary>The largest zoom (default 1: a screenshot at its own size).</summary>
         public double MaxZoom
         {
             get => (double)GetValue(MaxZoomProperty);
             set => SetValue(MaxZoomProperty, value);
-        }
-
-        /// <summary>Fit the child into the ScrollViewer until a zoom is chosen (default true).</summary>
-        public bool FitToViewOnLoad
-        {
-            get => (bool)GetValue(FitToViewOnLoadProperty);
-            set => SetValue(FitToViewOnLoadProperty, value);
-        }
-
-        /// <summary>Whether a left-button drag pans (default true). Off where the child draws with the mouse.</summary>
-        public bool IsPanEnabled
-        {
-            get => (bool)GetValue(IsPanEnabledProperty);
-            set => SetValue(IsPanEnabledProperty, value);
         }
 
         /// <summary>
@@ -95,14 +68,8 @@ namespace Flashback.UI.Controls.ZoomAndPan
         /// </summary>
         public void MaxZoomToPoint(Point point)
         {
-            ZoomToPoint(MaxZoom, point);
-        }
-
-        /// <summary>Sets the zoom and centres the view on <paramref name="point"/> (child coordinates).</summary>
-        public void ZoomToPoint(double zoom, Point point)
-        {
             zoomChosen = true;
-            Zoom = zoom;
+            Zoom = MaxZoom;
             AfterLayout(() =>
                 {
                     var viewer = FindScrollViewer();
@@ -121,7 +88,7 @@ namespace Flashback.UI.Controls.ZoomAndPan
         /// Scales the child so that it fits into the visible area of the ScrollViewer, at most to
         /// <see cref="MaxZoom"/>. Without a ScrollViewer or a sized child nothing changes.
         /// </summary>
-        public void FitToView()
+        private void FitToView()
         {
             var viewer = FindScrollViewer();
             var child = Content as FrameworkElement;
@@ -176,7 +143,7 @@ namespace Flashback.UI.Controls.ZoomAndPan
                 var point = e.GetPosition(this);
                 if (Zoom < MaxZoom)
                 {
-                    ZoomToPoint(MaxZoom, point);
+                    MaxZoomToPoint(point);
                 }
                 else
                 {
@@ -189,7 +156,7 @@ namespace Flashback.UI.Controls.ZoomAndPan
             }
 
             var viewer = FindScrollViewer();
-            if (!IsPanEnabled || viewer == null || !CaptureMouse())
+            if (viewer == null || !CaptureMouse())
             {
                 return;
             }
@@ -236,7 +203,7 @@ namespace Flashback.UI.Controls.ZoomAndPan
                 return 1.0;
             }
 
-            return Math.Max(control.MinZoom, Math.Min(control.MaxZoom, zoom));
+            return Math.Max(MinZoom, Math.Min(control.MaxZoom, zoom));
         }
 
         private static void OnZoomChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -315,7 +282,7 @@ namespace Flashback.UI.Controls.ZoomAndPan
 
         private void FitIfNoZoomChosen()
         {
-            if (FitToViewOnLoad && !zoomChosen)
+            if (!zoomChosen)
             {
                 AfterLayout(() =>
                     {
