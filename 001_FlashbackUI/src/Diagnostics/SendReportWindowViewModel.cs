@@ -60,8 +60,6 @@ namespace Flashback.UI.Diagnostics
                 if (value == email) return;
                 email = value ?? string.Empty;
                 NotifyOfPropertyChange(() => Email);
-                NotifyOfPropertyChange(() => CanSend);
-                NotifyOfPropertyChange(() => EmailLooksWrong);
             }
         }
 
@@ -129,13 +127,10 @@ namespace Flashback.UI.Diagnostics
             }
         }
 
-        /// <summary>An address that is given but has no '@' in it.</summary>
-        public bool EmailLooksWrong => !string.IsNullOrWhiteSpace(Email) && !Email.Contains("@");
-
         public bool CanEdit => !IsSending && !IsSent;
 
-        /// <summary>Something to send (a text or the report), no sending under way and not sent yet, no wrong address.</summary>
-        public bool CanSend => CanEdit && !EmailLooksWrong && (!string.IsNullOrWhiteSpace(Description) || IncludeDiagnosticReport);
+        /// <summary>Something to send (a text or the report), no sending under way and not sent yet.</summary>
+        public bool CanSend => CanEdit && (!string.IsNullOrWhiteSpace(Description) || IncludeDiagnosticReport);
 
         /// <summary>
         /// Sends the text (with the diagnostic report when included). Never throws: the result or
