@@ -11,14 +11,7 @@ namespace Flashback.Contexts.Plugins {
 		private readonly List<Command> queued = new List<Command>();
 		private readonly Dictionary<string, Command> delivered = new Dictionary<string, Command>();
 		private readonly Dictionary<string, DateTime> lastPolls = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
-		private readonly TimeSpan connectionTimeout;
-
-		public PluginManager() : this(TimeSpan.FromSeconds(5)) {
-		}
-
-		public PluginManager(TimeSpan connectionTimeout) {
-			this.connectionTimeout = connectionTimeout;
-		}
+		private readonly TimeSpan connectionTimeout = TimeSpan.FromSeconds(5);
 
 		public ICommand SendCommand(PluginCommand pluginCommand, string browser = null) {
 			if (pluginCommand.Id == null) {
