@@ -1,5 +1,5 @@
-namespace Flashback.UI.Controls.DockPanel;
-
+namespace Flashback.UI.Controls.DockPanel
+{
 using System.Threading;
 using System.Threading.Tasks;
 using Flashback.UI.CommonViewModels;
@@ -22,4 +22,5 @@ public partial class DockPanelViewModel
 		this.Handle(message);
 		return Task.CompletedTask;
 	}
+}
 }
