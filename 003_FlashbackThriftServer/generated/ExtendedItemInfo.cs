@@ -43,7 +43,6 @@ namespace Flashback.ThriftServer
     private string _html;
     private List<global::Flashback.ThriftServer.PageLink> _links;
     private global::Flashback.ThriftServer.ScrollPosition _scroll;
-    private string _faviconUrl;
 
     public string Url
     {
@@ -136,19 +135,6 @@ namespace Flashback.ThriftServer
       }
     }
 
-    public string FaviconUrl
-    {
-      get
-      {
-        return _faviconUrl;
-      }
-      set
-      {
-        __isset.faviconUrl = true;
-        this._faviconUrl = value;
-      }
-    }
-
 
     public Isset __isset;
     public struct Isset
@@ -160,7 +146,6 @@ namespace Flashback.ThriftServer
       public bool html;
       public bool links;
       public bool scroll;
-      public bool faviconUrl;
     }
 
     public ExtendedItemInfo()
@@ -205,11 +190,6 @@ namespace Flashback.ThriftServer
         tmp15.Scroll = (global::Flashback.ThriftServer.ScrollPosition)this.Scroll.DeepCopy();
       }
       tmp15.__isset.scroll = this.__isset.scroll;
-      if((FaviconUrl != null) && __isset.faviconUrl)
-      {
-        tmp15.FaviconUrl = this.FaviconUrl;
-      }
-      tmp15.__isset.faviconUrl = this.__isset.faviconUrl;
       return tmp15;
     }
 
@@ -312,16 +292,6 @@ namespace Flashback.ThriftServer
                 await TProtocolUtil.SkipAsync(iprot, field.Type, cancellationToken);
               }
               break;
-            case 8:
-              if (field.Type == TType.String)
-              {
-                FaviconUrl = await iprot.ReadStringAsync(cancellationToken);
-              }
-              else
-              {
-                await TProtocolUtil.SkipAsync(iprot, field.Type, cancellationToken);
-              }
-              break;
             default: 
               await TProtocolUtil.SkipAsync(iprot, field.Type, cancellationToken);
               break;
@@ -414,15 +384,6 @@ namespace Flashback.ThriftServer
           await Scroll.WriteAsync(oprot, cancellationToken);
           await oprot.WriteFieldEndAsync(cancellationToken);
         }
-        if((FaviconUrl != null) && __isset.faviconUrl)
-        {
-          tmp20.Name = "faviconUrl";
-          tmp20.Type = TType.String;
-          tmp20.ID = 8;
-          await oprot.WriteFieldBeginAsync(tmp20, cancellationToken);
-          await oprot.WriteStringAsync(FaviconUrl, cancellationToken);
-          await oprot.WriteFieldEndAsync(cancellationToken);
-        }
         await oprot.WriteFieldStopAsync(cancellationToken);
         await oprot.WriteStructEndAsync(cancellationToken);
       }
@@ -442,8 +403,7 @@ namespace Flashback.ThriftServer
         && ((__isset.text == other.__isset.text) && ((!__isset.text) || (global::System.Object.Equals(Text, other.Text))))
         && ((__isset.html == other.__isset.html) && ((!__isset.html) || (global::System.Object.Equals(Html, other.Html))))
         && ((__isset.links == other.__isset.links) && ((!__isset.links) || (TCollections.Equals(Links, other.Links))))
-        && ((__isset.scroll == other.__isset.scroll) && ((!__isset.scroll) || (global::System.Object.Equals(Scroll, other.Scroll))))
-        && ((__isset.faviconUrl == other.__isset.faviconUrl) && ((!__isset.faviconUrl) || (global::System.Object.Equals(FaviconUrl, other.FaviconUrl))));
+        && ((__isset.scroll == other.__isset.scroll) && ((!__isset.scroll) || (global::System.Object.Equals(Scroll, other.Scroll))));
     }
 
     public override int GetHashCode() {
@@ -476,10 +436,6 @@ namespace Flashback.ThriftServer
         if((Scroll != null) && __isset.scroll)
         {
           hashcode = (hashcode * 397) + Scroll.GetHashCode();
-        }
-        if((FaviconUrl != null) && __isset.faviconUrl)
-        {
-          hashcode = (hashcode * 397) + FaviconUrl.GetHashCode();
         }
       }
       return hashcode;
@@ -530,12 +486,6 @@ namespace Flashback.ThriftServer
         if(0 < tmp23++) { tmp22.Append(", "); }
         tmp22.Append("Scroll: ");
         Scroll.ToString(tmp22);
-      }
-      if((FaviconUrl != null) && __isset.faviconUrl)
-      {
-        if(0 < tmp23++) { tmp22.Append(", "); }
-        tmp22.Append("FaviconUrl: ");
-        FaviconUrl.ToString(tmp22);
       }
       tmp22.Append(')');
       return tmp22.ToString();

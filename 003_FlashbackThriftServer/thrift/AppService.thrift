@@ -44,8 +44,7 @@ struct ExtendedItemInfo {
 	4: optional string text,
 	5: optional string html,
 	6: optional list<PageLink> links,
-	7: optional ScrollPosition scroll,
-	8: optional string faviconUrl
+	7: optional ScrollPosition scroll
 }
 
 service AppService {

@@ -19,7 +19,7 @@ namespace Flashback.PluginClient {
   --polls N          poll N times, then exit; 0 (default) polls until stopped
   --interval MS      time between polls, default 500
  the page in front:
-  --url URL  --title TEXT  --selection TEXT  --text TEXT  --html HTML  --favicon URL
+  --url URL  --title TEXT  --selection TEXT  --text TEXT  --html HTML
   --link URL[=TEXT]  (repeatable)  --scroll X,Y  (pixels)";
 
 		public static int Main(string[] args) {
@@ -63,7 +63,6 @@ namespace Flashback.PluginClient {
 					case "--selection": page.SelectionText = value; break;
 					case "--text": page.Text = value; break;
 					case "--html": page.Html = value; break;
-					case "--favicon": page.FaviconUrl = value; break;
 					case "--link":
 						int eq = value.IndexOf('=');
 						page.Links.Add(eq < 0 ? new PageLink { Url = value } : new PageLink { Url = value.Substring(0, eq), Text = value.Substring(eq + 1) });
