@@ -31,9 +31,6 @@ namespace AlphaChiTech.Virtualization
 
         /// <summary>The index of the item in the source, or -1 (asked for items of pages not loaded yet).</summary>
         int IndexOf(T item);
-
-        /// <summary>Told when the collection was reset, with the count it read.</summary>
-        void OnReset(int count);
     }
 
     public class VirtualizingObservableCollection<T> : IList, IEnumerable<T>, INotifyCollectionChanged, INotifyPropertyChanged
@@ -122,13 +119,12 @@ namespace AlphaChiTech.Virtualization
         }
 
         /// <summary>
-        /// Drops every loaded page and reads the count from the provider again (then tells it OnReset), and says Reset to the
+        /// Drops every loaded page and reads the count from the provider again, and says Reset to the
         /// bound controls. It runs at once on the calling thread; the task is complete when it returns.
         /// </summary>
         public Task ResetAsync()
         {
             var count = provider.Count;
-            provider.OnReset(count);
             items = new List<T>(new T[count]);
             loaded = new List<bool>(new bool[count]);
             version++;

@@ -1,6 +1,6 @@
 // Replacement of Caliburn.Micro's WPF window manager (Caliburn.Micro.Platform, not served; Caliburn.Micro.Core 5 is served
 // and has no IWindowManager): called members only, real work. ShowWindow finds the view of a view model by Caliburn's naming
-// convention, creates it (a Window as it is, any other view wrapped in a Window), binds it to the view model (DataContext,
+// convention, creates it (a Window, as SettingsView, the only view shown so, is), binds it to the view model (DataContext,
 // IViewAware.AttachView, Title from IHaveDisplayName) and shows it; the window drives the view model's life cycle
 // (IActivate on show, IGuardClose before closing, IDeactivate when closed, and a view model that closes itself closes the window).
 namespace Caliburn.Micro
@@ -8,9 +8,7 @@ namespace Caliburn.Micro
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
-    using System.Runtime.CompilerServices;
     using System.Windows;
-    using System.Windows.Controls;
     using System.Windows.Data;
 
     /// <summary>Shows view models in windows.</summary>
@@ -18,33 +16,22 @@ namespace Caliburn.Micro
     {
         /// <summary>Shows a non-modal window for the view model.</summary>
         /// <param name="rootModel">The view model.</param>
-        /// <param name="context">The view context, passed on to IViewAware.AttachView.</param>
-        /// <param name="settings">Window properties to set, by name (e.g. "Width", "WindowStartupLocation").</param>
-        void ShowWindow(object rootModel, object context = null, IDictionary<string, object> settings = null);
+        void ShowWindow(object rootModel);
     }
 
     /// <summary>The WPF window manager.</summary>
     public class WindowManager : IWindowManager
     {
-        private static readonly ConditionalWeakTable<Window, object> GeneratedWindows = new ConditionalWeakTable<Window, object>();
-
-        public void ShowWindow(object rootModel, object context = null, IDictionary<string, object> settings = null)
+        public void ShowWindow(object rootModel)
         {
             if (rootModel == null)
             {
                 throw new ArgumentNullException(nameof(rootModel));
             }
 
-            var view = CreateView(rootModel);
-            var window = view as Window ?? WrapInWindow(view);
-
-            if (view is FrameworkElement element)
-            {
-                element.DataContext = rootModel;
-            }
-
+            var window = CreateView(rootModel);
             window.DataContext = rootModel;
-            (rootModel as IViewAware)?.AttachView(view, context);
+            (rootModel as IViewAware)?.AttachView(window, null);
 
             if (rootModel is IHaveDisplayName
                 && window.ReadLocalValue(Window.TitleProperty) == DependencyProperty.UnsetValue
@@ -53,18 +40,16 @@ namespace Caliburn.Micro
                 window.SetBinding(Window.TitleProperty, new Binding(nameof(IHaveDisplayName.DisplayName)) { Mode = BindingMode.TwoWay });
             }
 
-            ApplySettings(window, settings);
             WindowConductor.Conduct(rootModel, window);
             window.Show();
         }
 
         /// <summary>
-        /// The view type of a view model type by Caliburn's naming convention, looked up in the view model's assembly: for
+        /// The window type of a view model type by Caliburn's naming convention, looked up in the view model's assembly: for
         /// <c>N.XxxViewModel</c> the types <c>N.XxxView</c> and <c>N.XxxWindow</c>, or <c>N.Xxx</c> itself when Xxx already ends
-        /// with View, Window or Page (<c>WelcomeTourWindowViewModel</c> → <c>WelcomeTourWindow</c>); a namespace part
-        /// "ViewModels" is also tried as "Views". Null when there is none.
+        /// with View or Window. Null when there is none.
         /// </summary>
-        public static Type LocateViewType(Type modelType)
+        private static Type LocateViewType(Type modelType)
         {
             const string Suffix = "ViewModel";
             var name = modelType.Name;
@@ -75,8 +60,7 @@ namespace Caliburn.Micro
 
             var baseName = name.Substring(0, name.Length - Suffix.Length);
             var names = new List<string>();
-            if (baseName.EndsWith("View", StringComparison.Ordinal) || baseName.EndsWith("Window", StringComparison.Ordinal)
-                || baseName.EndsWith("Page", StringComparison.Ordinal))
+            if (baseName.EndsWith("View", StringComparison.Ordinal) || baseName.EndsWith("Window", StringComparison.Ordinal))
             {
                 names.Add(baseName);
             }
@@ -84,72 +68,29 @@ namespace Caliburn.Micro
             names.Add(baseName + "View");
             names.Add(baseName + "Window");
 
-            var namespaces = new List<string> { modelType.Namespace };
-            var viewNamespace = ReplaceNamespacePart(modelType.Namespace, "ViewModels", "Views");
-            if (viewNamespace != modelType.Namespace)
+            var ns = modelType.Namespace;
+            foreach (var candidate in names)
             {
-                namespaces.Add(viewNamespace);
-            }
-
-            foreach (var ns in namespaces)
-            {
-                foreach (var candidate in names)
+                var fullName = string.IsNullOrEmpty(ns) ? candidate : ns + "." + candidate;
+                var type = modelType.Assembly.GetType(fullName);
+                if (type != null && !type.IsAbstract && typeof(Window).IsAssignableFrom(type))
                 {
-                    var fullName = string.IsNullOrEmpty(ns) ? candidate : ns + "." + candidate;
-                    var type = modelType.Assembly.GetType(fullName);
-                    if (type != null && !type.IsAbstract && typeof(UIElement).IsAssignableFrom(type))
-                    {
-                        return type;
-                    }
+                    return type;
                 }
             }
 
             return null;
         }
 
-        internal static bool IsGenerated(Window window) => GeneratedWindows.TryGetValue(window, out _);
-
-        private static object CreateView(object rootModel)
+        private static Window CreateView(object rootModel)
         {
             var viewType = LocateViewType(rootModel.GetType());
             if (viewType == null)
             {
-                // As Caliburn does: the window then says which view is missing.
-                return new TextBlock { Text = "Cannot find view for " + rootModel.GetType() + "." };
+                throw new InvalidOperationException("Cannot find view for " + rootModel.GetType() + ".");
             }
 
-            return Activator.CreateInstance(viewType);
-        }
-
-        private static Window WrapInWindow(object view)
-        {
-            var window = new Window
-            {
-                Content = view,
-                SizeToContent = SizeToContent.WidthAndHeight,
-                WindowStartupLocation = WindowStartupLocation.CenterScreen
-            };
-            GeneratedWindows.Add(window, null);
-            return window;
-        }
-
-        private static void ApplySettings(Window window, IDictionary<string, object> settings)
-        {
-            if (settings == null)
-            {
-                return;
-            }
-
-            foreach (var pair in settings)
-            {
-                var property = window.GetType().GetProperty(pair.Key);
-                if (property == null || !property.CanWrite)
-                {
-                    throw new ArgumentException("Window has no settable property " + pair.Key + ".", nameof(settings));
-                }
-
-                property.SetValue(window, pair.Value, null);
-            }
+            return (Window)Activator.CreateInstance(viewType);
         }
 
         /// <summary>Ties a view model's life cycle to its window.</summary>
@@ -257,25 +198,6 @@ namespace Caliburn.Micro
                     view.Close();
                 }
             }
-        }
-
-        private static string ReplaceNamespacePart(string ns, string part, string replacement)
-        {
-            if (string.IsNullOrEmpty(ns))
-            {
-                return ns;
-            }
-
-            var parts = ns.Split('.');
-            for (var i = 0; i < parts.Length; i++)
-            {
-                if (parts[i] == part)
-                {
-                    parts[i] = replacement;
-                }
-            }
-
-            return string.Join(".", parts);
         }
     }
 }

@@ -54,10 +54,10 @@ namespace Caliburn.Micro
             }
         }
 
-        /// <summary>The view the application wrote: for a window that WindowManager made around a view, that view.</summary>
+        /// <summary>The view the application wrote: WindowManager makes no window around a view, so the view itself.</summary>
         public object GetFirstNonGeneratedView(object view)
         {
-            return view is Window window && WindowManager.IsGenerated(window) ? window.Content : view;
+            return view;
         }
 
         public void ExecuteOnFirstLoad(object view, Action<object> handler)

@@ -32,12 +32,6 @@ namespace ManagedWinapi
             context = SynchronizationContext.Current;
         }
 
-        public Hotkey(IContainer container)
-            : this()
-        {
-            container.Add(this);
-        }
-
         /// <summary>Raised when the combination is pressed while the hotkey is enabled.</summary>
         public event EventHandler HotkeyPressed;
 

@@ -116,7 +116,6 @@ namespace NHttp {
 		}
 
 		public HttpContext Context { get; }
-		public HttpRequest Request => Context.Request;
 		public HttpResponse Response => Context.Response;
 	}
 
@@ -141,20 +140,15 @@ namespace NHttp {
 	public class HttpRequest {
 		internal HttpRequest(HttpListenerRequest request, Stream input) {
 			HttpMethod = request.HttpMethod;
-			Url = request.Url;
-			Headers = request.Headers;
 			InputStream = input;
 		}
 
 		public string HttpMethod { get; }
-		public Uri Url { get; }
-		public NameValueCollection Headers { get; }
 		public Stream InputStream { get; }
 	}
 
 	public class HttpResponse {
 		public int StatusCode { get; set; } = 200;
-		public string ContentType { get; set; }
 		public DateTime ExpiresAbsolute { get; set; }
 		public NameValueCollection Headers { get; } = new NameValueCollection();
 		public Stream OutputStream { get; } = new MemoryStream();
@@ -171,9 +165,6 @@ namespace NHttp {
 				else if (!string.Equals(name, "Content-Length", StringComparison.OrdinalIgnoreCase)) {
 					response.Headers[name] = Headers[name];
 				}
-			}
-			if (ContentType != null) {
-				response.ContentType = ContentType;
 			}
 			if (ExpiresAbsolute != default(DateTime)) {
 				response.Headers["Expires"] = ExpiresAbsolute.ToUniversalTime().ToString("R");

@@ -8,17 +8,14 @@ namespace QuickGraph.Graphviz.Dot
     public enum GraphvizRankDirection
     {
         TB,
-        LR,
-        BT,
-        RL
+        LR
     }
 
     /// <summary>The DOT <c>shape</c> attribute of a node; <see cref="Unspecified"/> writes none.</summary>
     public enum GraphvizVertexShape
     {
         Unspecified,
-        Box,
-        Ellipse
+        Box
     }
 
     /// <summary>A colour with alpha; written as <c>#RRGGBB</c>, or <c>#RRGGBBAA</c> when not opaque.</summary>

@@ -1,8 +1,6 @@
 // Plain stand-in for the Windows shell (ShellExecute), which opens a document, a folder or an
 // address with the program the system associates with it. This host has no such shell: the
-// stand-in records what was asked and tells whoever plays the desktop (Opened), so a run can
-// check it and show the opened document.
-using System;
+// stand-in records what was asked, so a run can check it.
 using System.Collections.Generic;
 
 namespace StandInShell
@@ -10,8 +8,6 @@ namespace StandInShell
     public static class Shell
     {
         private static readonly List<string> OpenedTargets = new List<string>();
-
-        public static event Action<string> Opened;
 
         /// <summary>What was asked to be opened, oldest first.</summary>
         public static string[] OpenedSoFar
@@ -31,8 +27,6 @@ namespace StandInShell
             {
                 OpenedTargets.Add(target);
             }
-
-            Opened?.Invoke(target);
         }
     }
 }

@@ -36,10 +36,8 @@ namespace System.Data.SqlServerCe
                 {
                     case CreateTableOperation o: Generate(o, inlineKeys.Where(fk => Name(fk.DependentTable) == Name(o.Name))); break;
                     case DropTableOperation o: Generate(o); break;
-                    case RenameTableOperation o: Generate(o); break;
                     case AddColumnOperation o: Generate(o); break;
                     case DropColumnOperation o: Generate(o); break;
-                    case RenameColumnOperation o: Generate(o); break;
                     case AlterColumnOperation o: Generate(o); break;
                     case AddPrimaryKeyOperation o: Generate(o); break;
                     case DropPrimaryKeyOperation o: Generate(o); break;
@@ -73,11 +71,6 @@ namespace System.Data.SqlServerCe
             Statement("DROP TABLE " + QuoteTable(operation.Name));
         }
 
-        private void Generate(RenameTableOperation operation)
-        {
-            Statement("ALTER TABLE " + QuoteTable(operation.Name) + " RENAME TO " + QuoteTable(operation.NewName));
-        }
-
         private void Generate(AddColumnOperation operation)
         {
             // ADD COLUMN takes only constant defaults: rows already there get an expression default by an UPDATE.
@@ -100,11 +93,6 @@ namespace System.Data.SqlServerCe
         private void Generate(DropColumnOperation operation)
         {
             Statement("ALTER TABLE " + QuoteTable(operation.Table) + " DROP COLUMN " + Quote(operation.Name));
-        }
-
-        private void Generate(RenameColumnOperation operation)
-        {
-            Statement("ALTER TABLE " + QuoteTable(operation.Table) + " RENAME COLUMN " + Quote(operation.Name) + " TO " + Quote(operation.NewName));
         }
 
         private void Generate(AlterColumnOperation operation)

@@ -62,12 +62,6 @@ namespace System.Data.SqlServerCe
             SQLiteConnection.CreateFile(file);
         }
 
-        protected override void DbDeleteDatabase(DbConnection connection, int? commandTimeout, StoreItemCollection storeItemCollection)
-        {
-            SQLiteConnection.ClearAllPools();
-            File.Delete(GetFile(connection));
-        }
-
         private static string GetFile(DbConnection connection)
         {
             var dataSource = new SqlCeConnectionStringBuilder(connection.ConnectionString).DataSource;

@@ -4,7 +4,6 @@
 // .NET Framework's and Mono's System.Drawing.Icon read this form (PNG-compressed images are not written).
 namespace System.Drawing.IconLib
 {
-    using System.Collections;
     using System.Collections.Generic;
     using System.Drawing.Imaging;
     using System.IO;
@@ -34,7 +33,7 @@ namespace System.Drawing.IconLib
     }
 
     /// <summary>One icon: images of the same picture in several sizes.</summary>
-    public class SingleIcon : IEnumerable<IconImage>
+    public class SingleIcon
     {
         private readonly List<IconImage> images = new List<IconImage>();
 
@@ -44,10 +43,6 @@ namespace System.Drawing.IconLib
         }
 
         public string Name { get; set; }
-
-        public int Count => images.Count;
-
-        public IconImage this[int index] => images[index];
 
         /// <summary>Adds a copy of the bitmap (at most 256 pixels each side, one image per size) as 32-bpp ARGB.</summary>
         public IconImage Add(Bitmap bitmap)
@@ -115,10 +110,6 @@ namespace System.Drawing.IconLib
                 }
             }
         }
-
-        public IEnumerator<IconImage> GetEnumerator() => images.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     /// <summary>One image of an icon.</summary>
@@ -140,8 +131,6 @@ namespace System.Drawing.IconLib
         public Bitmap Image { get; }
 
         public Size Size => Image.Size;
-
-        public PixelFormat PixelFormat => PixelFormat.Format32bppArgb;
 
         /// <summary>The image as an icon resource: BITMAPINFOHEADER, the BGRA pixels bottom-up, then the AND mask bottom-up.</summary>
         internal byte[] ToDib()

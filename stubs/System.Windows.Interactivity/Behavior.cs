@@ -51,9 +51,6 @@ namespace System.Windows.Interactivity
             }
         }
 
-        /// <summary>The type of object it can be attached to.</summary>
-        protected Type AssociatedType => associatedType;
-
         /// <summary>Attaches it (again to the same object: nothing). Throws when it is attached elsewhere or the type is wrong.</summary>
         public void Attach(DependencyObject dependencyObject)
         {

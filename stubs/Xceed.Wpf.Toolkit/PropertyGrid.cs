@@ -152,7 +152,7 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
         }
     }
 
-    public class PropertyItem : INotifyPropertyChanged
+    public class PropertyItem
     {
         private readonly PropertyGrid grid;
         private object value;
@@ -178,8 +178,6 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
             }
         }
 
-        public event PropertyChangedEventHandler PropertyChanged;
-
         public string DisplayName { get; }
 
         public Type PropertyType { get; }
@@ -193,7 +191,7 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
                 this.value = value;
                 error = null;
                 properties = null;
-                Changed(nameof(Value));
+                Changed();
             }
         }
 
@@ -205,7 +203,7 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
             {
                 if (isExpanded == value) return;
                 isExpanded = value;
-                Changed(nameof(IsExpanded));
+                Changed();
             }
         }
 
@@ -217,7 +215,7 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
             {
                 if (isExpandable == value) return;
                 isExpandable = value;
-                Changed(nameof(IsExpandable));
+                Changed();
             }
         }
 
@@ -258,9 +256,8 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
             return Convert.ToString(value, CultureInfo.CurrentCulture);
         }
 
-        private void Changed(string propertyName)
+        private void Changed()
         {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
             grid?.ScheduleRebuild();
         }
     }

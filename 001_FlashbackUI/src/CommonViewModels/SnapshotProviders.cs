@@ -50,10 +50,6 @@ namespace Flashback.UI.CommonViewModels
                     : -1;
             }
         }
-
-        public void OnReset(int count)
-        {
-        }
     }
 
     /// <summary>
@@ -91,10 +87,6 @@ namespace Flashback.UI.CommonViewModels
         public int IndexOf(SnapshotViewModel item)
         {
             return -1;
-        }
-
-        public void OnReset(int count)
-        {
         }
     }
 }
