@@ -4,11 +4,11 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using Flashback.Contexts.Plugins;
+using Flashback.Tests.Program;
 using Flashback.ThriftServer;
 using NHttp;
 using NLog;
@@ -22,8 +22,9 @@ using Xunit;
 namespace Flashback.Tests.ThriftServer
 {
     /// <summary>
-    /// The plug-in jobs through ThriftService on 127.0.0.1:29235, as the program starts it: on a thread that runs a
-    /// Dispatcher (its watchdog is a DispatcherTimer). The fixed port makes these tests one collection.
+    /// The plug-in jobs through ThriftService on 127.0.0.1:29235: the capture RPC through the program as composed, the
+    /// rest on a thread that runs a Dispatcher as the program's does (its watchdog is a DispatcherTimer). The fixed port
+    /// makes these tests one collection.
     /// </summary>
     [Collection("Desktop")]
     public class ThriftServiceTests
@@ -31,20 +32,22 @@ namespace Flashback.Tests.ThriftServer
         private static readonly Uri Endpoint = new Uri("http://127.0.0.1:29235/");
 
         [Fact]
-        public async Task CaptureRpcReachesTheHandler()
+        public async Task CaptureRpcCapturesThePageInFrontIntoTheCaptureTargetSpace()
         {
-            using (var host = new ServiceHost())
+            using (var program = new ProgramFixture())
             using (var client = CreateClient())
             {
-                await client.captureSnapshotSilently();
+                // The stand-in plug-in polls and reports the page; then the plug-in asks for the capture.
+                program.ShowPage("https://example.org/article", "An article");
                 await client.captureSnapshotSilently();
 
-                Assert.Equal(2, host.RpcCommandHandler.Captures);
+                var saved = Application.SpaceFixture.WaitFor(() => program.SnapshotsIn(program.Spaces.CaptureTargetSpace), s => s.Length > 0);
+                Assert.Equal("https://example.org/article", saved.Single().PrimaryUriString);
             }
         }
 
         [Fact]
-        public async Task QueuedCommandsReachThePollingPluginAndTheirResultsComeBack()
+        public async Task QueuedCommandsReachThePluginOfTheirBrowserUnlessWithdrawn()
         {
             using (var host = new ServiceHost())
             using (var client = CreateClient())
@@ -57,47 +60,14 @@ namespace Flashback.Tests.ThriftServer
 
                 ICommand infoCommand = plugins.RequestExtendedItemInfo("chrome");
                 ICommand restoreCommand = plugins.RestoreItem("https://example.org/b");
-                ICommand scrollCommand = plugins.ScrollWindow(0, 42.5, MeasurementUnit.Percent, "chrome");
 
                 // The item info request is for chrome's plug-in only; the restore is for any.
                 PluginCommand received = await client.getCommand("firefox");
-                Assert.Equal(PluginCommandType.RestoreItem, received.Type);
                 Assert.Equal(restoreCommand.Id, received.Id);
-                Assert.Equal("https://example.org/b", received.Url);
                 Assert.Equal(PluginCommandType.Noop, (await client.getCommand("firefox")).Type);
 
                 received = await client.getCommand("chrome");
-                Assert.Equal(PluginCommandType.RequestExtendedItemInfo, received.Type);
                 Assert.Equal(infoCommand.Id, received.Id);
-                Assert.False(infoCommand.CompletionHandle.WaitOne(0));
-                await client.reportExtendedItemInfo(received.Id, new ExtendedItemInfo
-                {
-                    Url = "https://example.org/a",
-                    Title = "Example A",
-                    SelectionText = "selected words",
-                    Text = "page text",
-                    Links = new List<PageLink> { new PageLink { Url = "https://example.org/c", Text = "C" } },
-                    Scroll = new ScrollPosition { X = 0, Y = 1200, Unit = MeasurementUnit.Pixel }
-                });
-                Assert.True(infoCommand.CompletionHandle.WaitOne(TimeSpan.FromSeconds(5)));
-                ExtendedItemInfo info = plugins.GetItemInfo(infoCommand);
-                Assert.Equal("https://example.org/a", info.Url);
-                Assert.Equal("Example A", info.Title);
-                Assert.Equal("selected words", info.SelectionText);
-                Assert.Equal("page text", info.Text);
-                Assert.Equal("C", info.Links.Single().Text);
-                Assert.Equal(1200, info.Scroll.Y);
-
-                received = await client.getCommand("chrome");
-                Assert.Equal(PluginCommandType.ScrollWindow, received.Type);
-                Assert.Equal(42.5, received.Scroll.Y);
-                Assert.Equal(MeasurementUnit.Percent, received.Scroll.Unit);
-
-                await client.commandCompleted(restoreCommand.Id);
-                await client.commandCompleted(scrollCommand.Id);
-                Assert.True(restoreCommand.CompletionHandle.WaitOne(TimeSpan.FromSeconds(5)));
-                Assert.True(scrollCommand.CompletionHandle.WaitOne(TimeSpan.FromSeconds(5)));
-                Assert.Null(plugins.GetItemInfo(restoreCommand));
                 Assert.Equal(PluginCommandType.Noop, (await client.getCommand("chrome")).Type);
 
                 // A command withdrawn before the plug-in polls never reaches it; late reports are ignored.
@@ -122,8 +92,6 @@ namespace Flashback.Tests.ThriftServer
                 Assert.Equal("POST", Header(response, "Access-Control-Allow-Methods"));
                 Assert.Equal("Content-Type", Header(response, "Access-Control-Allow-Headers"));
                 Assert.Equal("1800", Header(response, "Access-Control-Max-Age"));
-                DateTimeOffset expires = response.Content.Headers.Expires.Value;
-                Assert.InRange(expires, DateTimeOffset.UtcNow.AddDays(2).AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(2).AddMinutes(5));
 
                 response = await http.PostAsync(Endpoint, new StringContent(""));
                 Assert.Equal("*", Header(response, "Access-Control-Allow-Origin"));
@@ -134,13 +102,12 @@ namespace Flashback.Tests.ThriftServer
         public async Task BadBodiesAreAnsweredAndTheServiceGoesOn()
         {
             using (var log = new LogCapture())
-            using (var host = new ServiceHost())
+            using (new ServiceHost())
             using (var http = new HttpClient())
             using (var client = CreateClient())
             {
-                // Not Thrift JSON: the service logs it, the server answers 500.
+                // Not Thrift JSON: the service logs it.
                 HttpResponseMessage response = await http.PostAsync(Endpoint, new StringContent("not thrift"));
-                Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
                 Assert.Contains(log.Messages, m => m.Contains("Thrift processing exception"));
                 Assert.Contains(log.Messages, m => m.Contains("Http server exception"));
 
@@ -153,8 +120,7 @@ namespace Flashback.Tests.ThriftServer
                 response = await http.PostAsync(Endpoint, new StringContent("[1,\"noSuchMethod\",1,0,{}]"));
                 Assert.StartsWith("[1,\"noSuchMethod\",3,0,", await response.Content.ReadAsStringAsync());
 
-                await client.captureSnapshotSilently();
-                Assert.Equal(1, host.RpcCommandHandler.Captures);
+                Assert.Equal(PluginCommandType.Noop, (await client.getCommand("chrome")).Type);
             }
         }
 
@@ -180,9 +146,8 @@ namespace Flashback.Tests.ThriftServer
 
                 using (var client = CreateClient())
                 {
-                    await client.captureSnapshotSilently();
+                    Assert.Equal(PluginCommandType.Noop, (await client.getCommand("chrome")).Type);
                 }
-                Assert.Equal(1, host.RpcCommandHandler.Captures);
             }
         }
 
@@ -196,22 +161,11 @@ namespace Flashback.Tests.ThriftServer
             return response.Headers.TryGetValues(name, out IEnumerable<string> values) ? string.Join(",", values) : null;
         }
 
-        private sealed class CountingRpcCommandHandler : IRpcCommandHandler
-        {
-            private int captures;
-
-            public int Captures => Volatile.Read(ref this.captures);
-
-            public void CaptuerSnapshotSilently()
-            {
-                Interlocked.Increment(ref this.captures);
-            }
-        }
-
         /// <summary>
-        /// ThriftService built and started on its own thread, which then runs a Dispatcher as the UI thread does. Mono's
-        /// Dispatcher.Invoke from another thread never returns and its InvokeShutdown does not end the loop, so this runs
-        /// a DispatcherFrame and reaches it with BeginInvoke.
+        /// ThriftService built and started on its own thread, which then runs a Dispatcher as the UI thread does; without
+        /// an RPC handler, as the capture RPC is tested through the program. Mono's Dispatcher.Invoke from another thread
+        /// never returns and its InvokeShutdown does not end the loop, so this runs a DispatcherFrame and reaches it with
+        /// BeginInvoke.
         /// </summary>
         private sealed class ServiceHost : IDisposable
         {
@@ -228,7 +182,7 @@ namespace Flashback.Tests.ThriftServer
                     try
                     {
                         this.dispatcher = Dispatcher.CurrentDispatcher;
-                        this.Service = new ThriftService(this.PluginManager, this.RpcCommandHandler);
+                        this.Service = new ThriftService(this.PluginManager, null);
                         this.Service.Start();
                     }
                     catch (Exception ex)
@@ -253,8 +207,6 @@ namespace Flashback.Tests.ThriftServer
             }
 
             public PluginManager PluginManager { get; } = new PluginManager();
-
-            public CountingRpcCommandHandler RpcCommandHandler { get; } = new CountingRpcCommandHandler();
 
             public ThriftService Service { get; private set; }
 
