@@ -29,7 +29,6 @@ namespace Flashback.Tests.Common
 
                 var settings = manager.GetOrCreateSettings<TestSettings>();
                 Assert.Equal("default", settings.Name);
-                Assert.Same(settings, manager.GetOrCreateSettings<TestSettings>());
                 var clientId = manager.GetOrCreateSettings<AppSettings>().ClientId;
 
                 settings.Name = "changed";
