@@ -33,7 +33,10 @@ namespace Flashback.UI.Controls.DockPanel
         /// <summary>The closed space selector opens while snapshots are dragged over it.</summary>
         private void Spaces_OnDragEnter(object sender, DragEventArgs e) => ((ComboBox)sender).IsDropDownOpen = true;
 
-        /// <summary>Null while the closed active space leaves the list: the space closing handler picks the next.</summary>
+        /// <summary>
+        /// The user's choice becomes the active space. The selection is null while a closed active
+        /// space leaves the list, and the space closing handler then picks the next one.
+        /// </summary>
         private void Spaces_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (((ComboBox)sender).SelectedItem is SpaceViewModel space)
