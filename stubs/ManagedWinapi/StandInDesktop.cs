@@ -63,6 +63,14 @@ namespace ManagedWinapi.Windows
             }
 
             var process = Process.Start(new ProcessStartInfo(executable, "3600") { UseShellExecute = false });
+
+            // Mono names a process after the modules it has mapped, and reads the name once: wait until the copy runs.
+            var maps = "/proc/" + process.Id + "/maps";
+            for (var tries = 0; tries < 100 && !File.ReadAllText(maps).Contains(executable); tries++)
+            {
+                Thread.Sleep(50);
+            }
+
             lock (SyncRoot)
             {
                 Started.Add(process);
