@@ -42,13 +42,23 @@ namespace Flashback.ThriftServer {
 		}
 
 		public void Stop() {
+			watchDogTimer.Stop();
 			httpServer.Stop();
 			httpServer.Dispose();
 		}
 
 		private void ProcessRequest(HttpRequestEventArgs args) {
 			NameValueCollection headers = args.Response.Headers;
-			headers["Access-Control-Allow-Origin"] = "*";
+			// A browser names the page that sends a request in its Origin: only the plug-ins' own
+			// (extension) pages are answered, so a web page can neither run commands nor read answers.
+			string origin = args.Context.Request.Headers["Origin"];
+			if (origin != null && !origin.StartsWith("chrome-extension://") && !origin.StartsWith("moz-extension://")) {
+				args.Response.StatusCode = 403;
+				return;
+			}
+			if (origin != null) {
+				headers["Access-Control-Allow-Origin"] = origin;
+			}
 			if (args.Context.Request.HttpMethod == "POST") {
 				ProcessPostRequestAsync(args.Context.Request.InputStream, args.Context.Response.OutputStream).GetAwaiter().GetResult();
 			}

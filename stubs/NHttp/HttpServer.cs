@@ -140,10 +140,12 @@ namespace NHttp {
 	public class HttpRequest {
 		internal HttpRequest(HttpListenerRequest request, Stream input) {
 			HttpMethod = request.HttpMethod;
+			Headers = request.Headers;
 			InputStream = input;
 		}
 
 		public string HttpMethod { get; }
+		public NameValueCollection Headers { get; }
 		public Stream InputStream { get; }
 	}
 

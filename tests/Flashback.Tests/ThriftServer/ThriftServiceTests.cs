@@ -82,19 +82,27 @@ namespace Flashback.Tests.ThriftServer
         [Fact]
         public async Task OptionsGetsTheCorsAnswer()
         {
-            using (new ServiceHost())
+            using (var host = new ServiceHost())
             using (var http = new HttpClient())
             {
-                HttpResponseMessage response = await http.SendAsync(new HttpRequestMessage(HttpMethod.Options, Endpoint));
+                const string PluginOrigin = "chrome-extension://abcdefghijklmnop";
+                var options = new HttpRequestMessage(HttpMethod.Options, Endpoint);
+                options.Headers.Add("Origin", PluginOrigin);
+                HttpResponseMessage response = await http.SendAsync(options);
 
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-                Assert.Equal("*", Header(response, "Access-Control-Allow-Origin"));
+                Assert.Equal(PluginOrigin, Header(response, "Access-Control-Allow-Origin"));
                 Assert.Equal("POST", Header(response, "Access-Control-Allow-Methods"));
                 Assert.Equal("Content-Type", Header(response, "Access-Control-Allow-Headers"));
                 Assert.Equal("1800", Header(response, "Access-Control-Max-Age"));
 
-                response = await http.PostAsync(Endpoint, new StringContent(""));
-                Assert.Equal("*", Header(response, "Access-Control-Allow-Origin"));
+                // A web page's request names the page in its Origin: it is refused and runs nothing.
+                var fromPage = new HttpRequestMessage(HttpMethod.Post, Endpoint) { Content = new StringContent("[1,\"getCommand\",1,0,{\"1\":{\"str\":\"chrome\"}}]") };
+                fromPage.Headers.Add("Origin", "https://example.com");
+                response = await http.SendAsync(fromPage);
+                Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+                Assert.Null(Header(response, "Access-Control-Allow-Origin"));
+                Assert.False(host.PluginManager.IsPluginConnected("chrome"));
             }
         }
 
