@@ -217,9 +217,10 @@ namespace Flashback.UI {
         files.Add(outputFilenameWithExt);
         clipboardData.SetFileDropList(files);
 
-        // This asks the shell to move the temporary file rather than copy it.
+        // This asks the shell to move the temporary file rather than copy it; the shell reads the
+        // effect as a 4-byte value.
         clipboardData.SetData("Preferred DropEffect",
-                                  DragDropEffects.Move);
+                                  new MemoryStream(BitConverter.GetBytes((int)DragDropEffects.Move)));
       }
       return clipboardData;
     }

@@ -238,6 +238,8 @@ namespace Flashback.UI
                         }
                     }
                     singleIcon.Add(bitmap);
+                    // The icon keeps a copy of the bitmap.
+                    bitmap.Dispose();
                 }
 
                 // The icon is built by saving the multi-size image to a stream and loading it back

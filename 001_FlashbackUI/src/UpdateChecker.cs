@@ -52,11 +52,11 @@ namespace Flashback.UI
             {
                 if (criticalOnly)
                 {
-                    Process.Start(updaterPath, "/silentcritical -nofreqcheck ");
+                    Process.Start(updaterPath, "/silentcritical -nofreqcheck ")?.Dispose();
                 }
                 else
                 {
-                    Process.Start(updaterPath, "/silentall -nofreqcheck ");
+                    Process.Start(updaterPath, "/silentall -nofreqcheck ")?.Dispose();
                 }
             }
             else

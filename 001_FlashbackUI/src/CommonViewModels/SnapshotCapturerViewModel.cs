@@ -136,7 +136,7 @@ namespace Flashback.UI.CommonViewModels
 					{
 						TriggeredBy = source,
 						WithNote = withNote,
-						Result = successfullCapture ? "Success" : hasWarnings ? "Warning" : "Error",
+						Result = !successfullCapture ? "Error" : hasWarnings ? "Warning" : "Success",
 						ScreenCaptureTimeMS = (int)screenCaptureTime.TotalMilliseconds,
 						CaptureTimeMS = (int)captureTime.TotalMilliseconds,
 						SaveTimeMS = (int)saveTime.TotalMilliseconds

@@ -290,6 +290,8 @@ namespace Flashback.UI.CommonViewModels
 			if (SelectedSnapshot == null || SelectedSnapshot.Model.PrimaryUri == null)
 			{
 				haveMultipleSnapshotsForDocument = false;
+				NotifyOfPropertyChange(() => CanShowNext);
+				NotifyOfPropertyChange(() => CanShowPrevious);
 				return;
 			}
 
@@ -381,9 +383,9 @@ namespace Flashback.UI.CommonViewModels
 			searchSnapshots = null;
 			SelectedSnapshot = null;
 
+			var cancellation = new CancellationTokenSource();
 			try
 			{
-				var cancellation = new CancellationTokenSource();
 				searchTaskCancellation = cancellation;
 				NotifyOfPropertyChange(() => IsSearchInProgress);
 				NotifyOfPropertyChange(() => NothingFoundUsingSearch);
@@ -391,10 +393,13 @@ namespace Flashback.UI.CommonViewModels
 				// The previous result set is disposed before it is replaced.
 				searchResults?.Dispose();
 				// At most 100 documents are fetched per query.
-				searchResults = await space.Searcher.FindDocuments(query, 100, cancellation.Token);
-				// A search cancelled while awaiting is dropped here so it cannot publish its
-				// results.
+				var results = await space.Searcher.FindDocuments(query, 100, cancellation.Token);
+				// A search cancelled while awaiting disposes its results and is dropped here, so it
+				// cannot publish them nor take the place of a newer search's results.
+				if (cancellation.IsCancellationRequested)
+					results.Dispose();
 				cancellation.Token.ThrowIfCancellationRequested();
+				searchResults = results;
 				var provider = new SearchResultsProvider(searchResults, spaceViewModelFactory);
 				// Results are paged into the list ten items at a time.
 				searchSnapshots = new VirtualizingObservableCollection<SnapshotViewModel>(provider, null, null, 10);
@@ -410,6 +415,14 @@ namespace Flashback.UI.CommonViewModels
 			catch (Exception e)
 			{
 				Log.Error(e, "Failed to search");
+				// A failed search is over: unless a newer one runs, nothing is in progress and
+				// nothing was found.
+				if (searchTaskCancellation == cancellation)
+				{
+					searchTaskCancellation = null;
+					NotifyOfPropertyChange(() => IsSearchInProgress);
+					NotifyOfPropertyChange(() => NothingFoundUsingSearch);
+				}
 			}
 		}
 

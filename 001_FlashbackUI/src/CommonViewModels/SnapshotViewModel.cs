@@ -232,8 +232,13 @@ namespace Flashback.UI.CommonViewModels
                         {
                             image = new BitmapImage();
                             image.BeginInit();
-                            image.StreamSource = space.DataStore.OpenReadOnlyFileByHash(screenshotHash);
-                            image.EndInit();
+                            // OnLoad reads the whole file in EndInit, so the stream is closed after it.
+                            image.CacheOption = BitmapCacheOption.OnLoad;
+                            using (var stream = space.DataStore.OpenReadOnlyFileByHash(screenshotHash))
+                            {
+                                image.StreamSource = stream;
+                                image.EndInit();
+                            }
                             screenshotImage = new WeakReference<BitmapImage>(image);
                         }
                     }
@@ -304,8 +309,9 @@ namespace Flashback.UI.CommonViewModels
                                     // ratio, and it may scale up as well as down.
                                     Size thumbSize = ExpandToBound(bitmap.Size, MaxThumbDimensions);
 
-                                    bitmap.GetThumbnailImage(thumbSize.Width, thumbSize.Height, () => true, IntPtr.Zero)
-                                        .Save(snapshotThumbnailFile);
+                                    using (bitmap)
+                                    using (var thumbnail = bitmap.GetThumbnailImage(thumbSize.Width, thumbSize.Height, () => true, IntPtr.Zero))
+                                        thumbnail.Save(snapshotThumbnailFile);
                                     // Raising the change makes the binding read the getter again,
                                     // and this time it finds the file on disk.
                                     NotifyOfPropertyChange(() => ThumbnailImageSource);
@@ -324,7 +330,18 @@ namespace Flashback.UI.CommonViewModels
                                 Task.Delay(TimeSpan.FromSeconds(10)).ContinueWith(t =>
                                 {
                                     foreach (string file in oldThumbnails)
-                                        File.Delete(file);
+                                    {
+                                        // A file still in use is logged and left; the others are
+                                        // deleted all the same.
+                                        try
+                                        {
+                                            File.Delete(file);
+                                        }
+                                        catch (Exception exception)
+                                        {
+                                            Log.Warn(exception, "Failed to delete old thumbnail");
+                                        }
+                                    }
                                 });
                             }, DispatcherPriority.Background);
                         }
@@ -601,11 +618,15 @@ namespace Flashback.UI.CommonViewModels
                                 }
                                 if (File.Exists(path))
                                 {
-                                    return
-                                        Imaging.CreateBitmapSourceFromHIcon(
-                                            System.Drawing.Icon.ExtractAssociatedIcon(path).Handle,
-                                            Int32Rect.Empty,
-                                            BitmapSizeOptions.FromWidthAndHeight(16, 16));
+                                    // The bitmap source is a copy, so the extracted icon is released.
+                                    using (var icon = System.Drawing.Icon.ExtractAssociatedIcon(path))
+                                    {
+                                        return
+                                            Imaging.CreateBitmapSourceFromHIcon(
+                                                icon.Handle,
+                                                Int32Rect.Empty,
+                                                BitmapSizeOptions.FromWidthAndHeight(16, 16));
+                                    }
                                 }
                             }
                             catch
@@ -836,8 +857,15 @@ namespace Flashback.UI.CommonViewModels
                 // This runs on the thread pool so the blocking wait does not stall the UI. Any
                 // pending edits are written before the insert event is published back on the UI
                 // thread.
-                EnsureSaved().Wait();
-                eventAggregator.PublishOnUIThreadAsync(new InsertSnapshotEvent(this, style));
+                try
+                {
+                    EnsureSaved().Wait();
+                    eventAggregator.PublishOnUIThreadAsync(new InsertSnapshotEvent(this, style));
+                }
+                catch (Exception exception)
+                {
+                    Log.Error(exception, "Failed to save the snapshot before inserting it");
+                }
             });
         }
 

@@ -27,16 +27,16 @@ namespace Flashback.UI.CommonViewModels
                 // Each loop pass emits the text before the next <b>, then the bold span, and keeps
                 // what follows </b>. For "a<b>x</b>c" that gives "a", bold "x", then "c".
                 var remaining = s;
-                // Expects every <b> to have a later </b>; the bold length is computed from the
-                // first </b>, so markers must be well formed and not nested.
-                while (remaining.IndexOf("<b>") != -1)
+                // The bold span ends at the first </b> after its <b>; a <b> with no later </b>, and
+                // what follows it, stay plain text, as does a </b> before the first <b>.
+                while (remaining.IndexOf("<b>") != -1 && remaining.IndexOf("</b>", remaining.IndexOf("<b>")) != -1)
                 {
                     textBlock.Inlines.Add(new Run(remaining.Substring(0, remaining.IndexOf("<b>"))));
-                    textBlock.Inlines.Add(new Run(remaining.Substring(remaining.IndexOf("<b>") + 3,remaining.IndexOf("</b>") - (remaining.IndexOf("<b>") + 3)))
+                    textBlock.Inlines.Add(new Run(remaining.Substring(remaining.IndexOf("<b>") + 3,remaining.IndexOf("</b>", remaining.IndexOf("<b>")) - (remaining.IndexOf("<b>") + 3)))
                     {
                         FontWeight = FontWeights.Bold
                     });
-                    remaining = remaining.Substring(remaining.IndexOf("</b>") + 4);
+                    remaining = remaining.Substring(remaining.IndexOf("</b>", remaining.IndexOf("<b>")) + 4);
                 }
                 // Skips an empty trailing run when the text ends with </b>.
                 if (remaining.Length > 0)

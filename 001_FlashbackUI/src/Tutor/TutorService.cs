@@ -47,6 +47,9 @@ namespace Flashback.UI.Tutor
 
 		public void Stop()
 		{
+			// Start subscribes both again.
+			subscriptions.Clear();
+			uiManager.DockPanel.Hidden -= DockPanelOnHidden;
 		}
 
 		private void DockPanelOnHidden(object sender, Controls.DockPanel.EventArgsWithReason eventArgsWithReason)

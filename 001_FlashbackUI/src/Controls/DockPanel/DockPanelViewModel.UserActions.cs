@@ -77,7 +77,7 @@ public partial class DockPanelViewModel
 			}
 			else
 			{
-				var currentSpaceContainsTargetSnapshot = this.ActiveSnapshotInfo.IsPresentInSpace(this.activeSpace.Id);
+				var currentSpaceContainsTargetSnapshot = this.activeSpace != null && this.ActiveSnapshotInfo.IsPresentInSpace(this.activeSpace.Id);
 
 				foreach (var space in this.Spaces)
 				{
@@ -486,9 +486,9 @@ public partial class DockPanelViewModel
 
 		this.dockPanelWindow.Height = screenWorkArea.Height;
 		this.dockPanelWindow.Top = screenWorkArea.Top;
-		// Right-aligned on the primary work area. With a 1920-wide area in normal mode, Left =
-		// 1920 - 1200 = 720.
-		this.dockPanelWindow.Left = screenWorkArea.Width - dockPanelWindow.Width;
+		// Right-aligned on the primary work area. With a 1920-wide area from x = 0 in normal mode,
+		// Left = 1920 - 1200 = 720.
+		this.dockPanelWindow.Left = screenWorkArea.Right - dockPanelWindow.Width;
 	}
 }
 }

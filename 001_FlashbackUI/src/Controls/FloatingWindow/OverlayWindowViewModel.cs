@@ -222,7 +222,18 @@ namespace Flashback.UI.Controls.FloatingWindow
             overlayWindow.Opacity = 1;
             overlayWindow.Topmost = true;
             
-            RecentlyCapturedSnapshotViewModel = spaceViewModelFactory.GetViewModel(await capture.CaptureStage.Task);
+            try
+            {
+                RecentlyCapturedSnapshotViewModel = spaceViewModelFactory.GetViewModel(await capture.CaptureStage.Task);
+            }
+            catch (Exception ex)
+            {
+                // A capture that fails or is cancelled takes down the overlay made visible above; the
+                // capturer reports the failure itself.
+                Log.Debug(ex, "Capture failed, hiding the overlay");
+                HideWindow();
+                return;
+            }
             // With the note box shown the overlay stays up until HideWindow is called from
             // outside.
             if (ShowNoteBox)

@@ -32,6 +32,8 @@ namespace Flashback.UI.Controls.SnapshotList
                 if (Equals(value, currentList)) return;
                 currentList = value;
                 NotifyOfPropertyChange(() => CurrentList);
+                // The current list changes with every push and pop, and so may CanGoBack.
+                NotifyOfPropertyChange(() => CanGoBack);
             }
         }
 
