@@ -73,13 +73,13 @@ public class ActiveSnapshotInfoProvider : IActiveSnapshotInfoProvider, IService
         lock (this.syncRoot)
         {
             this.lastSnapshot = snapshot;
-        }
 
-        // A null snapshot publishes null at once, clearing any earlier info.
-        if (snapshot == null)
-        {
-            this.activeSnapshotInfoObservable.OnNext(null);
-            return;
+            // A null snapshot publishes null at once, clearing any earlier info.
+            if (snapshot == null)
+            {
+                this.activeSnapshotInfoObservable.OnNext(null);
+                return;
+            }
         }
 
         var mentions = new List<SpaceMention>();
@@ -100,37 +100,38 @@ public class ActiveSnapshotInfoProvider : IActiveSnapshotInfoProvider, IService
             {
                 foreach (var space in this.spaceManager.Spaces)
                 {
-                    // History spaces are skipped, so only manually kept collections count as
-                    // earlier records.
-                    if (space.SpaceType == SpaceType.History) continue;
-
-                    using (var db = space.GetReadOnlyDataContext())
+                    // History spaces are left out of the mentions, so only manually kept
+                    // collections count as earlier records; the search check below covers every space.
+                    if (space.SpaceType != SpaceType.History)
                     {
-                        bool any;
-                        // A cheap existence check runs before the heavier snapshot query, so
-                        // spaces with no matching locator cost a single lookup.
-                        if (uriHashes.Length == 1)
+                        using (var db = space.GetReadOnlyDataContext())
                         {
-                            var firstUrl = uriHashes.First();
-                            any = db.Locators.Any(l => l.UriHash == firstUrl);
-                        }
-                        else
-                        {
-                            any = db.Locators.Any(l => uriHashes.Contains(l.UriHash));
-                        }
-                        if (any)
-                        {
-                            // Auto-recorded snapshots are excluded. Those with notes come first
-                            // (false sorts before true), then the newest revision, at most 10 per
-                            // space.
-                            foreach (var mention in
-                                db.SnapshotWithLocators.AsNoTracking()
-                                  .Where(s => s.Locators.Any(l => uriHashes.Contains(l.UriHash)) && s.IsAutoRecorded == false)
-                                  .OrderBy(s => s.Notes == null)
-                                  .ThenByDescending(s => s.LastChangeInfo.Revision)
-                                  .Take(10))
+                            bool any;
+                            // A cheap existence check runs before the heavier snapshot query, so
+                            // spaces with no matching locator cost a single lookup.
+                            if (uriHashes.Length == 1)
                             {
-                                mentions.Add(new SpaceMention(space.Id, mention));
+                                var firstUrl = uriHashes.First();
+                                any = db.Locators.Any(l => l.UriHash == firstUrl);
+                            }
+                            else
+                            {
+                                any = db.Locators.Any(l => uriHashes.Contains(l.UriHash));
+                            }
+                            if (any)
+                            {
+                                // Auto-recorded snapshots are excluded. Those with notes come first
+                                // (false sorts before true), then the newest revision, at most 10 per
+                                // space.
+                                foreach (var mention in
+                                    db.SnapshotWithLocators.AsNoTracking()
+                                      .Where(s => s.Locators.Any(l => uriHashes.Contains(l.UriHash)) && s.IsAutoRecorded == false)
+                                      .OrderBy(s => s.Notes == null)
+                                      .ThenByDescending(s => s.LastChangeInfo.Revision)
+                                      .Take(10))
+                                {
+                                    mentions.Add(new SpaceMention(space.Id, mention));
+                                }
                             }
                         }
                     }
@@ -158,11 +159,15 @@ public class ActiveSnapshotInfoProvider : IActiveSnapshotInfoProvider, IService
         }
 
         // A newer SetActiveDocument may have replaced lastSnapshot meanwhile; publishing then
-        // would overwrite fresher info with stale info.
-        if (snapshot == this.lastSnapshot)
+        // would overwrite fresher info with stale info. The check and the publication hold the
+        // lock that a newer call takes to replace lastSnapshot.
+        lock (this.syncRoot)
         {
-            var result = new ActiveSnapshotInfo(snapshot, mentions.ToArray(), query, hasSearchResults);
-            this.activeSnapshotInfoObservable.OnNext(result);
+            if (snapshot == this.lastSnapshot)
+            {
+                var result = new ActiveSnapshotInfo(snapshot, mentions.ToArray(), query, hasSearchResults);
+                this.activeSnapshotInfoObservable.OnNext(result);
+            }
         }
     }
 

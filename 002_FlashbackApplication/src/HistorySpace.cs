@@ -41,6 +41,7 @@ namespace Flashback.Application
             // Subscribes before base initialization so a space opened meanwhile still rebuilds the
             // combined store.
             spaceManager.SpaceOpened += SpaceManager_SpaceOpened;
+            spaceManager.SpaceClosing += SpaceManager_SpaceClosing;
             base.Initialize();
             dataContext = GetReadOnlyDataContext();
             // Runs one query at startup so the read-only context is usable before its first real
@@ -56,6 +57,12 @@ namespace Flashback.Application
             CreateMultiSourceDataStore();
         }
 
+        private void SpaceManager_SpaceClosing(object sender, ValueEventArgs<ISpace> e)
+        {
+            // The closing space is still listed until it is disposed, so it is left out here.
+            CreateMultiSourceDataStore(e.Value);
+        }
+
         protected override void CreateAndInitializeDataStore()
         {
             primaryHistoryDataStore = new FileDataStore(Path.Combine(LocalPath, "Data"));
@@ -63,13 +70,13 @@ namespace Flashback.Application
             CreateMultiSourceDataStore();
         }
 
-        void CreateMultiSourceDataStore()
+        void CreateMultiSourceDataStore(ISpace closingSpace = null)
         {
             // History spaces are left out so the store never includes itself or another history
             // store.
             DataStore = new MultiSourceFileDataStore(
                 primaryHistoryDataStore,
-                spaceManager.Spaces.Where(s => s.SpaceType != SpaceType.History).Select(s=>s.DataStore).ToArray());
+                spaceManager.Spaces.Where(s => s.SpaceType != SpaceType.History && s != closingSpace).Select(s=>s.DataStore).ToArray());
         }
     }
 }

@@ -14,20 +14,27 @@ namespace Flashback.Application {
 
 		private int activeOperations;
 
+		private readonly object publishLock = new object();
+
 		public IObservable<int> ActiveOperationCountObservable {
 			get { return activeOperationCountObservable; }
 		}
 
 		/// <summary>
-		/// Interlocked keeps the count exact when operations start and finish on different threads;
-		/// the new value is what gets published.
+		/// The count changes and is published under one lock when operations start and finish on
+		/// different threads, so subscribers get the counts one at a time and in order; the new value
+		/// is what gets published.
 		/// </summary>
 		public void ReportOperationStarted() {
-			activeOperationCountObservable.OnNext(Interlocked.Increment(ref activeOperations));
+			lock (publishLock) {
+				activeOperationCountObservable.OnNext(Interlocked.Increment(ref activeOperations));
+			}
 		}
 
 		public void ReportOperationFinished() {
-			activeOperationCountObservable.OnNext(Interlocked.Decrement(ref activeOperations));
+			lock (publishLock) {
+				activeOperationCountObservable.OnNext(Interlocked.Decrement(ref activeOperations));
+			}
 		}
 	}
 }

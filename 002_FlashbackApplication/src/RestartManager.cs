@@ -82,6 +82,7 @@ namespace Flashback.Application
                 GetProcessTimes(process.Handle, out ticks, out ticks1, out ticks2, out ticks3);
                 info.ProcessStartTime = ticks;
                 processes.Add(info);
+                process.Dispose();
             }
             return processes.ToArray();
         }

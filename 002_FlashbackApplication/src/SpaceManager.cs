@@ -230,15 +230,14 @@ namespace Flashback.Application
 								string extension;
 								using (var stream = fromSpace.DataStore.OpenReadOnlyFileByHash(dataHash, out extension))
 								{
-									// The save is started but not awaited before the stream is
-									// disposed.
-									toSpace.DataStore.SaveFileAsync(stream, extension, CancellationToken.None);
+									// The save is waited for before the stream is disposed.
+									toSpace.DataStore.SaveFileAsync(stream, extension, CancellationToken.None).Wait();
 								}
 							}
 						}
 					}
 
-					// Database rows are committed only after file copying has been started.
+					// Database rows are committed only after the files have been copied.
 					target.SaveChanges();
 				}
 

@@ -33,9 +33,9 @@ namespace Flashback.Application.ContentFilter
 
 		public bool IsAnyOfTheLocatorsForbidden(params Locator[] locators)
 		{
-			// Until the background load finishes, every call returns false, so early locators are
-			// never blocked.
-			if (!startTask.IsCompleted)
+			// Until the background load has succeeded, every call returns false, so early locators
+			// are never blocked.
+			if (startTask.Status != TaskStatus.RanToCompletion)
 			{
 				Log.Trace("Content filter is not yet initialized");
 				return false;
@@ -86,7 +86,17 @@ namespace Flashback.Application.ContentFilter
 					// as it is.
 					if (!File.Exists(dbPath))
 					{
-						InitializeDb();
+						try
+						{
+							InitializeDb();
+						}
+						catch (Exception ex)
+						{
+							// A database built in part is removed, so the next start builds it again.
+							Log.Error(ex, "Failed to build the content filter database");
+							File.Delete(dbPath);
+							throw;
+						}
 					}
 
 					using (var db = GetDbContext())

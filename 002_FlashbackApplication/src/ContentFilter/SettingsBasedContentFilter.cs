@@ -54,17 +54,18 @@ namespace Flashback.Application.ContentFilter
 							// expanded before the prefix match.
 							var localPath = locator.Uri.LocalPath;
 							var path = Environment.ExpandEnvironmentVariables(localPath.StartsWith("/%") ? localPath.Substring(1) : localPath);
+							var allowed = false;
 							foreach (var hiddenFolder in allowedHiddenFolders)
 							{
-								// A match ends the whole call with false. Locators later in the
-								// array are not checked.
+								// A match lets this locator pass. Locators later in the array are
+								// still checked.
 								if (path.StartsWith(hiddenFolder, StringComparison.OrdinalIgnoreCase))
 								{
-									return false;
+									allowed = true;
 								}
 							}
 
-							if (IsFileOrFolderIgnored(path))
+							if (!allowed && IsFileOrFolderIgnored(path))
 							{
 								return true;
 							}

@@ -122,13 +122,13 @@ namespace Flashback.Application.Search
 		public void Stop()
 		{
 			// Subscriptions are disposed first so no new action is added to the collection after
-			// it is disposed.
+			// adding is completed.
 			subscriptions.Dispose();
-			workerThreadActions.Dispose();
+			workerThreadActions.CompleteAdding();
 			try
 			{
-				// The worker may still be inside an action; the wait is capped at three seconds,
-				// after which the directory is closed regardless.
+				// The worker runs the actions still queued and then ends; the wait is capped at three
+				// seconds, after which the directory is closed regardless.
 				workerTask.Wait(TimeSpan.FromSeconds(3));
 			}
 			catch(Exception ex)
@@ -148,57 +148,66 @@ namespace Flashback.Application.Search
 
 				/* since searcher is returned it will be disposed by caller */
 				IndexSearcher searcher = new IndexSearcher(DirectoryReader.Open(luceneIndexDirectory));
-				TopDocs results = searcher.Search(query, null, maxCount);
-				stopwatch.TrackActionCompleted("IndexSearch");
-				cancellationToken.ThrowIfCancellationRequested();
-
-				/* Load stored fields needed for matching the document to our data context */
-				var fieldSelector = new HashSet<string> {"Type", "Snapshot.Id", "Content.Hash"};
-				var resultArray = results.ScoreDocs.Select(d =>
+				try
 				{
-					Document doc = searcher.Doc(d.Doc, fieldSelector);
-					var docType = (LuceneDocumentType)int.Parse(doc.Get("Type"));
-					return new
-					{
-						DocumentId = d.Doc,
-						DocumentType = docType,
-						SnapshotId = docType == LuceneDocumentType.Snapshot ? new Guid(doc.Get("Snapshot.Id")) : Guid.Empty,
-						ContentHash = docType == LuceneDocumentType.Content ? doc.Get("Content.Hash") : null
-					};
-				}).ToArray();
-				stopwatch.TrackActionCompleted("CheckDocs");
+					TopDocs results = searcher.Search(query, null, maxCount);
+					stopwatch.TrackActionCompleted("IndexSearch");
+					cancellationToken.ThrowIfCancellationRequested();
 
-				using(SpaceDataContext context = space.GetReadOnlyDataContext())
-				{
-					var snapshotIds = resultArray.Where(d => d.DocumentType == LuceneDocumentType.Snapshot).Select(d => d.SnapshotId).ToArray();
-					var contentHashes = resultArray.Where(d => d.DocumentType == LuceneDocumentType.Content).Select(d => d.ContentHash).ToArray();
-					cancellationToken.ThrowIfCancellationRequested();
-					var snapshots = context.Snapshots.AsNoTracking()
-						.Where(s => snapshotIds.Contains(s.Id) || contentHashes.Contains(s.DocumentContentHash)).Include(s => s.Locators)
-						.ToArray().OrderByDescending(s => s.LastChangeInfo.Revision).GroupBy(s => s.DocumentContentHash).Select(g => g.FirstOrDefault())
-						.ToArray();
-					stopwatch.TrackActionCompleted("LoadSnapshots");
-					cancellationToken.ThrowIfCancellationRequested();
-					var snapshotIdLookup = resultArray.ToLookup(s => s.SnapshotId);
-					var contentHashLookup = resultArray.ToLookup(s => s.ContentHash);
-					var finalResultArray = snapshots.Select(s =>
+					/* Load stored fields needed for matching the document to our data context */
+					var fieldSelector = new HashSet<string> {"Type", "Snapshot.Id", "Content.Hash"};
+					var resultArray = results.ScoreDocs.Select(d =>
 					{
-						var record = new SearchResultRecord { Snapshot = s };
-						// A snapshot is matched by its own id first, then by its content hash; the
-						// ToArray above already dropped every snapshot matched by neither, so meta
-						// is found for every record.
-						var meta = snapshotIdLookup.Contains(s.Id) ? snapshotIdLookup[s.Id].FirstOrDefault() :
-							s.DocumentContentHash != null && contentHashLookup.Contains(s.DocumentContentHash) ? contentHashLookup[s.DocumentContentHash].FirstOrDefault() :
-							null;
-						record.DocumentId = meta.DocumentId;
-						record.DocumentType = meta.DocumentType;
-						return record;
+						Document doc = searcher.Doc(d.Doc, fieldSelector);
+						var docType = (LuceneDocumentType)int.Parse(doc.Get("Type"));
+						return new
+						{
+							DocumentId = d.Doc,
+							DocumentType = docType,
+							SnapshotId = docType == LuceneDocumentType.Snapshot ? new Guid(doc.Get("Snapshot.Id")) : Guid.Empty,
+							ContentHash = docType == LuceneDocumentType.Content ? doc.Get("Content.Hash") : null
+						};
 					}).ToArray();
-					stopwatch.TrackActionCompleted("BuildRecords");
-					Log.Debug(stopwatch);
-					// Ownership of the searcher passes to SearchResults, which must stay open for
-					// highlighting; the caller must dispose the results.
-					return new SearchResults(finalResultArray, query, searcher);
+					stopwatch.TrackActionCompleted("CheckDocs");
+
+					using(SpaceDataContext context = space.GetReadOnlyDataContext())
+					{
+						var snapshotIds = resultArray.Where(d => d.DocumentType == LuceneDocumentType.Snapshot).Select(d => d.SnapshotId).ToArray();
+						var contentHashes = resultArray.Where(d => d.DocumentType == LuceneDocumentType.Content).Select(d => d.ContentHash).ToArray();
+						cancellationToken.ThrowIfCancellationRequested();
+						var snapshots = context.Snapshots.AsNoTracking()
+							.Where(s => snapshotIds.Contains(s.Id) || contentHashes.Contains(s.DocumentContentHash)).Include(s => s.Locators)
+							.ToArray().OrderByDescending(s => s.LastChangeInfo.Revision).GroupBy(s => s.DocumentContentHash ?? s.Id.ToString()).Select(g => g.FirstOrDefault())
+							.ToArray();
+						stopwatch.TrackActionCompleted("LoadSnapshots");
+						cancellationToken.ThrowIfCancellationRequested();
+						var snapshotIdLookup = resultArray.ToLookup(s => s.SnapshotId);
+						var contentHashLookup = resultArray.ToLookup(s => s.ContentHash);
+						var finalResultArray = snapshots.Select(s =>
+						{
+							var record = new SearchResultRecord { Snapshot = s };
+							// A snapshot is matched by its own id first, then by its content hash; the
+							// ToArray above already dropped every snapshot matched by neither, so meta
+							// is found for every record.
+							var meta = snapshotIdLookup.Contains(s.Id) ? snapshotIdLookup[s.Id].FirstOrDefault() :
+								s.DocumentContentHash != null && contentHashLookup.Contains(s.DocumentContentHash) ? contentHashLookup[s.DocumentContentHash].FirstOrDefault() :
+								null;
+							record.DocumentId = meta.DocumentId;
+							record.DocumentType = meta.DocumentType;
+							return record;
+						}).ToArray();
+						stopwatch.TrackActionCompleted("BuildRecords");
+						Log.Debug(stopwatch);
+						// Ownership of the searcher passes to SearchResults, which must stay open for
+						// highlighting; the caller must dispose the results.
+						return new SearchResults(finalResultArray, query, searcher);
+					}
+				}
+				catch
+				{
+					// Cancelled or failed before the results take the searcher over: it is released here.
+					searcher.IndexReader.Dispose();
+					throw;
 				}
 			}, cancellationToken);
 		}
@@ -216,34 +225,37 @@ namespace Flashback.Application.Search
 
 		public void RemoveSnapshot(Snapshot[] snapshots)
 		{
-			using(var reader = DirectoryReader.Open(luceneIndexDirectory))
 			using(var writer = OpenWriter())
 			{
-				var searcher = new IndexSearcher(reader);
 				writer.DeleteDocuments(snapshots.Select(s => new Term("Snapshot.Id", s.Id.ToString("N"))).ToArray());
-				var hashes = snapshots.Select(s => s.DocumentContentHash).Where(h => h != null).ToArray();
-				// A content document is shared by all snapshots with the same hash, so it is
-				// deleted only when no snapshot document still refers to that hash.
-				var orphanedHashes = new HashSet<string>();
-				foreach(var hash in hashes)
+				// The reader is opened on the writer after the deletes above, so its searcher no
+				// longer sees the deleted snapshot documents.
+				using(var reader = DirectoryReader.Open(writer, true))
 				{
-					var query = new TermQuery(new Term("Snapshot.DocumentContentHash", hash));
-					// The snapshot deletes above are not yet visible to this searcher, which was
-					// opened before the writer; a hash still referenced only by a snapshot in this
-					// batch therefore counts as used, and its content document survives.
-					if(searcher.Search(query, 1).TotalHits == 0)
+					var searcher = new IndexSearcher(reader);
+					var hashes = snapshots.Select(s => s.DocumentContentHash).Where(h => h != null).ToArray();
+					// A content document is shared by all snapshots with the same hash, so it is
+					// deleted only when no snapshot document still refers to that hash.
+					var orphanedHashes = new HashSet<string>();
+					foreach(var hash in hashes)
 					{
-						orphanedHashes.Add(hash);
+						var query = new TermQuery(new Term("Snapshot.DocumentContentHash", hash));
+						// A hash referenced only by snapshots of this batch counts as orphaned, and
+						// its content document goes.
+						if(searcher.Search(query, 1).TotalHits == 0)
+						{
+							orphanedHashes.Add(hash);
+						}
+						// The counter grows once per content hash, not once per snapshot; it only
+						// decides whether an optimize is due.
+						changesSinceLastOptimize++;
 					}
-					// The counter grows once per content hash, not once per snapshot; it only
-					// decides whether an optimize is due.
-					changesSinceLastOptimize++;
-				}
 
-				if(orphanedHashes.Any())
-				{
-					Log.Trace("Deleting {0} content hashes", orphanedHashes.Count);
-					writer.DeleteDocuments(orphanedHashes.Select(h => new Term("Content.Hash", h)).ToArray());
+					if(orphanedHashes.Any())
+					{
+						Log.Trace("Deleting {0} content hashes", orphanedHashes.Count);
+						writer.DeleteDocuments(orphanedHashes.Select(h => new Term("Content.Hash", h)).ToArray());
+					}
 				}
 			}
 		}
@@ -377,8 +389,8 @@ namespace Flashback.Application.Search
 
 		private void WorkerThreadMethod()
 		{
-			// Actions run one at a time in queue order; the loop ends once the collection is
-			// disposed.
+			// Actions run one at a time in queue order; the loop ends once adding is completed and
+			// the queue is empty.
 			foreach(Action work in workerThreadActions.GetConsumingEnumerable())
 			{
 				try

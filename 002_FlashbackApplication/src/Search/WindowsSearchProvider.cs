@@ -36,10 +36,10 @@ namespace Flashback.Application.Search
                 {
                     using (OleDbDataReader oleDbDataReader = adapter2.ExecuteReader())
                     {
-                        // GetString throws if a column comes back null, so one row without a
-                        // display name or type fails the whole search.
+                        // A row without a display name or type gets null for it rather than
+                        // failing the whole search.
                         while (oleDbDataReader.Read())
-                            list.Add(new WindowsSearchResult(oleDbDataReader.GetString(0), oleDbDataReader.GetString(1), oleDbDataReader.GetString(2)));
+                            list.Add(new WindowsSearchResult(oleDbDataReader.GetString(0), oleDbDataReader[1] as string, oleDbDataReader[2] as string));
                     }
                 }
             }

@@ -49,7 +49,10 @@ public class LocalFileSnapshotTransform : ISnapshotTransform
 
         foreach (var kvp in this.allVariables)
         {
-            if (path.StartsWith(kvp.Value, StringComparison.OrdinalIgnoreCase))
+            // The value must end at a folder boundary: C:\Program Files is not the start of
+            // C:\Program Files (x86)\a.txt.
+            if (path.StartsWith(kvp.Value, StringComparison.OrdinalIgnoreCase)
+                && (path.Length == kvp.Value.Length || "\\/".IndexOf(path[kvp.Value.Length]) >= 0 || "\\/".IndexOf(kvp.Value[kvp.Value.Length - 1]) >= 0))
             {
                 string p = Path.Combine("%" + kvp.Key + "%", path.Substring(kvp.Value.Length).TrimStart('\\', '/'));
                 var newLocator = new Locator("file:///" + p, 100);

@@ -30,7 +30,7 @@ namespace Flashback.Application.SpaceDataContextTransforms
 
         public bool Process(SpaceDataContext dataContext)
         {
-            // Returns true when removals were queued, even if the list happens to be empty.
+            // Returns true only when removals were queued.
             if (dataContext.Snapshots.Count() >= cleanupThreshold)
             {
                 Snapshot[] snapshotsToRemove = dataContext.Snapshots
@@ -40,7 +40,7 @@ namespace Flashback.Application.SpaceDataContextTransforms
 
                 Log.Debug("Cleaning up {0} temp snapshots", snapshotsToRemove.Length);
                 dataContext.Snapshots.RemoveRange(snapshotsToRemove);
-                return true;
+                return snapshotsToRemove.Length > 0;
             }
 
             return false;

@@ -34,9 +34,9 @@ namespace Flashback.Application.Statistics
 
         public void NotifyOnDocumentObserved(ILocator[] locators, bool isManuallyRecorded)
         {
-            // Calls before the background start finishes are dropped, so observations made during
-            // startup are never recorded.
-            if (!startTask.IsCompleted)
+            // Calls before the background start has succeeded are dropped, so observations made
+            // during startup, or after a start that failed, are never recorded.
+            if (startTask.Status != TaskStatus.RanToCompletion)
             {
                 Log.Trace("DocumentStatisticsManager is not started yet");
                 return;
@@ -66,7 +66,7 @@ namespace Flashback.Application.Statistics
         /// </summary>
         public double GetRelevanceScore(ILocator[] locators)
         {
-            if (!startTask.IsCompleted)
+            if (startTask.Status != TaskStatus.RanToCompletion)
             {
                 return 0;
             }
@@ -124,10 +124,15 @@ namespace Flashback.Application.Statistics
 
         public void Stop()
         {
-            // If startup is still running, nothing is committed or disposed.
-            if (!startTask.IsCompleted)
+            // A startup still running is waited for, so what it opens is committed and disposed
+            // here; after a failed startup there is nothing to commit or dispose.
+            try
             {
-                // not started yet
+                startTask.Wait();
+            }
+            catch (AggregateException)
+            {
+                // not started
                 return;
             }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using Flashback.Application;
 using Flashback.Entities.DataContext;
@@ -62,9 +63,12 @@ namespace Flashback.Tests.Application
 
                 ISpace closing = null;
                 manager.SpaceClosing += (s, e) => closing = e.Value;
+                var onlyInOther = other.DataStore.SaveFileAsync(new MemoryStream(Encoding.UTF8.GetBytes("only in the project")), "txt", CancellationToken.None).Result;
+                Assert.True(manager.HistorySpace.DataStore.FileWithHashExists(onlyInOther));
                 manager.CloseSpace(other);
                 Assert.Same(other, closing);
                 Assert.DoesNotContain(other, manager.Spaces);
+                Assert.False(manager.HistorySpace.DataStore.FileWithHashExists(onlyInOther));
             }
         }
 

@@ -51,7 +51,9 @@ namespace Flashback.Tests.Program
         [Fact]
         public void CapturesAFileWithANoteSetBeforeSaving()
         {
-            using (var program = new ProgramFixture())
+            // The document statistics cannot start (their database's name is taken by a folder):
+            // capturing goes on without them.
+            using (var program = new ProgramFixture(c => Directory.CreateDirectory(Path.Combine(c.DataFolder, "history.db"))))
             {
                 var file = Path.Combine(program.Root, "notes.txt");
                 File.WriteAllText(file, "file body");

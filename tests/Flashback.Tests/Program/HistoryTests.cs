@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Flashback.Application;
+using Flashback.Application.ContentFilter;
 using Flashback.Application.Statistics;
 using Flashback.Entities.DataContext;
 using Xunit;
@@ -110,6 +111,8 @@ namespace Flashback.Tests.Program
                 program.Window("editor", secret + " - Editor");
                 program.WaitForActiveDocument(new System.Uri(secret).AbsoluteUri);
                 Thread.Sleep(ActiveDocumentManager.WatchDelay + ActiveDocumentManager.WatchDelay);
+                var allowed = Path.Combine(Path.GetDirectoryName(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData)), "notes.txt");
+                Assert.True(program.Resolve<SettingsBasedContentFilter>().IsAnyOfTheLocatorsForbidden(new Locator(new System.Uri(allowed).AbsoluteUri, 0), new Locator(new System.Uri(secret).AbsoluteUri, 0)));
                 program.ShowPage("https://www.blocked.example/page", "Blocked");
                 Thread.Sleep(ActiveDocumentManager.WatchDelay + ActiveDocumentManager.WatchDelay);
 
