@@ -15,7 +15,7 @@ namespace Flashback.Application
       this.snapshotRecorder = snapshotRecorder;
     }
 
-    public void CaptuerSnapshotSilently()
+    public void CaptureSnapshotSilently()
     {
       this.snapshotRecorder.CaptureFullSnapshotToCaptureTargetSpace(false);
     }

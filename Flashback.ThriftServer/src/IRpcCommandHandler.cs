@@ -1,5 +1,5 @@
 namespace Flashback.ThriftServer {
 	public interface IRpcCommandHandler {
-		void CaptuerSnapshotSilently();
+		void CaptureSnapshotSilently();
 	}
 }

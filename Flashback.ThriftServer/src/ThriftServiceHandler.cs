@@ -13,7 +13,7 @@ namespace Flashback.ThriftServer {
 		}
 
 		public Task captureSnapshotSilently(CancellationToken cancellationToken = default) {
-			rpcCommandHandler.CaptuerSnapshotSilently();
+			rpcCommandHandler.CaptureSnapshotSilently();
 			return Task.CompletedTask;
 		}
 
