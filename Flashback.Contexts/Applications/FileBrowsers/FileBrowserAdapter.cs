@@ -26,10 +26,10 @@ namespace Flashback.Contexts.Applications.FileBrowsers
             var copied = parameters.UseExistingClipboardContent ? ClipboardText.GetFileDropList()?.Cast<string>().FirstOrDefault() : null;
             if (copied != null)
             {
-                var folder = snapshot.Locators.ToArray();
+                var folderLocators = snapshot.Locators.ToArray();
                 snapshot.Locators.Clear();
                 SetFile(snapshot, copied);
-                foreach (var locator in folder)
+                foreach (var locator in folderLocators)
                 {
                     snapshot.Locators.Add(new Locator(locator.UriText, 10));
                 }
