@@ -16,8 +16,7 @@ namespace Flashback.Entities.Core.Textual
         /// </summary>
         public static string GetHtmlDataString(string html)
         {
-            var headerLength = string.Format(Header, 0, 0, 0, 0).Length;
-            var startHtml = headerLength;
+            var startHtml = string.Format(Header, 0, 0, 0, 0).Length;
             var startFragment = startHtml + Encoding.UTF8.GetByteCount(StartFragment);
             var endFragment = startFragment + Encoding.UTF8.GetByteCount(html);
             var endHtml = endFragment + Encoding.UTF8.GetByteCount(EndFragment);
