@@ -80,7 +80,7 @@ namespace Flashback.UI.CommonViewModels
         {
             // Snapshot and space are required. Every property reads through them without null
             // checks.
-            Contract.Requires(snapshot != (Snapshot)null);
+            Contract.Requires(snapshot != null);
             Contract.Requires(space != null);
 
             this.snapshot = snapshot;
@@ -770,7 +770,7 @@ namespace Flashback.UI.CommonViewModels
             }
             if (image.Height != 0)
             {
-                vZoom = (double) boundingBox.Height/(double) image.Height;
+                vZoom = (double) boundingBox.Height/image.Height;
             }
 
             double zoom = Math.Min(hZoom, vZoom);
@@ -965,7 +965,7 @@ namespace Flashback.UI.CommonViewModels
 
         public override int GetHashCode()
         {
-            return snapshot != (Snapshot) null ? snapshot.GetHashCode() : 0;
+            return snapshot != null ? snapshot.GetHashCode() : 0;
         }
 
         public static bool operator ==(SnapshotViewModel left, SnapshotViewModel right)
