@@ -510,9 +510,7 @@ namespace Flashback.UI.CommonViewModels
                     string text = sr.ReadToEnd();
                     // Text longer than 10,000 characters is cut to that length and followed by
                     // "...".
-                    var result = text.Length > 10000 ? text.Substring(0, 10000) + "..." : text;
-
-                    return result;
+                    return text.Length > 10000 ? text.Substring(0, 10000) + "..." : text;
                 }
             }
         }
@@ -805,8 +803,7 @@ namespace Flashback.UI.CommonViewModels
         public override string ToString()
         {
             Contract.Ensures(Contract.Result<string>() != null);
-            var result = Model.ToString();
-            return result;
+            return Model.ToString();
         }
 
         public void InsertLinkAndHide()

@@ -119,8 +119,7 @@ namespace Flashback.UI.CommonViewModels
     public override string ToString()
     {
       Contract.Ensures(Contract.Result<string>() != null);
-      var result = this.Name;
-      return result;
+      return this.Name;
     }
 
     /// <summary>

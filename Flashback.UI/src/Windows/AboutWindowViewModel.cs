@@ -18,8 +18,7 @@ namespace Flashback.UI.Windows
 		{
 			get
 			{
-				string version = Version;
-				return "v" + version;
+				return "v" + Version;
 			}
 		}
 
