@@ -294,7 +294,7 @@ namespace Flashback.UI
             var takeSnapshotTask = new JumpTask()
             {
                 ApplicationPath = executablePath,
-                Arguments = "/createSnapshot",
+                Arguments = App.CreateSnapshotArgument,
                 Title = "Make snapshot",
                 IconResourceIndex = 0,
                 IconResourcePath = executablePath
