@@ -537,7 +537,7 @@ public partial class DockPanelViewModel : PropertyChangedBase, IHandle<InsertSna
 		{
 			// A minimized window still counts as visible, so it is excluded explicitly.
 			return this.dockPanelWindow.IsVisible &&
-				   !(this.dockPanelWindow.WindowState == WindowState.Minimized);
+				   this.dockPanelWindow.WindowState != WindowState.Minimized;
 		}
 	}
 
