@@ -467,7 +467,7 @@ namespace Flashback.UI.CommonViewModels
 				allExplicitSnapshots = new VirtualizingObservableCollection<SnapshotViewModel>(spaceSnapshotProvider);
 				// Change notifications are moved to the UI thread before they touch the bound
 				// collection.
-				snapshotChangeObservable = space.SpaceChangedObservable.ObserveOnUiThreadDispatcher().Subscribe(HandleSpaceChanges);
+				snapshotChangeSubscription = space.SpaceChangedObservable.ObserveOnUiThreadDispatcher().Subscribe(HandleSpaceChanges);
 			}
 		}
 
@@ -508,7 +508,7 @@ namespace Flashback.UI.CommonViewModels
 		private DataGridCellInfo currentCell;
 		private bool selectedSnapshotCollectionChanging;
 		private bool showRelationsGraph;
-		private IDisposable snapshotChangeObservable;
+		private IDisposable snapshotChangeSubscription;
 		private List<SnapshotViewModel> snapshotsForDocument;
 		private static readonly Logger Log = LogManager.GetCurrentClassLogger();
 	}
