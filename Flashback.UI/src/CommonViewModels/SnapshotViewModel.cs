@@ -80,7 +80,7 @@ namespace Flashback.UI.CommonViewModels
         {
             // Snapshot and space are required. Every property reads through them without null
             // checks.
-            Contract.Requires(snapshot != (Snapshot)null);
+            Contract.Requires(snapshot != null);
             Contract.Requires(space != null);
 
             this.snapshot = snapshot;
@@ -510,9 +510,7 @@ namespace Flashback.UI.CommonViewModels
                     string text = sr.ReadToEnd();
                     // Text longer than 10,000 characters is cut to that length and followed by
                     // "...".
-                    var result = text.Length > 10000 ? text.Substring(0, 10000) + "..." : text;
-
-                    return result;
+                    return text.Length > 10000 ? text.Substring(0, 10000) + "..." : text;
                 }
             }
         }
@@ -770,7 +768,7 @@ namespace Flashback.UI.CommonViewModels
             }
             if (image.Height != 0)
             {
-                vZoom = (double) boundingBox.Height/(double) image.Height;
+                vZoom = (double) boundingBox.Height/image.Height;
             }
 
             double zoom = Math.Min(hZoom, vZoom);
@@ -805,8 +803,7 @@ namespace Flashback.UI.CommonViewModels
         public override string ToString()
         {
             Contract.Ensures(Contract.Result<string>() != null);
-            var result = Model.ToString();
-            return result;
+            return Model.ToString();
         }
 
         public void InsertLinkAndHide()
@@ -965,7 +962,7 @@ namespace Flashback.UI.CommonViewModels
 
         public override int GetHashCode()
         {
-            return snapshot != (Snapshot) null ? snapshot.GetHashCode() : 0;
+            return snapshot != null ? snapshot.GetHashCode() : 0;
         }
 
         public static bool operator ==(SnapshotViewModel left, SnapshotViewModel right)
