@@ -115,11 +115,11 @@ namespace Flashback.Application.Recorder
                 var uri = uriAndState.Key;
                 var uriState = uriAndState.Value;
 
-                // Despite the name, this is the heap (current) state for the URI, and uriState is
-                // the saved space state. Tracked URIs missing from the heap are skipped.
-                var oldHeapUriState = heapState.UriStates.GetValueOrDefault(uri);
+                // This is the heap (current) state for the URI, and uriState is the saved space
+                // state. Tracked URIs missing from the heap are skipped.
+                var heapUriState = heapState.UriStates.GetValueOrDefault(uri);
 
-                if (oldHeapUriState != null)
+                if (heapUriState != null)
                 {
                     // Topics already linked in the space state are collected so they are excluded
                     // from Topics.Added on line 154.
@@ -128,16 +128,16 @@ namespace Flashback.Application.Recorder
 
                     // The heap has gained a topic for this URI, so every saved snapshot of the URI
                     // is moved to it and marked modified.
-                    if (uriState.Topic == null && oldHeapUriState.Topic != null)
+                    if (uriState.Topic == null && heapUriState.Topic != null)
                     {
-                        addedTopics.Add(oldHeapUriState.Topic);
+                        addedTopics.Add(heapUriState.Topic);
                         foreach(var topic in uriState.Snapshots.Existing)
                         {
-                            topic.Topic = oldHeapUriState.Topic;
+                            topic.Topic = heapUriState.Topic;
                             modifiedSnapshots.Add(topic);
                         }
                     }
-                    else if (uriState.Topic != null && oldHeapUriState.Topic == null)
+                    else if (uriState.Topic != null && heapUriState.Topic == null)
                     {
                         removedTopics.Add(uriState.Topic);
                         foreach (var topic in uriState.Snapshots.Existing)
@@ -146,13 +146,13 @@ namespace Flashback.Application.Recorder
                             modifiedSnapshots.Add(topic);
                         }
                     }
-                    else if (uriState.Topic != oldHeapUriState.Topic)
+                    else if (uriState.Topic != heapUriState.Topic)
                     {
-                        addedTopics.Add(oldHeapUriState.Topic);
+                        addedTopics.Add(heapUriState.Topic);
                         removedTopics.Add(uriState.Topic);
                         foreach (var topic in uriState.Snapshots.Existing)
                         {
-                            topic.Topic = oldHeapUriState.Topic;
+                            topic.Topic = heapUriState.Topic;
                             modifiedSnapshots.Add(topic);
                         }
                     }
@@ -162,8 +162,8 @@ namespace Flashback.Application.Recorder
                     }
                     //Snapshots
 
-                    var addedSnaps = oldHeapUriState.Snapshots.Existing.Except(uriState.Snapshots.Existing).ToArray();
-                    var removedSnaps = uriState.Snapshots.Existing.Intersect(oldHeapUriState.Snapshots.Removed).ToArray();
+                    var addedSnaps = heapUriState.Snapshots.Existing.Except(uriState.Snapshots.Existing).ToArray();
+                    var removedSnaps = uriState.Snapshots.Existing.Intersect(heapUriState.Snapshots.Removed).ToArray();
                     
                     var existingSnaps = uriState.Snapshots.Existing;
                     addedSnapshots.AddRange(addedSnaps);
@@ -174,8 +174,8 @@ namespace Flashback.Application.Recorder
 
                     //Links
 
-                    var addedTopicLinks = oldHeapUriState.TopicLinks.Existing.Except(uriState.TopicLinks.Existing).ToArray();
-                    var removedTopicLinks = uriState.TopicLinks.Existing.Intersect(oldHeapUriState.TopicLinks.Removed).ToArray();
+                    var addedTopicLinks = heapUriState.TopicLinks.Existing.Except(uriState.TopicLinks.Existing).ToArray();
+                    var removedTopicLinks = uriState.TopicLinks.Existing.Intersect(heapUriState.TopicLinks.Removed).ToArray();
 
                     var existingTopicLinks = uriState.TopicLinks.Existing;
                     addedLinks.AddRange(addedTopicLinks);
