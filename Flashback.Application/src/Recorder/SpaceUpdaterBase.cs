@@ -131,29 +131,29 @@ namespace Flashback.Application.Recorder
                     if (uriState.Topic == null && heapUriState.Topic != null)
                     {
                         addedTopics.Add(heapUriState.Topic);
-                        foreach(var topic in uriState.Snapshots.Existing)
+                        foreach(var snapshot in uriState.Snapshots.Existing)
                         {
-                            topic.Topic = heapUriState.Topic;
-                            modifiedSnapshots.Add(topic);
+                            snapshot.Topic = heapUriState.Topic;
+                            modifiedSnapshots.Add(snapshot);
                         }
                     }
                     else if (uriState.Topic != null && heapUriState.Topic == null)
                     {
                         removedTopics.Add(uriState.Topic);
-                        foreach (var topic in uriState.Snapshots.Existing)
+                        foreach (var snapshot in uriState.Snapshots.Existing)
                         {
-                            topic.Topic = null;
-                            modifiedSnapshots.Add(topic);
+                            snapshot.Topic = null;
+                            modifiedSnapshots.Add(snapshot);
                         }
                     }
                     else if (uriState.Topic != heapUriState.Topic)
                     {
                         addedTopics.Add(heapUriState.Topic);
                         removedTopics.Add(uriState.Topic);
-                        foreach (var topic in uriState.Snapshots.Existing)
+                        foreach (var snapshot in uriState.Snapshots.Existing)
                         {
-                            topic.Topic = heapUriState.Topic;
-                            modifiedSnapshots.Add(topic);
+                            snapshot.Topic = heapUriState.Topic;
+                            modifiedSnapshots.Add(snapshot);
                         }
                     }
                     else if (uriState.Topic != null)
