@@ -103,10 +103,10 @@ namespace Flashback.Application.Recorder
             var removedTopics = new HashSet<Topic>();
             var addedSnapshots = new HashSet<Snapshot>();
             var removedSnapshots = new HashSet<Snapshot>();
-            var deletedSnapshots = new HashSet<Snapshot>();
+            var savedSnapshots = new HashSet<Snapshot>();
             var modifiedSnapshots = new HashSet<Snapshot>();
             var addedLinks = new HashSet<Link>();
-            var deletedLinks = new HashSet<Link>();
+            var savedLinks = new HashSet<Link>();
             var removedLinks = new HashSet<Link>();
 
 
@@ -170,7 +170,7 @@ namespace Flashback.Application.Recorder
                     removedSnapshots.AddRange(removedSnaps);
                     // Snapshots already saved are collected so they are excluded from
                     // Snapshots.Added.
-                    deletedSnapshots.AddRange(existingSnaps);
+                    savedSnapshots.AddRange(existingSnaps);
 
                     //Links
 
@@ -180,7 +180,7 @@ namespace Flashback.Application.Recorder
                     var existingTopicLinks = uriState.TopicLinks.Existing;
                     addedLinks.AddRange(addedTopicLinks);
                     removedLinks.AddRange(removedTopicLinks);
-                    deletedLinks.AddRange(existingTopicLinks);
+                    savedLinks.AddRange(existingTopicLinks);
                 }
             }
 
@@ -189,10 +189,10 @@ namespace Flashback.Application.Recorder
             changes.Topics = new Changes<Topic> {Added = addedTopics.Except(oldLinkedTopics).ToArray(), Deleted = removedTopics.Except(addedTopics).ToArray()};
             // For example, with saved {s1} and heap {s1, s2}, only s2 is added. A snapshot that is
             // both removed and added is not deleted.
-            changes.Snapshots = new Changes<Snapshot> {Added = addedSnapshots.Except(deletedSnapshots).ToArray(), Deleted = removedSnapshots.Except(addedSnapshots).ToArray(), Modified = modifiedSnapshots.ToArray()};
+            changes.Snapshots = new Changes<Snapshot> {Added = addedSnapshots.Except(savedSnapshots).ToArray(), Deleted = removedSnapshots.Except(addedSnapshots).ToArray(), Modified = modifiedSnapshots.ToArray()};
             // Links follow the same rule as snapshots: entries already saved are never re-added,
             // and re-added entries are never deleted.
-            changes.Links = new Changes<Link> {Added = addedLinks.Except(deletedLinks).ToArray(), Deleted = removedLinks.Except(addedLinks).ToArray()};
+            changes.Links = new Changes<Link> {Added = addedLinks.Except(savedLinks).ToArray(), Deleted = removedLinks.Except(addedLinks).ToArray()};
             return changes;
         }
 
