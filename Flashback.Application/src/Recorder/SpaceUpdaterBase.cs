@@ -48,8 +48,8 @@ namespace Flashback.Application.Recorder
 
                 if (!changes.HasAny)
                 {
-                    // Returning here also skips line 61, so the stored space state is kept
-                    // unchanged when nothing differs.
+                    // Returning here also skips the assignment below, so the stored space state is
+                    // kept unchanged when nothing differs.
                     return;
                 }
 
@@ -122,7 +122,7 @@ namespace Flashback.Application.Recorder
                 if (heapUriState != null)
                 {
                     // Topics already linked in the space state are collected so they are excluded
-                    // from Topics.Added on line 154.
+                    // from Topics.Added below.
                     if(uriState.Topic != null)
                         oldLinkedTopics.Add(uriState.Topic);
 
