@@ -355,7 +355,7 @@ namespace Flashback.Application
     private void OnSnapshotsDeleted(Snapshot[] deletedSnapshots)
     {
       var deletedHashes = new HashSet<string>(deletedSnapshots.Select(s => s.DocumentContentHash));
-      string[] existingHashes;
+      string[] unusedHashes;
       using (var dataContext = this.GetReadOnlyDataContext())
       {
         // Runs after the save that removed the snapshots, so any snapshot still found here shares
@@ -366,13 +366,13 @@ namespace Flashback.Application
         // Keeps only the hashes that no remaining snapshot still references. Null hashes are
         // dropped. For example, if {a, b} were deleted and one snapshot still uses b, only a is
         // removed from the data store.
-        existingHashes = deletedHashes.Except(hashes).Where(h => h != null).ToArray();
+        unusedHashes = deletedHashes.Except(hashes).Where(h => h != null).ToArray();
       }
 
-      if (existingHashes.Length > 0)
+      if (unusedHashes.Length > 0)
       {
-        Log.Trace("Removing {0} unused hashes", existingHashes.Length);
-        foreach (var hash in existingHashes)
+        Log.Trace("Removing {0} unused hashes", unusedHashes.Length);
+        foreach (var hash in unusedHashes)
         {
           this.DataStore.Delete(hash);
         }
