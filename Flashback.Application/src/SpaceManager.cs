@@ -81,11 +81,11 @@ namespace Flashback.Application
 
 			// Records every open space's path, including personal and history, so the next Start
 			// reopens them.
-			foreach (var space in this.Spaces
+			foreach (var spacePath in this.Spaces
 				.OfType<Space>()
 				.Select(s => s.LocalPath))
 			{
-				this.spaceSettings.OpenLocalSpacePaths.Add(space);
+				this.spaceSettings.OpenLocalSpacePaths.Add(spacePath);
 			}
 
 			this.spaceSettings.PersonalSpacePath = ((Space)this.PersonalSpace).LocalPath;
