@@ -183,7 +183,7 @@ namespace Flashback.Application
 			Log.Debug("Copying snapshot '{0}' from space '{1}' to '{2}'", Obfuscator.Encode(snapshot.ToString(), 8), Obfuscator.Encode(fromSpace.ToString(), 8), Obfuscator.Encode(toSpace.ToString(), 8));
 
 			// Times the whole copy for the debug log.
-			using (var measurement = new TimeMeasurement((string)null))
+			using (var measurement = new TimeMeasurement(null))
 			{
 				using (var source = fromSpace.GetReadOnlyDataContext())
 				using (var target = toSpace.GetReadWriteDataContext())

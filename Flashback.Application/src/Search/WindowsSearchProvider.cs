@@ -26,7 +26,7 @@ namespace Flashback.Application.Search
             // null query becomes an empty search term.
             var escapedQuery = (query ?? string.Empty).Replace("'", "''");
             // maxItems is inserted as TOP n, so it bounds the number of rows the index returns.
-            var sql = string.Format("SELECT TOP {0} System.ItemUrl,System.ItemNameDisplay,System.ItemType FROM SystemIndex WHERE CONTAINS('{1}')", maxItems, (object)escapedQuery);
+            var sql = string.Format("SELECT TOP {0} System.ItemUrl,System.ItemNameDisplay,System.ItemType FROM SystemIndex WHERE CONTAINS('{1}')", maxItems, escapedQuery);
 
             var list = new List<WindowsSearchResult>();
             using (var adapter1 = new OleDbConnection(queryHelper.ConnectionString))
