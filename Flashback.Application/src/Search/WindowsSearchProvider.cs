@@ -29,12 +29,12 @@ namespace Flashback.Application.Search
             var sql = string.Format("SELECT TOP {0} System.ItemUrl,System.ItemNameDisplay,System.ItemType FROM SystemIndex WHERE CONTAINS('{1}')", maxItems, escapedQuery);
 
             var list = new List<WindowsSearchResult>();
-            using (var adapter1 = new OleDbConnection(queryHelper.ConnectionString))
+            using (var connection = new OleDbConnection(queryHelper.ConnectionString))
             {
-                adapter1.Open();
-                using (OleDbCommand adapter2 = new OleDbCommand(sql, adapter1))
+                connection.Open();
+                using (OleDbCommand command = new OleDbCommand(sql, connection))
                 {
-                    using (OleDbDataReader oleDbDataReader = adapter2.ExecuteReader())
+                    using (OleDbDataReader oleDbDataReader = command.ExecuteReader())
                     {
                         // A row without a display name or type gets null for it rather than
                         // failing the whole search.
