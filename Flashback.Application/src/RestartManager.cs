@@ -74,13 +74,13 @@ namespace Flashback.Application
             {
                 RM_UNIQUE_PROCESS info = new RM_UNIQUE_PROCESS();
                 info.dwProcessId = process.Id;
-                FILETIME ticks;
-                FILETIME ticks1;
-                FILETIME ticks2;
-                FILETIME ticks3;
+                FILETIME creationTime;
+                FILETIME exitTime;
+                FILETIME kernelTime;
+                FILETIME userTime;
                 // Only the creation time is used; exit, kernel and user times are discarded.
-                GetProcessTimes(process.Handle, out ticks, out ticks1, out ticks2, out ticks3);
-                info.ProcessStartTime = ticks;
+                GetProcessTimes(process.Handle, out creationTime, out exitTime, out kernelTime, out userTime);
+                info.ProcessStartTime = creationTime;
                 processes.Add(info);
                 process.Dispose();
             }
