@@ -133,7 +133,7 @@ namespace Flashback.Application
         private void SaveSystemInfo(StreamWriter sw)
         {
             // Only display and screen properties are captured, serialized as indented JSON.
-            var g = new
+            var systemInfo = new
                         {
                             SystemInformation.MenuFont,
                             SystemInformation.ScreenOrientation,
@@ -144,7 +144,7 @@ namespace Flashback.Application
                             PrimaryScreen = Screen.PrimaryScreen
                         };
 
-            string json = Newtonsoft.Json.JsonConvert.SerializeObject(g, Newtonsoft.Json.Formatting.Indented);
+            string json = Newtonsoft.Json.JsonConvert.SerializeObject(systemInfo, Newtonsoft.Json.Formatting.Indented);
             sw.WriteLine(json);
         }
 
