@@ -175,8 +175,8 @@ public class CondensedSnapshotHeap
 
          OnSnapshotRemoved(snapshot);
 
-         foreach ( TaggedEdge<Snapshot, Link> link in removedEdges )
-            OnLinkRemoved(link.Tag);
+         foreach ( TaggedEdge<Snapshot, Link> edge in removedEdges )
+            OnLinkRemoved(edge.Tag);
          needTopicRebuild = true;
 
          return true;
@@ -279,11 +279,11 @@ public class CondensedSnapshotHeap
       if ( !needTopicRebuild )
          return;
 
-      var childrenPerVertex = new Dictionary<Snapshot, int>();
-      graph.ConnectedComponents(childrenPerVertex);
+      var componentPerVertex = new Dictionary<Snapshot, int>();
+      graph.ConnectedComponents(componentPerVertex);
       // Components are processed largest first, so the biggest group gets first claim on the topic
       // most of its members already share.
-      IOrderedEnumerable<IGrouping<int, Snapshot>> topicGroups = childrenPerVertex.ToLookup(p => p.Value, p => p.Key).ToArray().OrderByDescending(e => e.Count());
+      IOrderedEnumerable<IGrouping<int, Snapshot>> topicGroups = componentPerVertex.ToLookup(p => p.Value, p => p.Key).ToArray().OrderByDescending(e => e.Count());
 
       var assignedTopics = new HashSet<Topic>();
       foreach ( IGrouping<int, Snapshot> snapshotGroup in topicGroups )
