@@ -111,8 +111,8 @@ public class ActiveSnapshotInfoProvider : IActiveSnapshotInfoProvider, IService
                             // spaces with no matching locator cost a single lookup.
                             if (uriHashes.Length == 1)
                             {
-                                var firstUrl = uriHashes.First();
-                                any = db.Locators.Any(l => l.UriHash == firstUrl);
+                                var firstHash = uriHashes.First();
+                                any = db.Locators.Any(l => l.UriHash == firstHash);
                             }
                             else
                             {
