@@ -51,8 +51,7 @@ namespace Flashback.Application {
 		/// Unlike the other members, this throws if any array is null.
 		/// </summary>
 		public override string ToString() {
-			var result = string.Format("Added: {0}, Deleted: {1}, Modified: {2}", Added.Length, Deleted.Length, Modified.Length);
-			return result;
+			return string.Format("Added: {0}, Deleted: {1}, Modified: {2}", Added.Length, Deleted.Length, Modified.Length);
 		}
 	}
 }

@@ -42,8 +42,7 @@ namespace Flashback.Application {
 		}
 
 		public override string ToString() {
-			var result = string.Format(@"CaptureHistoryCount: {0}, AutoRecordedSnapshotRepeatedSaveInterval: {1}, RecordHiddenFolders: {2}, RecordHistory: {3}, RecordWebPages: {4}, RecordLocalFiles: {5}, RecordEmails: {6}", CaptureHistoryCount, AutoRecordedSnapshotRepeatedSaveInterval, RecordHiddenFolders, RecordHistory, RecordWebPages, RecordLocalFiles, RecordEmails);
-			return result;
+			return string.Format(@"CaptureHistoryCount: {0}, AutoRecordedSnapshotRepeatedSaveInterval: {1}, RecordHiddenFolders: {2}, RecordHistory: {3}, RecordWebPages: {4}, RecordLocalFiles: {5}, RecordEmails: {6}", CaptureHistoryCount, AutoRecordedSnapshotRepeatedSaveInterval, RecordHiddenFolders, RecordHistory, RecordWebPages, RecordLocalFiles, RecordEmails);
 		}
 	}
 }

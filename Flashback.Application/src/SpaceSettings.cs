@@ -45,9 +45,7 @@ namespace Flashback.Application
 			// Format turns null paths into empty text, so the result is never null.
 			Contract.Ensures(Contract.Result<string>() != null);
 
-			var result = string.Format("OpenLocalSpacePaths: {0}, PersonalSpacePath: {1}, HistorySpacePath: {2}", string.Join(", ", this.OpenLocalSpacePaths), this.PersonalSpacePath, this.HistorySpacePath);
-
-			return result;
+			return string.Format("OpenLocalSpacePaths: {0}, PersonalSpacePath: {1}, HistorySpacePath: {2}", string.Join(", ", this.OpenLocalSpacePaths), this.PersonalSpacePath, this.HistorySpacePath);
 		}
 	}
 }

@@ -347,8 +347,7 @@ namespace Flashback.Application.Search
 			// With AND, every term must match, though each term may match in a different field.
 			queryParser.DefaultOperator = Operator.AND;
 			string text = searchString.Trim();
-			Query query = queryParser.Parse(text);
-			return query;
+			return queryParser.Parse(text);
 		}
 
 		private IndexMetadata GetIndexMetadata(IndexSearcher indexSearcher)

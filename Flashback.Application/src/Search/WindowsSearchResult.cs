@@ -26,9 +26,7 @@
         {
             // Holds because string.Format always returns a string, even when DisplayName is null.
             Contract.Ensures(Contract.Result<string>() != null);
-            var result = string.Format("DisplayName: {0}",DisplayName);
-
-            return result;
+            return string.Format("DisplayName: {0}",DisplayName);
         }
     }
 }

@@ -295,14 +295,12 @@ namespace Flashback.Application.Spaces
 
         private SpaceChanges GetSpaceChanges()
         {
-            var changes = new SpaceChanges
+            return new SpaceChanges
             {
                 Snapshots = this.GetChanges<Snapshot>(),
                 Links = this.GetChanges<Link>(),
                 Topics = this.GetChanges<Topic>()
             };
-
-            return changes;
         }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
