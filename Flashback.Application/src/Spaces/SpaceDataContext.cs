@@ -146,7 +146,7 @@ namespace Flashback.Application.Spaces
             return this.SaveChangesAsync(CancellationToken.None);
         }
 
-        public override async System.Threading.Tasks.Task<int> SaveChangesAsync(CancellationToken cancellationToken)
+        public override async Task<int> SaveChangesAsync(CancellationToken cancellationToken)
         {
             if (this.beforeSaveHandler != null)
             {
