@@ -482,8 +482,8 @@ namespace Flashback.Application.Search
 
 		private IndexWriter OpenWriter()
 		{
-			// UNLIMITED keeps every term of long file text; a limited length would drop terms past
-			// its cap.
+			// No maximum field length is set, so every term of long file text is kept; a limited
+			// length would drop terms past its cap.
 			return new IndexWriter(luceneIndexDirectory, new IndexWriterConfig(Version.LUCENE_48, analyzer));
 		}
 
