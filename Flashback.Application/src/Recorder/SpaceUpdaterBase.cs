@@ -48,8 +48,8 @@ namespace Flashback.Application.Recorder
 
                 if (!changes.HasAny)
                 {
-                    // Returning here also skips line 61, so the stored space state is kept
-                    // unchanged when nothing differs.
+                    // Returning here also skips the assignment below, so the stored space state is
+                    // kept unchanged when nothing differs.
                     return;
                 }
 
@@ -103,10 +103,10 @@ namespace Flashback.Application.Recorder
             var removedTopics = new HashSet<Topic>();
             var addedSnapshots = new HashSet<Snapshot>();
             var removedSnapshots = new HashSet<Snapshot>();
-            var deletedSnapshots = new HashSet<Snapshot>();
+            var savedSnapshots = new HashSet<Snapshot>();
             var modifiedSnapshots = new HashSet<Snapshot>();
             var addedLinks = new HashSet<Link>();
-            var deletedLinks = new HashSet<Link>();
+            var savedLinks = new HashSet<Link>();
             var removedLinks = new HashSet<Link>();
 
 
@@ -115,45 +115,45 @@ namespace Flashback.Application.Recorder
                 var uri = uriAndState.Key;
                 var uriState = uriAndState.Value;
 
-                // Despite the name, this is the heap (current) state for the URI, and uriState is
-                // the saved space state. Tracked URIs missing from the heap are skipped.
-                var oldHeapUriState = heapState.UriStates.GetValueOrDefault(uri);
+                // This is the heap (current) state for the URI, and uriState is the saved space
+                // state. Tracked URIs missing from the heap are skipped.
+                var heapUriState = heapState.UriStates.GetValueOrDefault(uri);
 
-                if (oldHeapUriState != null)
+                if (heapUriState != null)
                 {
                     // Topics already linked in the space state are collected so they are excluded
-                    // from Topics.Added on line 154.
+                    // from Topics.Added below.
                     if(uriState.Topic != null)
                         oldLinkedTopics.Add(uriState.Topic);
 
                     // The heap has gained a topic for this URI, so every saved snapshot of the URI
                     // is moved to it and marked modified.
-                    if (uriState.Topic == null && oldHeapUriState.Topic != null)
+                    if (uriState.Topic == null && heapUriState.Topic != null)
                     {
-                        addedTopics.Add(oldHeapUriState.Topic);
-                        foreach(var topic in uriState.Snapshots.Existing)
+                        addedTopics.Add(heapUriState.Topic);
+                        foreach(var snapshot in uriState.Snapshots.Existing)
                         {
-                            topic.Topic = oldHeapUriState.Topic;
-                            modifiedSnapshots.Add(topic);
+                            snapshot.Topic = heapUriState.Topic;
+                            modifiedSnapshots.Add(snapshot);
                         }
                     }
-                    else if (uriState.Topic != null && oldHeapUriState.Topic == null)
+                    else if (uriState.Topic != null && heapUriState.Topic == null)
                     {
                         removedTopics.Add(uriState.Topic);
-                        foreach (var topic in uriState.Snapshots.Existing)
+                        foreach (var snapshot in uriState.Snapshots.Existing)
                         {
-                            topic.Topic = null;
-                            modifiedSnapshots.Add(topic);
+                            snapshot.Topic = null;
+                            modifiedSnapshots.Add(snapshot);
                         }
                     }
-                    else if (uriState.Topic != oldHeapUriState.Topic)
+                    else if (uriState.Topic != heapUriState.Topic)
                     {
-                        addedTopics.Add(oldHeapUriState.Topic);
+                        addedTopics.Add(heapUriState.Topic);
                         removedTopics.Add(uriState.Topic);
-                        foreach (var topic in uriState.Snapshots.Existing)
+                        foreach (var snapshot in uriState.Snapshots.Existing)
                         {
-                            topic.Topic = oldHeapUriState.Topic;
-                            modifiedSnapshots.Add(topic);
+                            snapshot.Topic = heapUriState.Topic;
+                            modifiedSnapshots.Add(snapshot);
                         }
                     }
                     else if (uriState.Topic != null)
@@ -162,25 +162,25 @@ namespace Flashback.Application.Recorder
                     }
                     //Snapshots
 
-                    var addedSnaps = oldHeapUriState.Snapshots.Existing.Except(uriState.Snapshots.Existing).ToArray();
-                    var removedSnaps = uriState.Snapshots.Existing.Intersect(oldHeapUriState.Snapshots.Removed).ToArray();
+                    var addedSnaps = heapUriState.Snapshots.Existing.Except(uriState.Snapshots.Existing).ToArray();
+                    var removedSnaps = uriState.Snapshots.Existing.Intersect(heapUriState.Snapshots.Removed).ToArray();
                     
                     var existingSnaps = uriState.Snapshots.Existing;
                     addedSnapshots.AddRange(addedSnaps);
                     removedSnapshots.AddRange(removedSnaps);
                     // Snapshots already saved are collected so they are excluded from
                     // Snapshots.Added.
-                    deletedSnapshots.AddRange(existingSnaps);
+                    savedSnapshots.AddRange(existingSnaps);
 
                     //Links
 
-                    var addedTopicLinks = oldHeapUriState.TopicLinks.Existing.Except(uriState.TopicLinks.Existing).ToArray();
-                    var removedTopicLinks = uriState.TopicLinks.Existing.Intersect(oldHeapUriState.TopicLinks.Removed).ToArray();
+                    var addedTopicLinks = heapUriState.TopicLinks.Existing.Except(uriState.TopicLinks.Existing).ToArray();
+                    var removedTopicLinks = uriState.TopicLinks.Existing.Intersect(heapUriState.TopicLinks.Removed).ToArray();
 
                     var existingTopicLinks = uriState.TopicLinks.Existing;
                     addedLinks.AddRange(addedTopicLinks);
                     removedLinks.AddRange(removedTopicLinks);
-                    deletedLinks.AddRange(existingTopicLinks);
+                    savedLinks.AddRange(existingTopicLinks);
                 }
             }
 
@@ -189,10 +189,10 @@ namespace Flashback.Application.Recorder
             changes.Topics = new Changes<Topic> {Added = addedTopics.Except(oldLinkedTopics).ToArray(), Deleted = removedTopics.Except(addedTopics).ToArray()};
             // For example, with saved {s1} and heap {s1, s2}, only s2 is added. A snapshot that is
             // both removed and added is not deleted.
-            changes.Snapshots = new Changes<Snapshot> {Added = addedSnapshots.Except(deletedSnapshots).ToArray(), Deleted = removedSnapshots.Except(addedSnapshots).ToArray(), Modified = modifiedSnapshots.ToArray()};
+            changes.Snapshots = new Changes<Snapshot> {Added = addedSnapshots.Except(savedSnapshots).ToArray(), Deleted = removedSnapshots.Except(addedSnapshots).ToArray(), Modified = modifiedSnapshots.ToArray()};
             // Links follow the same rule as snapshots: entries already saved are never re-added,
             // and re-added entries are never deleted.
-            changes.Links = new Changes<Link> {Added = addedLinks.Except(deletedLinks).ToArray(), Deleted = removedLinks.Except(addedLinks).ToArray()};
+            changes.Links = new Changes<Link> {Added = addedLinks.Except(savedLinks).ToArray(), Deleted = removedLinks.Except(addedLinks).ToArray()};
             return changes;
         }
 

@@ -146,7 +146,7 @@ namespace Flashback.Application.Spaces
             return this.SaveChangesAsync(CancellationToken.None);
         }
 
-        public override async System.Threading.Tasks.Task<int> SaveChangesAsync(CancellationToken cancellationToken)
+        public override async Task<int> SaveChangesAsync(CancellationToken cancellationToken)
         {
             if (this.beforeSaveHandler != null)
             {
@@ -295,14 +295,12 @@ namespace Flashback.Application.Spaces
 
         private SpaceChanges GetSpaceChanges()
         {
-            var changes = new SpaceChanges
+            return new SpaceChanges
             {
                 Snapshots = this.GetChanges<Snapshot>(),
                 Links = this.GetChanges<Link>(),
                 Topics = this.GetChanges<Topic>()
             };
-
-            return changes;
         }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
