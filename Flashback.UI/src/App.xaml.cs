@@ -81,7 +81,7 @@ namespace Flashback.UI
                     uiManager,
                     this.container.Resolve<ITutorService>()
                 };
-            uiManager.Ininitialize(viewModelFactory);
+            uiManager.Initialize(viewModelFactory);
             foreach (var service in this.services)
             {
                 service.Start();

@@ -26,7 +26,7 @@ namespace Flashback.UI
         private readonly MenuItem toggleHistoryRecordingMenuItem;
         private readonly MenuItem helpMenuItem;
         private readonly NotifyIcon trayIcon;
-        private Action baloonClickAction;
+        private Action balloonClickAction;
         private bool isRecordingHistory;
         private bool showErrorStyle;
         private string text;
@@ -254,21 +254,21 @@ namespace Flashback.UI
             return icon;
         }
 
-        public void ShowBaloon(string text, ToolTipIcon icon, Action onClickAction = null)
+        public void ShowBalloon(string text, ToolTipIcon icon, Action onClickAction = null)
         {
             // Each balloon replaces the previous click action. Passing null means a later balloon
             // click falls through to click detection.
-            baloonClickAction = onClickAction;
+            balloonClickAction = onClickAction;
             trayIcon.ShowBalloonTip(3000, "Torrador", text, icon);
         }
 
         private void TrayIconOnBalloonTipClicked(object sender, EventArgs eventArgs)
         {
-            Log.Debug("Tray balloon clicked. Has action: {0}", baloonClickAction != null);
+            Log.Debug("Tray balloon clicked. Has action: {0}", balloonClickAction != null);
 
-            if (baloonClickAction != null)
+            if (balloonClickAction != null)
             {
-                baloonClickAction();
+                balloonClickAction();
             }
             else
             {

@@ -92,7 +92,7 @@ namespace Flashback.UI
         {
         }
 
-        public void ToggleFolatingWindowActivation()
+        public void ToggleFloatingWindowActivation()
         {
         }
 
@@ -107,7 +107,7 @@ namespace Flashback.UI
 
             if (TrayIcon != null)
             {
-                TrayIcon.ShowBaloon(text, ToolTipIcon.Info, onClickAction);
+                TrayIcon.ShowBalloon(text, ToolTipIcon.Info, onClickAction);
             }
         }
 
@@ -121,7 +121,7 @@ namespace Flashback.UI
 
             if (TrayIcon != null)
             {
-                TrayIcon.ShowBaloon(text, ToolTipIcon.Warning, onClickAction);
+                TrayIcon.ShowBalloon(text, ToolTipIcon.Warning, onClickAction);
             }
         }
 
@@ -136,7 +136,7 @@ namespace Flashback.UI
         /// <summary>
         /// Must be called before Start, which passes the factory to every view model it builds.
         /// </summary>
-        public void Ininitialize(IViewModelFactory viewModelFactory)
+        public void Initialize(IViewModelFactory viewModelFactory)
         {
             this.viewModelFactory = viewModelFactory;
         }

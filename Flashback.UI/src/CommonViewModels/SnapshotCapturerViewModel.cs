@@ -81,7 +81,7 @@ namespace Flashback.UI.CommonViewModels
 				var saveTime = TimeSpan.FromSeconds(-1);
 				var hasWarnings = false;
 
-				var successfullCapture = false;
+				var successfulCapture = false;
 				progressManager.ReportOperationStarted();
 				try
 				{
@@ -125,7 +125,7 @@ namespace Flashback.UI.CommonViewModels
 						// Save time is counted from the end of the capture stage, not from the
 						// start.
 						saveTime = tm.Elapsed - captureTime;
-						successfullCapture = true;
+						successfulCapture = true;
 					}
 				}
 				finally
@@ -136,7 +136,7 @@ namespace Flashback.UI.CommonViewModels
 					{
 						TriggeredBy = source,
 						WithNote = withNote,
-						Result = !successfullCapture ? "Error" : hasWarnings ? "Warning" : "Success",
+						Result = !successfulCapture ? "Error" : hasWarnings ? "Warning" : "Success",
 						ScreenCaptureTimeMS = (int)screenCaptureTime.TotalMilliseconds,
 						CaptureTimeMS = (int)captureTime.TotalMilliseconds,
 						SaveTimeMS = (int)saveTime.TotalMilliseconds
