@@ -115,7 +115,7 @@ namespace Flashback.Common
             return uri.IsAbsoluteUri ? HttpUtility.ParseQueryString(uri.Query)[name] : null;
         }
 
-        public static string GetLocalPathWithEnviromentVariablesExpanded(this Uri uri)
+        public static string GetLocalPathWithEnvironmentVariablesExpanded(this Uri uri)
         {
             return Environment.ExpandEnvironmentVariables(uri.LocalPath);
         }

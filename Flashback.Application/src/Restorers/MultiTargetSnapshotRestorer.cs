@@ -23,7 +23,7 @@ namespace Flashback.Application.Restorers
         private readonly IActiveDocumentManager documentManager;
         private readonly ISnapshotRestorer[] restorers;
         private readonly CompositeDisposable subscriptions = new CompositeDisposable();
-        private DateTime resoreRequestTime;
+        private DateTime restoreRequestTime;
         private Snapshot restoredSnapshot;
 
         public MultiTargetSnapshotRestorer(IActiveDocumentManager documentManager, IPluginManager pluginManager)
@@ -60,7 +60,7 @@ namespace Flashback.Application.Restorers
             // These two fields arm the pending scroll restore that RestoreDocumentScroll consumes
             // or expires.
             restoredSnapshot = snapshot;
-            resoreRequestTime = DateTime.UtcNow;
+            restoreRequestTime = DateTime.UtcNow;
 
             var currentSnapshot = documentManager.ActiveSnapshot;
             // Only reopen when a different document is active; otherwise just bring its window
@@ -88,7 +88,7 @@ namespace Flashback.Application.Restorers
 
             // A pending restore expires after 30 seconds, so a document the user opens much later
             // keeps its own scroll position.
-            if ((DateTime.UtcNow - resoreRequestTime) > TimeSpan.FromSeconds(30))
+            if ((DateTime.UtcNow - restoreRequestTime) > TimeSpan.FromSeconds(30))
             {
                 restoredSnapshot = null;
                 return;

@@ -532,12 +532,12 @@ namespace Flashback.Application.Search
 				{
 					// A computed excerpt is kept on the record, so paging back over the same
 					// results does not highlight again.
-					r.HighlightText = r.HighlightText ?? GetHiglightedText(query, searcher, r.DocumentId, r.DocumentType, highlighter, CancellationToken.None);
+					r.HighlightText = r.HighlightText ?? GetHighlightedText(query, searcher, r.DocumentId, r.DocumentType, highlighter, CancellationToken.None);
 					return new SearchResult { Snapshot = r.Snapshot, HighlightedText = r.HighlightText };
 				}).ToArray());
 			}
 
-			private string GetHiglightedText(Query query, IndexSearcher searcher, int docIndex, LuceneDocumentType docType, FastVectorHighlighter highlighter, CancellationToken cancellationToken)
+			private string GetHighlightedText(Query query, IndexSearcher searcher, int docIndex, LuceneDocumentType docType, FastVectorHighlighter highlighter, CancellationToken cancellationToken)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
 				var fieldQuery = highlighter.GetFieldQuery(query, searcher.IndexReader);
@@ -546,19 +546,19 @@ namespace Flashback.Application.Search
 				{
 					// Notes are preferred over the selection as the excerpt; a snapshot matching
 					// only on title or address gets no excerpt.
-					highlightText = GetTextHiglight(fieldQuery, "Snapshot.Notes", searcher, docIndex, highlighter, cancellationToken);
+					highlightText = GetTextHighlight(fieldQuery, "Snapshot.Notes", searcher, docIndex, highlighter, cancellationToken);
 					if(highlightText == null)
 					{
-						highlightText = GetTextHiglight(fieldQuery, "Snapshot.Selection", searcher, docIndex, highlighter, cancellationToken);
+						highlightText = GetTextHighlight(fieldQuery, "Snapshot.Selection", searcher, docIndex, highlighter, cancellationToken);
 					}
 					if(highlightText == null)
 					{
-						highlightText = GetTextHiglight(fieldQuery, "Snapshot.DocumentText", searcher, docIndex, highlighter, cancellationToken);
+						highlightText = GetTextHighlight(fieldQuery, "Snapshot.DocumentText", searcher, docIndex, highlighter, cancellationToken);
 					}
 				}
 				else if(docType == LuceneDocumentType.Content)
 				{
-					highlightText = GetTextHiglight(fieldQuery, "Content.Text", searcher, docIndex, highlighter, cancellationToken);
+					highlightText = GetTextHighlight(fieldQuery, "Content.Text", searcher, docIndex, highlighter, cancellationToken);
 				}
 				else
 				{
@@ -568,7 +568,7 @@ namespace Flashback.Application.Search
 				return highlightText;
 			}
 
-			private string GetTextHiglight(FieldQuery query, string fieldName, IndexSearcher searcher, int docId, FastVectorHighlighter highlighter, CancellationToken cancellationToken)
+			private string GetTextHighlight(FieldQuery query, string fieldName, IndexSearcher searcher, int docId, FastVectorHighlighter highlighter, CancellationToken cancellationToken)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
 				// Up to two fragments of about 150 characters each, joined with " ... ".

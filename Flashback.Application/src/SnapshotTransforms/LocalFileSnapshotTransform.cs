@@ -44,7 +44,7 @@ public class LocalFileSnapshotTransform : ISnapshotTransform
 
         if (!locator.Uri.IsAbsoluteUri || !locator.Uri.IsFile) yield break;
 
-        string path = locator.Uri.GetLocalPathWithEnviromentVariablesExpanded();
+        string path = locator.Uri.GetLocalPathWithEnvironmentVariablesExpanded();
         path = Path.GetFullPath(path);
 
         foreach (var kvp in this.allVariables)
