@@ -160,8 +160,8 @@ namespace Flashback.UI
             interactionManager.DisableHotkeys();
             Log.Debug("Showing settings window");
             EventLogger.Log("UI.ShowSettingsWindow", null);
-            var w = new SettingsViewModel(applicationManager.SpaceManager, this, viewModelFactory, configurationManager, interactionManager);
-            windowManager.ShowWindow(w);
+            var vm = new SettingsViewModel(applicationManager.SpaceManager, this, viewModelFactory, configurationManager, interactionManager);
+            windowManager.ShowWindow(vm);
         }
 
         /// <summary>
