@@ -353,7 +353,7 @@ namespace Flashback.UI
         }
 
         /// <summary>
-        /// Provide visual feedback for failed document changes via ShowErrorStyle of TryIcon
+        /// Provide visual feedback for failed document changes via ShowErrorStyle of TrayIcon
         /// </summary>
         private void SubscribeToFailedDocumentChanges()
         {
