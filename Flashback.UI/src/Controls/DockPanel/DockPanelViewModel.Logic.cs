@@ -105,7 +105,7 @@ public partial class DockPanelViewModel
 		this.ShowMiniDockPanel = !isFullScreen;
 	}
 
-	private void HistoryRecorderOnSnapshotManuallyRecorded(SnapshotCapturePlan snapshotCapturePlan)
+	private void SnapshotRecorderOnSnapshotManuallyCapturing(SnapshotCapturePlan snapshotCapturePlan)
 	{
 		this.hasAnySnapshotsAnywhere = true;
 		this.NotifyOfPropertyChange(() => this.HasAnySnapshotsAnywhere);

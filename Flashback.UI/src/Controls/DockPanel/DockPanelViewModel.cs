@@ -163,7 +163,7 @@ public partial class DockPanelViewModel : PropertyChangedBase, IHandle<InsertSna
 
 		this.snapshotRecorder.SnapshotManuallyCapturingObservable
 			  .ObserveOnUiThreadDispatcher()
-			  .SubscribeWithExceptionLog(Log, this.HistoryRecorderOnSnapshotManuallyRecorded)
+			  .SubscribeWithExceptionLog(Log, this.SnapshotRecorderOnSnapshotManuallyCapturing)
 			  .DisposeWith(this.subscriptions);
 
 		// The count is turned into a flag, so any nonzero count, even a negative one, means
