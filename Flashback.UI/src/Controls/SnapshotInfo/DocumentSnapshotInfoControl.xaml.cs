@@ -86,7 +86,7 @@ namespace Flashback.UI.Controls.SnapshotInfo
                     // once.
                     timer = new DispatcherTimer();
                     timer.Interval = TimeSpan.FromSeconds(1);
-                    timer.Tick += (a, c) =>
+                    timer.Tick += (s, e) =>
                                   {
                                       // Stopping first makes the tick fire only once.
                                       timer.Stop();
