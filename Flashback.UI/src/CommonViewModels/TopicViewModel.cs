@@ -118,14 +118,14 @@ namespace Flashback.UI.CommonViewModels
             using (var dataContext = space.GetReadOnlyDataContext())
             {
                 snapshots = topic.Snapshots.ToList();
-                string[] snapshotLocators = snapshots.SelectMany(s => s.Locators)
+                string[] uriHashes = snapshots.SelectMany(s => s.Locators)
                     .Select(l => l.UriHash)
                     .ToArray();
                 links =
                      dataContext.Links.Where(
                         l =>
-                            snapshotLocators.Contains(l.SourceUriHash) ||
-                            snapshotLocators.Contains(l.TargetUriHash)).ToList();
+                            uriHashes.Contains(l.SourceUriHash) ||
+                            uriHashes.Contains(l.TargetUriHash)).ToList();
             }
             var graph = SnapshotGraph.BuildGraph(snapshots, links);
             var undirectedGraph = new UndirectedGraph<Snapshot, TaggedEdge<Snapshot, Link>>(false);
