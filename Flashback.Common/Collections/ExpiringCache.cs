@@ -9,7 +9,7 @@ namespace Flashback.Common
         /// <summary>The lifetime counts from when the entry was added.</summary>
         Absolute,
 
-        /// <summary>The lifetime counts from the last time the entry was added or read.</summary>
+        /// <summary>The lifetime counts from the last time the entry was added.</summary>
         Sliding
     }
 
