@@ -72,9 +72,9 @@ namespace Flashback.Application.Recorder
 
                     // The database rows are loaded and materialised before the loop, then matched
                     // to the in-memory copies by Id. Only TopicId is copied onto the tracked rows.
-                    foreach (var snapshotLink in dataContext.Snapshots.GetFromDb(changes.Snapshots.Modified, s => s.Id).ToArray().Join(changes.Snapshots.Modified, s => s.Id, s => s.Id, (ds, ms) => new { DbSnapshot = ds, MemSnapshot = ms }).ToArray())
+                    foreach (var snapshotPair in dataContext.Snapshots.GetFromDb(changes.Snapshots.Modified, s => s.Id).ToArray().Join(changes.Snapshots.Modified, s => s.Id, s => s.Id, (ds, ms) => new { DbSnapshot = ds, MemSnapshot = ms }).ToArray())
                     {
-                        snapshotLink.DbSnapshot.TopicId = snapshotLink.MemSnapshot.TopicId;
+                        snapshotPair.DbSnapshot.TopicId = snapshotPair.MemSnapshot.TopicId;
                     }
 
                     dataContext.Topics.AddIfNotExist(changes.Topics.Added, t => t.Id);
