@@ -83,8 +83,7 @@ namespace Flashback.Application.Recorder
                 }
             }
 
-            var newSpaceState = GetNewWorkingState(this.spaceState, clonedHeapState, trackedUriStates);
-            this.spaceState = newSpaceState;
+            this.spaceState = GetNewWorkingState(this.spaceState, clonedHeapState, trackedUriStates);
         }
         
 
