@@ -123,14 +123,14 @@ public class ActiveSnapshotInfoProvider : IActiveSnapshotInfoProvider, IService
                                 // Auto-recorded snapshots are excluded. Those with notes come first
                                 // (false sorts before true), then the newest revision, at most 10 per
                                 // space.
-                                foreach (var mention in
+                                foreach (var mentionedSnapshot in
                                     db.SnapshotWithLocators.AsNoTracking()
                                       .Where(s => s.Locators.Any(l => uriHashes.Contains(l.UriHash)) && s.IsAutoRecorded == false)
                                       .OrderBy(s => s.Notes == null)
                                       .ThenByDescending(s => s.LastChangeInfo.Revision)
                                       .Take(10))
                                 {
-                                    mentions.Add(new SpaceMention(space.Id, mention));
+                                    mentions.Add(new SpaceMention(space.Id, mentionedSnapshot));
                                 }
                             }
                         }
