@@ -360,8 +360,8 @@ namespace Flashback.Application
       {
         // Runs after the save that removed the snapshots, so any snapshot still found here shares
         // the same content and must keep it.
-        var snapshots = dataContext.Snapshots.Where(s => deletedHashes.Contains(s.DocumentContentHash)).Select(s => s.DocumentContentHash).Distinct();
-        var hashes = new HashSet<string>(snapshots);
+        var usedHashes = dataContext.Snapshots.Where(s => deletedHashes.Contains(s.DocumentContentHash)).Select(s => s.DocumentContentHash).Distinct();
+        var hashes = new HashSet<string>(usedHashes);
 
         // Keeps only the hashes that no remaining snapshot still references. Null hashes are
         // dropped. For example, if {a, b} were deleted and one snapshot still uses b, only a is
