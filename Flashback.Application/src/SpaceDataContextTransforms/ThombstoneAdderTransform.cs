@@ -23,12 +23,12 @@ namespace Flashback.Application.SpaceDataContextTransforms
                 .Where(e => e.Entity is IEntity && e.State == EntityState.Deleted)
                 .Select(e => (IEntity) e.Entity);
 
-            var lastChangeInfo = new ChangeInfo {Date = DateTime.UtcNow};
+            var deletionInfo = new ChangeInfo {Date = DateTime.UtcNow};
             foreach (IEntity item in items)
             {
                 dataContext.Tombstones.Add(new Tombstone
                 {
-                    DeletionInfo = lastChangeInfo,
+                    DeletionInfo = deletionInfo,
                     ItemId = item.Id
                 });
                 changesMade = true;
