@@ -55,8 +55,7 @@ public class LocalFileSnapshotTransform : ISnapshotTransform
                 && (path.Length == kvp.Value.Length || "\\/".IndexOf(path[kvp.Value.Length]) >= 0 || "\\/".IndexOf(kvp.Value[kvp.Value.Length - 1]) >= 0))
             {
                 string p = Path.Combine("%" + kvp.Key + "%", path.Substring(kvp.Value.Length).TrimStart('\\', '/'));
-                var newLocator = new Locator("file:///" + p, 100);
-                yield return newLocator;
+                yield return new Locator("file:///" + p, 100);
             }
         }
     }
