@@ -193,7 +193,7 @@ public class CondensedSnapshotHeap
 
       // Edges are matched by link Key, so every edge tagged with an equal-key link goes, even
       // across several snapshot pairs.
-      int count = graph.RemoveEdgeIf(l => l.Tag.Key == link.Key);
+      int count = graph.RemoveEdgeIf(e => e.Tag.Key == link.Key);
 
       if ( count > 0 )
          OnLinkRemoved(link);
