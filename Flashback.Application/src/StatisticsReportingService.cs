@@ -118,7 +118,7 @@ namespace Flashback.Application
 			}
 		}
 
-		private void OnReportTimerTick(object sender)
+		private void OnReportTimerTick(object state)
 		{
             // Runs on a timer thread, where an unhandled exception would end the process, so
             // failures are only logged.
